@@ -34,7 +34,7 @@ namespace GojoSatoruMod.Content
 
             R2API.LanguageAPI.Add(Prefix + "PRIMARY_NAME", "Consecutive Blows");
             R2API.LanguageAPI.Add(Prefix + "PRIMARY_DESCRIPTION",
-                "A free combo for " + StatText.Damage(StatText.Percent(TodoConsecutiveState.Steps * TodoConsecutiveState.Coefficient))+ " total damage, ending in a launching hook. Hits restore energy. Land a punch just after swapping with a body to refresh the clap's damage sooner.");
+                "A free combo for " + StatText.Damage(StatText.Percent(TodoConsecutiveState.Coefficient))+ " total damage, ending in a launching hook. Hits restore energy. Land a punch just after swapping with a body to refresh the clap's damage sooner.");
             R2API.LanguageAPI.Add(Prefix + "SECONDARY_NAME", "Overhead Smash");
             R2API.LanguageAPI.Add(Prefix + "SECONDARY_DESCRIPTION",
                 "Smash the ground for " + StatText.Damage(StatText.Percent(13f)) + ", launching nearby enemies. Airborne: dive forward or toward the enemy just swapped below you. Longer falls increase damage.");

@@ -223,7 +223,7 @@ namespace GojoSatoruMod.States
                     continue;
                 }
 
-                TodoStoneSync.Order(found, standing, movedTooFar: false);
+                TodoStoneSync.Order(found, standing, report: false);
                 TodoBoogieWoogie.StunClapped(found, todo);
                 JujutsuImpact.Surface(
                     standing,

@@ -169,7 +169,7 @@ namespace GojoSatoruMod.States
         {
             refused = true;
             ended = true;
-            TodoFx.SealAt(characterBody.corePosition + characterBody.transform.forward * 0.55f, attention: false);
+            TodoFx.SealAt(characterBody.corePosition + characterBody.transform.forward * 0.55f, set: false);
             JujutsuCharacters.ForBody(characterBody)?.EffortVoice?.Invoke(characterBody.corePosition, 0.9f);
             if (refusalsLogged < 12)
             {
@@ -401,7 +401,7 @@ namespace GojoSatoruMod.States
             if (loud)
             {
                 TodoFx.SealAt(
-                    characterBody.corePosition + characterBody.transform.forward * 0.55f, attention: true);
+                    characterBody.corePosition + characterBody.transform.forward * 0.55f, set: true);
                 TodoAssets.PlayClap(characterBody.corePosition);
                 GojoModelAnimator.Find(characterBody)
                     ?.TriggerPunch(leftHand: false, StrikePose, 0, 0.5f, true);

@@ -43,7 +43,7 @@ namespace GojoSatoruMod.Components
             {
                 // Every mote starts hidden and is shown once its stack is earned.
                 motes[i] = TodoFx.Flare("TodoBeatMote", transform.position, colour,
-                    scale: 0.3f, spin: (i % 2 == 0 ? 1f : -1f) * (55f + i * 9f));
+                    size: 0.3f, spin: (i % 2 == 0 ? 1f : -1f) * (55f + i * 9f));
                 motes[i]?.Item.SetActive(false);
             }
 

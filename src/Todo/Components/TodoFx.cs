@@ -368,7 +368,7 @@ namespace GojoSatoruMod.Components
         // -------------------------------------------------------------- building shapes
 
         internal static TodoFxPart Part(string name, Vector3 position, Quaternion rotation, Color colour,
-            JujutsuFxLayer layer, Texture2D texture, float life)
+            JujutsuFxLayer layer, Texture2D texture = null, float life = 0f)
         {
             if (JujutsuFxBudget.Available(JujutsuFxBudget.Kind.WorldEffect, 1) < 1) return null;
             var part = JujutsuFxMesh.Object(name, out var mesh, out var renderer);
@@ -384,7 +384,7 @@ namespace GojoSatoruMod.Components
         }
 
         /// <summary>The one-quad point flare, collecting light into a place and letting it go.</summary>
-        internal static TodoFxPart Flare(string name, Vector3 position, Color colour, float size, float spin, float life)
+        internal static TodoFxPart Flare(string name, Vector3 position, Color colour, float size, float spin, float life = 0f)
         {
             if (JujutsuFxBudget.Available(JujutsuFxBudget.Kind.WorldEffect, 1) < 1) return null;
             var part = JujutsuPrimitives.Flare(name, position, colour, Mathf.Max(0.02f, size), spin);

@@ -124,7 +124,7 @@ namespace GojoSatoruMod.Components
         internal void LandedHit()
         {
             if (!Simulates) return;
-            if (!NetworkServer.active) TodoStoneSync.ReportRhythm(body, fullBeat: false);
+            if (!NetworkServer.active) TodoStoneSync.ReportRhythm(body, clapped: false);
             decayStopwatch = 0f;
             bool restoresHit = stacks >= HealFromStack;
             Set(stacks + 1);
@@ -136,7 +136,7 @@ namespace GojoSatoruMod.Components
         internal void Clapped()
         {
             if (!Simulates) return;
-            if (!NetworkServer.active) TodoStoneSync.ReportRhythm(body, fullBeat: true);
+            if (!NetworkServer.active) TodoStoneSync.ReportRhythm(body, clapped: true);
             decayStopwatch = 0f;
             Set(MaximumStacks);
         }

@@ -466,4 +466,211 @@ namespace GojoSatoruMod.Components
             if (body) body.GetComponent<TodoBoogieWoogie>()?.CatchStone(at, launch, TodoStoneSync.Resolve(catcher));
         }
     }
+
+    public sealed class TodoStoneMessage : INetMessage
+    {
+        NetworkInstanceId owner;
+        Vector3 origin, destination;
+        bool relayed;
+
+        public TodoStoneMessage() { }
+        public TodoStoneMessage(NetworkInstanceId owner, Vector3 origin, Vector3 destination, bool relayed)
+        {
+            this.owner = owner;
+            this.origin = origin;
+            this.destination = destination;
+            this.relayed = relayed;
+        }
+
+        public void Serialize(NetworkWriter writer)
+        {
+            writer.Write(owner);
+            writer.Write(origin);
+            writer.Write(destination);
+            writer.Write(relayed);
+        }
+
+        public void Deserialize(NetworkReader reader)
+        {
+            owner = reader.ReadNetworkId();
+            origin = reader.ReadVector3();
+            destination = reader.ReadVector3();
+            relayed = reader.ReadBoolean();
+        }
+
+        public void OnReceived()
+        {
+            JujutsuDiagnostics.Sent("todo-stone RECEIVED");
+            // The host's own send to the clients also arrives here; it already holds that stone.
+            if (NetworkServer.active && relayed) return;
+            TodoStoneSync.Receive(owner, origin, destination);
+            if (NetworkServer.active)
+                new TodoStoneMessage(owner, origin, destination, true).Send(NetworkDestination.Clients);
+        }
+    }
+
+    public sealed class TodoFriendMessage : INetMessage
+    {
+        Vector3 at;
+
+        public TodoFriendMessage() { }
+        public TodoFriendMessage(Vector3 at)
+        {
+            this.at = at;
+        }
+
+        public void Serialize(NetworkWriter writer)
+        {
+            writer.Write(at);
+        }
+
+        public void Deserialize(NetworkReader reader)
+        {
+            at = reader.ReadVector3();
+        }
+
+        public void OnReceived()
+        {
+            JujutsuDiagnostics.Sent("todo-friend RECEIVED");
+            // The host spoke the line before sending it.
+            if (NetworkServer.active) return;
+            TodoAssets.PlayBestFriend(at);
+        }
+    }
+
+    public sealed class TodoPerfectMessage : INetMessage
+    {
+        NetworkInstanceId owner;
+
+        public TodoPerfectMessage() { }
+        public TodoPerfectMessage(NetworkInstanceId owner)
+        {
+            this.owner = owner;
+        }
+
+        public void Serialize(NetworkWriter writer)
+        {
+            writer.Write(owner);
+        }
+
+        public void Deserialize(NetworkReader reader)
+        {
+            owner = reader.ReadNetworkId();
+        }
+
+        public void OnReceived()
+        {
+            JujutsuDiagnostics.Sent("todo-perfect RECEIVED");
+            if (!NetworkServer.active) return;
+            var body = TodoStoneSync.Resolve(owner);
+            if (body) body.GetComponent<TodoBoogieWoogie>()?.ApplyPerfectFromWire();
+        }
+    }
+
+    public sealed class TodoStoneHitMessage : INetMessage
+    {
+        NetworkInstanceId owner, enemy;
+        bool fromServer;
+
+        public TodoStoneHitMessage() { }
+        public TodoStoneHitMessage(NetworkInstanceId owner, NetworkInstanceId enemy, bool fromServer)
+        {
+            this.owner = owner;
+            this.enemy = enemy;
+            this.fromServer = fromServer;
+        }
+
+        public void Serialize(NetworkWriter writer)
+        {
+            writer.Write(owner);
+            writer.Write(enemy);
+            writer.Write(fromServer);
+        }
+
+        public void Deserialize(NetworkReader reader)
+        {
+            owner = reader.ReadNetworkId();
+            enemy = reader.ReadNetworkId();
+            fromServer = reader.ReadBoolean();
+        }
+
+        public void OnReceived()
+        {
+            JujutsuDiagnostics.Sent("todo-stone-hit RECEIVED");
+            // The host's own send comes back to it: recording it again would send it again.
+            if (NetworkServer.active && fromServer) return;
+            var body = TodoStoneSync.Resolve(owner);
+            if (body) body.GetComponent<TodoBoogieWoogie>()?.RecordStoneHit(TodoStoneSync.Resolve(enemy));
+        }
+    }
+
+    public sealed class TodoRevisedMessage : INetMessage
+    {
+        NetworkInstanceId owner;
+        Vector3 aimOrigin, aimDirection, stompPoint;
+        int index;
+
+        public TodoRevisedMessage() { }
+        public TodoRevisedMessage(NetworkInstanceId owner, Vector3 aimOrigin, Vector3 aimDirection, Vector3 stompPoint, int index)
+        {
+            this.owner = owner;
+            this.aimOrigin = aimOrigin;
+            this.aimDirection = aimDirection;
+            this.stompPoint = stompPoint;
+            this.index = index;
+        }
+
+        public void Serialize(NetworkWriter writer)
+        {
+            writer.Write(owner);
+            writer.Write(aimOrigin);
+            writer.Write(aimDirection);
+            writer.Write(stompPoint);
+            writer.Write(index);
+        }
+
+        public void Deserialize(NetworkReader reader)
+        {
+            owner = reader.ReadNetworkId();
+            aimOrigin = reader.ReadVector3();
+            aimDirection = reader.ReadVector3();
+            stompPoint = reader.ReadVector3();
+            index = reader.ReadInt32();
+        }
+
+        public void OnReceived()
+        {
+            JujutsuDiagnostics.Sent("todo-revised RECEIVED");
+            if (!NetworkServer.active) return;
+            TodoRevised.ServerStrike(TodoStoneSync.Resolve(owner), aimOrigin, aimDirection, stompPoint, index);
+        }
+    }
+
+    public sealed class TodoRevisedLandedMessage : INetMessage
+    {
+        NetworkInstanceId owner;
+
+        public TodoRevisedLandedMessage() { }
+        public TodoRevisedLandedMessage(NetworkInstanceId owner)
+        {
+            this.owner = owner;
+        }
+
+        public void Serialize(NetworkWriter writer)
+        {
+            writer.Write(owner);
+        }
+
+        public void Deserialize(NetworkReader reader)
+        {
+            owner = reader.ReadNetworkId();
+        }
+
+        public void OnReceived()
+        {
+            JujutsuDiagnostics.Sent("todo-revised-landed RECEIVED");
+            var body = TodoStoneSync.Resolve(owner);
+            if (body && Util.HasEffectiveAuthority(body.gameObject)) TodoRevised.FirstLanded(body);
+        }
+    }
 }

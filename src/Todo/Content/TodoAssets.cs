@@ -197,7 +197,7 @@ namespace GojoSatoruMod.Content
                         for (var i = 0; i < 3; i++)
                         {
                             var a = 0.017453292f * (100f + i * 35f);
-                            var cos = Mathf.Cos(a), sin = Mathf.Sin(a);
+                            float cos = Mathf.Cos(a), sin = Mathf.Sin(a);
                             var along = cu * cos + cv * sin;
                             var across = Mathf.Abs(cu * sin - cv * cos);
                             if (along > 0.22f && along < 0.40f && across < 0.035f)

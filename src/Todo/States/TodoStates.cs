@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
 using RoR2;
@@ -671,5 +672,60 @@ namespace GojoSatoruMod.States
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
+    }
+
+    /// <summary>
+    /// How Todo's heavy attacks ended. One cut off before its blow and replaced by a clap in the same moment
+    /// was cancelled by that clap, which halves the rest of its cooldown.
+    /// </summary>
+    internal static class TodoStates
+    {
+        private static readonly Dictionary<CharacterBody, (GenericSkill Slot, float At)> cutOff =
+            new Dictionary<CharacterBody, (GenericSkill, float)>();
+
+        private static int halvedLogged;
+
+        internal static void RecordExit(CharacterBody body, GenericSkill slot, bool landed)
+        {
+            if (!body)
+            {
+                return;
+            }
+
+            if (landed || !slot)
+            {
+                cutOff.Remove(body);
+                return;
+            }
+
+            cutOff[body] = (slot, Time.time);
+        }
+
+        /// <summary>
+        /// Called as a clap starts: the state it replaced has already exited, in this same step.
+        /// </summary>
+        internal static void ClapCancels(CharacterBody body)
+        {
+            if (!body || !cutOff.TryGetValue(body, out var exit))
+            {
+                return;
+            }
+
+            cutOff.Remove(body);
+
+            if (exit.At != Time.time || !exit.Slot || exit.Slot.cooldownRemaining <= 0f)
+            {
+                return;
+            }
+
+            float left = exit.Slot.cooldownRemaining;
+            exit.Slot.RunRecharge(left * 0.5f);
+
+            if (halvedLogged < 12)
+            {
+                halvedLogged++;
+                Plugin.Log.LogInfo($"clap: cancelled a heavy attack skill={exit.Slot.skillName} cooldown={left:F2}s->{exit.Slot.cooldownRemaining:F2}s");
+            }
+        }
     }
 }

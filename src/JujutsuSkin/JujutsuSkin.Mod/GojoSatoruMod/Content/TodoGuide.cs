@@ -346,7 +346,7 @@ namespace GojoSatoruMod.Content
         private static bool Refused(CharacterBody body)
         {
             Look(body);
-            return seenClap && seenClap.LastRefusal != TodoBoogieWoogie.Refusal.None;
+            return seenClap && seenClap.LastRefusal != TodoBoogieWoogie.ClapRefusal.None;
         }
     }
 }

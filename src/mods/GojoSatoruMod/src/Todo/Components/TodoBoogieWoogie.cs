@@ -171,7 +171,7 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
 
         Vector3 wall = default;
         DomainRegistry.Room? found = null;
-        if (DomainBarrier.FirstWall(body ? body!.corePosition : at, at, 0f, out wall, out found))
+        if (DomainBarrier.FirstWall(body ? body!.corePosition : at, at, 0f, ref wall, ref found))
         {
             DomainBarrier.Touch(found ?? room!, wall);
         }

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx.Bootstrap;
+using EntityStates;
+using RoR2;
+using RoR2.ContentManagement;
+using RoR2.UI;
+using UnityEngine;
+
+namespace AoiTodo.Example
+{
+    // The game's part: both plugins loaded as BepInEx would, a run on flat ground, Todo spawned from his survivor's
+    // body prefab as the local player, and his input written every frame from the commands.
+    public sealed class Session
+    {
+        // The core's default keys for the side skills, the stance and the guide (README).
+        private static readonly Dictionary<string, KeyCode> Keys = new Dictionary<string, KeyCode>
+        {
+            ["mark"] = KeyCode.F, ["clap"] = KeyCode.C, ["stance"] = KeyCode.V, ["guide"] = KeyCode.F1,
+        };
+
+        private static readonly string[] Buttons = { "primary", "secondary", "utility", "special", "jump" };
+        private static bool loaded;
+        private readonly Dictionary<string, float> heldUntil = new Dictionary<string, float>();
+        private Vector3? aimAt;
+
+        public Session(bool client)
+        {
+            if (!loaded)
+            {
+                loaded = true;
+                Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "AoiTodo.dll"));
+                ContentManager.Load();
+                // The start-up coroutines (the sounds) finish before the run.
+                HostLoop.Run(1f);
+            }
+
+            HostWorld.StartRun(client);
+            SurvivorDef todo = SurvivorCatalog.allSurvivorDefs.First(def => def.bodyPrefab && def.bodyPrefab.name == "AoiTodoBody");
+            Todo = HostWorld.SpawnPlayer(todo.bodyPrefab, new Vector3(0f, 1f, 0f));
+            Wait(0.5f);
+        }
+
+        public CharacterBody Todo { get; }
+
+        public string Run(string command)
+        {
+            string[] word = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            switch (word[0])
+            {
+                case "spawn": Spawn(word[1], word[2], Point(word, 3)); return null;
+                case "place": Place(Point(word, 1)); return null;
+                case "aim": aimAt = Point(word, 1); return null;
+                case "press": Hold(word[1], Time.fixedDeltaTime * 0.5f); Step(); return null;
+                case "hold": Hold(word[1], Number(word[2])); return null;
+                case "scroll": Input.SetScroll(Number(word[1])); Step(); return null;
+                case "wait": Wait(Number(word[1])); return null;
+                case "loadout": Loadout(word[1], (int)Number(word[2])); return null;
+                case "skin": Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin((int)Number(word[1])); return null;
+                case "status": return Status();
+                default: throw new ArgumentException("unknown command " + word[0]);
+            }
+        }
+
+        public CharacterBody Spawn(string kind, string name, Vector3 foot)
+        {
+            if (kind != "enemy" && kind != "ally" && kind != "champion") throw new ArgumentException("spawn enemy|ally|champion");
+            return HostWorld.SpawnBody(name, kind == "ally" ? TeamIndex.Player : TeamIndex.Monster, foot + Vector3.up, kind == "champion");
+        }
+
+        public void Place(Vector3 foot)
+        {
+            Todo.characterMotor.Motor.SetPosition(foot + (Todo.corePosition - Todo.footPosition));
+            Todo.characterMotor.velocity = Vector3.zero;
+            Step();
+        }
+
+        // Non-blocking: the key stays down while the world runs on, for that many seconds.
+        public void Hold(string key, float seconds)
+        {
+            if (!Keys.ContainsKey(key) && Array.IndexOf(Buttons, key) < 0) throw new ArgumentException("unknown key " + key);
+            heldUntil[key] = Time.time + seconds;
+        }
+
+        public void Wait(float seconds)
+        {
+            for (int i = (int)Math.Round(seconds / Time.fixedDeltaTime); i > 0; i--) Step();
+        }
+
+        private void Step()
+        {
+            float now = Time.time;
+            bool Down(string key) => heldUntil.TryGetValue(key, out float until) && now < until - 1e-4f;
+            InputBankTest bank = Todo ? Todo.inputBank : null;
+            if (bank)
+            {
+                bank.skill1.PushState(Down("primary"));
+                bank.skill2.PushState(Down("secondary"));
+                bank.skill3.PushState(Down("utility"));
+                bank.skill4.PushState(Down("special"));
+                bank.jump.PushState(Down("jump"));
+                if (aimAt is Vector3 at) bank.aimDirection = at - bank.aimOrigin;
+            }
+
+            foreach (KeyValuePair<string, KeyCode> key in Keys) Input.SetKey(key.Value, Down(key.Key));
+            HostLoop.Step();
+        }
+
+        private void Loadout(string slotName, int variant)
+        {
+            GenericSkill slot = slotName switch
+            {
+                "primary" => Todo.skillLocator.primary,
+                "secondary" => Todo.skillLocator.secondary,
+                "utility" => Todo.skillLocator.utility,
+                "special" => Todo.skillLocator.special,
+                _ => throw new ArgumentException("loadout primary|secondary|utility|special N"),
+            };
+            slot.SetBaseSkill(slot.skillFamily.variants[variant].skillDef);
+        }
+
+        public string Status()
+        {
+            var text = new StringBuilder();
+            var buffs = new List<string>();
+            int beat = 0;
+            for (int i = 0; i < BuffCatalog.buffCount; i++)
+            {
+                BuffDef def = BuffCatalog.GetBuffDef((BuffIndex)i);
+                int count = Todo.GetBuffCount(def.buffIndex);
+                if (count > 0) buffs.Add(def.name + ":" + count);
+                if (def.name == "bdTodoRhythm") beat = count;
+            }
+
+            GameObject stone = UnityEngine.Object.FindObjectsOfType<GameObject>().FirstOrDefault(go => go.name == "TodoBoogieWoogieStone");
+            text.AppendLine($"todo at={Todo.footPosition:F1} health={Health(Todo)} beat={beat} buffs={string.Join(",", buffs)} "
+                + $"stone={(stone ? stone.transform.position.ToString("F1") : "none")}");
+            foreach (GenericSkill skill in Todo.GetComponents<GenericSkill>())
+                text.AppendLine($"todo skill {skill.skillName}: {Language.GetString(skill.skillDef.skillNameToken)} "
+                    + $"stock={skill.stock}/{skill.maxStock} cooldown={skill.cooldownRemaining:F1}s");
+            foreach (HGTextMeshProUGUI hud in UnityEngine.Object.FindObjectsOfType<HGTextMeshProUGUI>())
+                if (hud.enabled && !string.IsNullOrEmpty(hud.text)) text.AppendLine($"hud {hud.gameObject.name}: {hud.text}");
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
+            {
+                if (body == Todo) continue;
+                bool stunned = EntityStateMachine.FindByCustomName(body.gameObject, "Body")?.state is StunState;
+                text.AppendLine($"body {body.GetDisplayName()} team={body.teamComponent.teamIndex} at={body.footPosition:F1} "
+                    + $"health={Health(body)} stunned={(stunned ? "yes" : "no")}");
+            }
+
+            return text.ToString();
+        }
+
+        private static string Health(CharacterBody body)
+            => body.healthComponent ? $"{body.healthComponent.health:F0}/{body.healthComponent.fullHealth:F0}" : "none";
+
+        private static Vector3 Point(string[] word, int first)
+            => new Vector3(Number(word[first]), Number(word[first + 1]), Number(word[first + 2]));
+
+        private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+    }
+}

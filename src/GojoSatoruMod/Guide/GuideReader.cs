@@ -1,0 +1,173 @@
+using System.Collections.Generic;
+using System.Text;
+using GojoSatoruMod.Content;
+using RoR2;
+using RoR2.UI;
+using UnityEngine;
+
+namespace GojoSatoruMod.Guide
+{
+    // Reads the local player's character's book. Paging: the guide key opens the first visible page, each press
+    // turns to the next, and the press on the last page closes the book. Goals and moments are watched while closed.
+    internal sealed class GuideReader : MonoBehaviour
+    {
+        private const float MomentSeconds = 6f;
+
+        private static GuideReader instance;
+
+        private readonly Dictionary<JujutsuCharacter, GuideBook> books = new Dictionary<JujutsuCharacter, GuideBook>();
+        private readonly List<GuidePage> visible = new List<GuidePage>();
+        private CharacterBody body;
+        private GuideContext context;
+        private GuideBook book;
+        private bool open;
+        private int page;
+        private GuideMoment moment;
+        private float momentUntil;
+        private HGTextMeshProUGUI pageText;
+        private HGTextMeshProUGUI momentText;
+
+        // Called once by Plugin.Awake; the reader lives for the whole game.
+        internal static void Ensure()
+        {
+            if (instance) return;
+            var holder = new GameObject("GuideReader");
+            DontDestroyOnLoad(holder);
+            instance = holder.AddComponent<GuideReader>();
+            Plugin.Log.LogInfo("guide: reader ready key=" + JujutsuInput.Describe(JujutsuConfig.GuideKey));
+        }
+
+        private void Update()
+        {
+            var users = LocalUserManager.readOnlyLocalUsersList;
+            CharacterBody local = users != null && users.Count > 0 ? users[0].cachedBody : null;
+            if (!local) local = null;
+            if (!ReferenceEquals(local, body)) Follow(local);
+
+            if (book != null) Watch();
+            if (book != null && visible.Count > 0 && JujutsuInput.GetKeyDown(JujutsuConfig.GuideKey)) Turn();
+
+            Show(ref pageText, "HUD Guide page", book != null && open ? PageText() : null);
+            bool momentShown = book != null && moment != null && Time.time < momentUntil;
+            Show(ref momentText, "HUD Guide moment", momentShown ? MomentText() : null);
+        }
+
+        private void Follow(CharacterBody local)
+        {
+            body = local;
+            context = new GuideContext(local);
+            JujutsuCharacter character = local ? JujutsuCharacters.ForBody(local) : null;
+            book = character == null ? null : BookOf(character);
+            open = false;
+            moment = null;
+        }
+
+        private GuideBook BookOf(JujutsuCharacter character)
+        {
+            if (books.TryGetValue(character, out GuideBook built)) return built;
+
+            // Remembered before building, so a book that fails to build is not retried every frame.
+            books[character] = null;
+            built = character.Guide?.Invoke();
+            books[character] = built;
+            Plugin.Log.LogInfo($"guide: book character={character.Key} pages={built?.Pages.Count ?? 0} "
+                               + $"moments={built?.Moments.Count ?? 0}");
+            return built;
+        }
+
+        // Visible pages, their goals, and the moments whose condition has just turned true.
+        private void Watch()
+        {
+            visible.Clear();
+            foreach (GuidePage shown in book.Pages)
+            {
+                if (!shown.Shows(context)) continue;
+                visible.Add(shown);
+                foreach (GuideCard card in shown.Cards)
+                {
+                    if (card.AppliesTo(body) && card.Check(body))
+                    {
+                        Plugin.Log.LogInfo($"guide: goal done page={shown.Id} goal=\"{card.Goal}\"");
+                    }
+                }
+            }
+
+            foreach (GuideMoment watched in book.Moments)
+            {
+                bool now = watched.When(context);
+                if (now && !watched.Was)
+                {
+                    moment = watched;
+                    momentUntil = Time.time + MomentSeconds;
+                    Plugin.Log.LogInfo($"guide: moment id={watched.Id} page={watched.PageId}");
+                }
+
+                watched.Was = now;
+            }
+
+            if (page >= visible.Count) page = Mathf.Max(0, visible.Count - 1);
+        }
+
+        private void Turn()
+        {
+            if (!open)
+            {
+                open = true;
+                page = 0;
+            }
+            else if (++page >= visible.Count)
+            {
+                open = false;
+            }
+
+            Plugin.Log.LogInfo(open ? $"guide: page={page + 1}/{visible.Count} id={visible[page].Id}"
+                                    : "guide: closed");
+        }
+
+        private string PageText()
+        {
+            if (visible.Count == 0) return "GUIDE (no pages)";
+            string key = JujutsuInput.Describe(JujutsuConfig.GuideKey);
+            var text = new StringBuilder($"GUIDE {page + 1}/{visible.Count} [{key}] next\n");
+            for (int i = 0; i < visible.Count; i++)
+            {
+                text.Append(i == page ? "> " : "  ").Append(GuideText.Expand(visible[i].Title)).Append('\n');
+            }
+
+            foreach (GuideCard card in visible[page].Cards)
+            {
+                if (card.AppliesTo(body)) text.Append(card.Render(body));
+            }
+
+            return text.ToString().TrimEnd();
+        }
+
+        // The moment's card under the title of the page it belongs to.
+        private string MomentText()
+        {
+            GuidePage owner = book.Pages.Find(p => p.Id == moment.PageId);
+            string heading = owner == null ? "GUIDE\n" : "GUIDE: " + GuideText.Expand(owner.Title) + "\n";
+            return (heading + moment.Card.Render(body)).TrimEnd();
+        }
+
+        // A HUD text child of the reader, disabled while there is nothing to show.
+        private void Show(ref HGTextMeshProUGUI text, string name, string value)
+        {
+            if (value == null)
+            {
+                if (text) text.enabled = false;
+                return;
+            }
+
+            if (!text)
+            {
+                var holder = new GameObject(name);
+                holder.transform.SetParent(transform, false);
+                text = holder.AddComponent<HGTextMeshProUGUI>();
+            }
+
+            text.enabled = true;
+            text.text = value;
+        }
+    }
+}

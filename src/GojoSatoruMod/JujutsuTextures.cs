@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+namespace GojoSatoruMod
+{
+    internal static class JujutsuTextures
+    {
+        // An image file decoded into a named texture; fallback (the fifth argument) is returned when it can't be.
+        // `linear` names the colour space the texture is meant for; the host's textures have none.
+        internal static Texture2D Load(string path, string name, TextureWrapMode wrap, bool linear, Texture2D fallback)
+        {
+            try
+            {
+                var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = name, wrapMode = wrap };
+                if (texture.LoadImage(File.ReadAllBytes(path)))
+                {
+                    texture.Apply();
+                    return texture;
+                }
+                UnityEngine.Object.Destroy(texture);
+            }
+            catch (Exception)
+            {
+                // The caller logs the failure with its own context.
+            }
+            return fallback;
+        }
+    }
+}

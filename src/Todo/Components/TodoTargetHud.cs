@@ -1,0 +1,81 @@
+using GojoSatoruMod.Guide;
+using RoR2;
+using RoR2.UI;
+using UnityEngine;
+
+namespace GojoSatoruMod.Components
+{
+    // The local Todo's target readouts: the current mark, and in Crowd the clock that must fill before a clap
+    // carries the crowd. Made once at startup, before any body exists, on an object of its own.
+    internal sealed class TodoTargetHud : MonoBehaviour
+    {
+        private const float RefusalShown = 1.5f;
+        private static TodoTargetHud instance;
+        private HGTextMeshProUGUI mark;
+        private HGTextMeshProUGUI crowd;
+        private TodoBoogieWoogie watched;
+        private JujutsuStance stance;
+        private int stayed;
+        private float refusedAt = float.NegativeInfinity;
+
+        internal static void Initialize()
+        {
+            if (instance) return;
+            var host = new GameObject("TodoTargetHud");
+            DontDestroyOnLoad(host);
+            instance = host.AddComponent<TodoTargetHud>();
+            GuideTarget.Register("todo.mark", () => "the MARK readout");
+            GuideTarget.Register("todo.crowd", () => "the CROWD clock");
+        }
+
+        private void Awake()
+        {
+            mark = Line("HUD Todo mark");
+            crowd = Line("HUD Todo crowd");
+        }
+
+        private HGTextMeshProUGUI Line(string name)
+        {
+            var line = new GameObject(name);
+            line.transform.SetParent(transform, false);
+            line.SetActive(false);
+            return line.AddComponent<HGTextMeshProUGUI>();
+        }
+
+        private void Update()
+        {
+            TodoBoogieWoogie woogie = LocalTodo();
+            if (woogie != watched) Watch(woogie);
+            mark.gameObject.SetActive(woogie);
+            crowd.gameObject.SetActive(woogie && stance && stance.Engaged);
+            if (!woogie) return;
+
+            mark.text = "MARK " + woogie.NameOf(woogie.Mark);
+            float fill = woogie.SweepReadyFraction;
+            crowd.text = Time.time - refusedAt < RefusalShown
+                ? $"CROWD early: {stayed} stayed"
+                : $"CROWD {Mathf.RoundToInt(fill * 100f)}%" + (fill >= 1f ? " ready" : string.Empty);
+        }
+
+        private static TodoBoogieWoogie LocalTodo()
+        {
+            var users = LocalUserManager.readOnlyLocalUsersList;
+            CharacterBody body = users != null && users.Count > 0 ? users[0].cachedBody : null;
+            return body ? body.GetComponent<TodoBoogieWoogie>() : null;
+        }
+
+        private void Watch(TodoBoogieWoogie woogie)
+        {
+            if (watched) watched.SweepRefused -= Refused;
+            watched = woogie;
+            stance = woogie ? woogie.GetComponent<JujutsuStance>() : null;
+            if (woogie) woogie.SweepRefused += Refused;
+        }
+
+        private void Refused(int count)
+        {
+            stayed = count;
+            refusedAt = Time.time;
+        }
+    }
+}

@@ -1,0 +1,143 @@
+// Stand-in for Risk of Rain 2 (RoR2): content packs and the buff, body and survivor catalogs, written for this project. Not the game's code.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using RoR2.ContentManagement;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace RoR2.ContentManagement
+{
+    public class NamedAssetCollection<T> : IEnumerable<T>
+    {
+        private readonly List<T> assets = new List<T>();
+
+        public int Count => assets.Count;
+
+        public T this[int index] => assets[index];
+
+        public void Add(params T[] newAssets) => assets.AddRange(newAssets);
+
+        public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ContentPack
+    {
+        public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
+        public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
+        public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
+    }
+
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+
+        ContentPack GetContentPack();
+    }
+
+    public static class ContentManager
+    {
+        public static event Action<Action<IContentPackProvider>> collectContentPackProviders;
+
+        public static void Load()
+        {
+            var providers = new List<IContentPackProvider>();
+            collectContentPackProviders?.Invoke(provider => { if (provider != null) providers.Add(provider); });
+            var buffs = new List<BuffDef>();
+            var bodies = new List<GameObject>();
+            var survivors = new List<SurvivorDef>();
+            foreach (var provider in providers)
+            {
+                ContentPack pack = provider.GetContentPack();
+                if (pack == null) continue;
+                buffs.AddRange(pack.buffDefs);
+                bodies.AddRange(pack.bodyPrefabs);
+                survivors.AddRange(pack.survivorDefs);
+            }
+            BuffCatalog.Set(buffs);
+            BodyCatalog.Set(bodies);
+            SurvivorCatalog.Set(survivors);
+        }
+    }
+}
+
+namespace RoR2
+{
+    public static class BuffCatalog
+    {
+        private static BuffDef[] buffDefs = Array.Empty<BuffDef>();
+
+        public static int buffCount => buffDefs.Length;
+
+        public static BuffDef GetBuffDef(BuffIndex buffIndex) =>
+            buffIndex >= 0 && (int)buffIndex < buffDefs.Length ? buffDefs[(int)buffIndex] : null;
+
+        internal static void Set(List<BuffDef> defs)
+        {
+            defs.RemoveAll(def => !def);
+            buffDefs = defs.ToArray();
+            for (int i = 0; i < buffDefs.Length; i++) buffDefs[i].buffIndex = (BuffIndex)i;
+        }
+    }
+
+    public static class BodyCatalog
+    {
+        private static GameObject[] bodyPrefabs = Array.Empty<GameObject>();
+
+        public static BodyIndex FindBodyIndex(string bodyName)
+        {
+            for (int i = 0; i < bodyPrefabs.Length; i++)
+                if (bodyPrefabs[i].name == bodyName) return (BodyIndex)i;
+            return BodyIndex.None;
+        }
+
+        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) =>
+            bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex] : null;
+
+        internal static void Set(List<GameObject> prefabs)
+        {
+            prefabs.RemoveAll(prefab => !prefab || !prefab.GetComponent<CharacterBody>());
+            bodyPrefabs = prefabs.ToArray();
+            for (int i = 0; i < bodyPrefabs.Length; i++) bodyPrefabs[i].GetComponent<CharacterBody>().bodyIndex = (BodyIndex)i;
+        }
+    }
+
+    public static class SurvivorCatalog
+    {
+        private static SurvivorDef[] survivorDefs = Array.Empty<SurvivorDef>();
+
+        public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
+
+        // A spawned body matches its prefab's survivor through the body index it copied.
+        public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
+        {
+            var index = body && body.GetComponent<CharacterBody>() ? body.GetComponent<CharacterBody>().bodyIndex : BodyIndex.None;
+            foreach (var def in survivorDefs)
+            {
+                if (def.bodyPrefab && (def.bodyPrefab == body
+                    || index != BodyIndex.None && def.bodyPrefab.GetComponent<CharacterBody>()?.bodyIndex == index))
+                    return def;
+            }
+            return null;
+        }
+
+        internal static void Set(List<SurvivorDef> defs)
+        {
+            defs.RemoveAll(def => !def);
+            survivorDefs = defs.ToArray();
+        }
+    }
+}
+
+namespace RoR2.Networking
+{
+    public static class NetworkManagerSystem
+    {
+    }
+}

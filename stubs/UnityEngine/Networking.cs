@@ -1,0 +1,223 @@
+// Stand-in for the Unity engine's networking (UnityEngine.Networking): a one-process network in which the host and
+// one optional client share the world, written for this project. Not Unity's code.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine.Networking
+{
+    public static class NetworkServer
+    {
+        private static readonly Dictionary<uint, GameObject> spawned = new Dictionary<uint, GameObject>();
+
+        // Which machine's code is running now: true while the server (the host) runs.
+        public static bool active { get; set; }
+
+        public static GameObject FindLocalObject(NetworkInstanceId id)
+            => spawned.TryGetValue(id.Value, out GameObject go) && go ? go : null;
+
+        internal static void Register(NetworkIdentity identity) => spawned[identity.netId.Value] = identity.gameObject;
+
+        internal static void Unregister(NetworkIdentity identity) => spawned.Remove(identity.netId.Value);
+    }
+
+    public static class NetworkClient
+    {
+        public static bool active { get; set; }
+    }
+
+    // Stand-in only: the machines of the one-process network and a way to run code as one of them.
+    public static class NetworkSides
+    {
+        public static bool RemoteClient { get; set; }
+
+        public static NetworkConnection Client { get; } = new NetworkConnection(1);
+
+        public static void OnServer(Action action) => As(true, action);
+
+        public static void OnClient(Action action) => As(false, action);
+
+        private static void As(bool server, Action action)
+        {
+            bool wasServer = NetworkServer.active, wasClient = NetworkClient.active;
+            NetworkServer.active = server;
+            NetworkClient.active = true;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                NetworkServer.active = wasServer;
+                NetworkClient.active = wasClient;
+            }
+        }
+    }
+
+    public class NetworkConnection
+    {
+        public NetworkConnection(int connectionId) => this.connectionId = connectionId;
+
+        public int connectionId { get; }
+    }
+
+    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    {
+        public NetworkInstanceId(uint value) => Value = value;
+
+        public uint Value { get; }
+
+        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
+
+        public bool Equals(NetworkInstanceId other) => Value == other.Value;
+
+        public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
+
+        public override int GetHashCode() => (int)Value;
+
+        public override string ToString() => Value.ToString();
+
+        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
+
+        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
+    }
+
+    public sealed class NetworkIdentity : MonoBehaviour
+    {
+        private static uint nextId;
+
+        public NetworkInstanceId netId { get; private set; } = NetworkInstanceId.Invalid;
+
+        public NetworkConnection clientAuthorityOwner { get; private set; }
+
+        public bool hasAuthority => clientAuthorityOwner != null ? !NetworkServer.active : NetworkServer.active;
+
+        public bool isServer => NetworkServer.active;
+
+        public bool isClient => NetworkClient.active;
+
+        // Only live objects get an id: a prefab under the inactive prefab root never wakes.
+        private void Awake()
+        {
+            netId = new NetworkInstanceId(++nextId);
+            NetworkServer.Register(this);
+        }
+
+        private void OnDestroy() => NetworkServer.Unregister(this);
+
+        // The object moves to the client machine: from now on its code runs there.
+        public bool AssignClientAuthority(NetworkConnection connection)
+        {
+            clientAuthorityOwner = connection;
+            foreach (Transform part in gameObject.GetComponentsInChildren<Transform>(true)) part.gameObject.server = false;
+            return true;
+        }
+    }
+
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        public bool isServer => NetworkServer.active;
+
+        public bool isClient => NetworkClient.active;
+
+        public bool hasAuthority
+        {
+            get
+            {
+                NetworkIdentity identity = GetComponent<NetworkIdentity>();
+                return identity && identity.hasAuthority;
+            }
+        }
+
+        public NetworkInstanceId netId
+        {
+            get
+            {
+                NetworkIdentity identity = GetComponent<NetworkIdentity>();
+                return identity ? identity.netId : NetworkInstanceId.Invalid;
+            }
+        }
+    }
+
+    public class NetworkWriter
+    {
+        private readonly MemoryStream stream = new MemoryStream();
+        private readonly BinaryWriter writer;
+
+        public NetworkWriter() => writer = new BinaryWriter(stream);
+
+        public byte[] ToArray() => stream.ToArray();
+
+        public void Write(bool value) => writer.Write(value);
+
+        public void Write(byte value) => writer.Write(value);
+
+        public void Write(int value) => writer.Write(value);
+
+        public void Write(uint value) => writer.Write(value);
+
+        public void Write(float value) => writer.Write(value);
+
+        public void Write(string value) => writer.Write(value ?? string.Empty);
+
+        public void Write(Vector2 value)
+        {
+            writer.Write(value.x);
+            writer.Write(value.y);
+        }
+
+        public void Write(Vector3 value)
+        {
+            writer.Write(value.x);
+            writer.Write(value.y);
+            writer.Write(value.z);
+        }
+
+        public void Write(Quaternion value)
+        {
+            writer.Write(value.x);
+            writer.Write(value.y);
+            writer.Write(value.z);
+            writer.Write(value.w);
+        }
+
+        public void Write(Color value)
+        {
+            writer.Write(value.r);
+            writer.Write(value.g);
+            writer.Write(value.b);
+            writer.Write(value.a);
+        }
+
+        public void Write(NetworkInstanceId value) => writer.Write(value.Value);
+    }
+
+    public class NetworkReader
+    {
+        private readonly BinaryReader reader;
+
+        public NetworkReader(byte[] buffer) => reader = new BinaryReader(new MemoryStream(buffer));
+
+        public bool ReadBoolean() => reader.ReadBoolean();
+
+        public byte ReadByte() => reader.ReadByte();
+
+        public int ReadInt32() => reader.ReadInt32();
+
+        public uint ReadUInt32() => reader.ReadUInt32();
+
+        public float ReadSingle() => reader.ReadSingle();
+
+        public string ReadString() => reader.ReadString();
+
+        public Vector2 ReadVector2() => new Vector2(reader.ReadSingle(), reader.ReadSingle());
+
+        public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+
+        public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+
+        public Color ReadColor() => new Color(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+
+        public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(reader.ReadUInt32());
+    }
+}

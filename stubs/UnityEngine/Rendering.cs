@@ -1,0 +1,643 @@
+// Stand-in for the Unity engine (UnityEngine): rendering assets and components as plain holders (nothing is drawn), written for this project. Not Unity's code.
+using System;
+using System.Collections.Generic;
+using StbImageSharp;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16, UInt32 }
+
+    public enum ShadowCastingMode { Off, On }
+}
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> found = new();
+
+        internal readonly HashSet<string> properties = new()
+            { "_Color", "_MainTex", "_TintColor", "_EmissionColor", "_EnableCutout", "_Cutoff", "_InvFade", "_Boost" };
+
+        Shader() { }
+
+        public static Shader Find(string name)
+        {
+            if (!found.TryGetValue(name, out Shader shader) || !shader) found[name] = shader = new Shader { name = name };
+            return shader;
+        }
+    }
+
+    public class Material : Object
+    {
+        Dictionary<string, Color> colors = new();
+
+        Dictionary<string, float> floats = new();
+
+        Dictionary<string, Texture> textures = new();
+
+        HashSet<string> keywords = new();
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            if (HasProperty("_Color")) colors["_Color"] = Color.white;
+        }
+
+        public Material(Material source)
+        {
+            name = source.name;
+            shader = source.shader;
+            renderQueue = source.renderQueue;
+            CopyValues(source);
+        }
+
+        void CopyValues(Material source)
+        {
+            colors = new(source.colors);
+            floats = new(source.floats);
+            textures = new(source.textures);
+            keywords = new(source.keywords);
+        }
+
+        protected internal override Object Clone()
+        {
+            var copy = (Material)base.Clone();
+            copy.CopyValues(this);
+            return copy;
+        }
+
+        public Shader shader { get; set; }
+
+        public int renderQueue { get; set; } = 2000;
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+
+        public bool HasProperty(string name) => (shader != null && shader.properties.Contains(name)) || colors.ContainsKey(name)
+            || floats.ContainsKey(name) || textures.ContainsKey(name);
+
+        public void SetColor(string name, Color value) => colors[name] = value;
+
+        public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : default;
+
+        public void SetFloat(string name, float value) => floats[name] = value;
+
+        public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
+
+        public void SetTexture(string name, Texture value) => textures[name] = value;
+
+        public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
+
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+    }
+
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+
+    public enum TextureWrapMode { Repeat, Clamp }
+
+    public enum FilterMode { Point, Bilinear, Trilinear }
+
+    public class Texture : Object
+    {
+        public int width { get; protected set; }
+
+        public int height { get; protected set; }
+
+        public TextureWrapMode wrapMode { get; set; }
+
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
+
+    public class Texture2D : Texture
+    {
+        static Texture2D white, black;
+
+        internal Color[] pixels;
+
+        public Texture2D(int width, int height) => Resize(width, height);
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
+
+        internal void Resize(int w, int h)
+        {
+            width = w;
+            height = h;
+            pixels = new Color[w * h];
+        }
+
+        public static Texture2D whiteTexture => white ? white : (white = Solid("UnityWhite", Color.white));
+
+        public static Texture2D blackTexture => black ? black : (black = Solid("UnityBlack", Color.black));
+
+        static Texture2D Solid(string name, Color colour)
+        {
+            var texture = new Texture2D(4, 4) { name = name };
+            Array.Fill(texture.pixels, colour);
+            return texture;
+        }
+
+        // Rows from the bottom up: index y * width + x.
+        public void SetPixels(Color[] colors)
+        {
+            if (colors == null || colors.Length < pixels.Length)
+                throw new ArgumentException("Texture2D.SetPixels: the array is smaller than width * height.");
+            Array.Copy(colors, pixels, pixels.Length);
+        }
+
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+
+        public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
+
+        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
+
+        int Index(int x, int y) => Wrap(y, height) * width + Wrap(x, width);
+
+        int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Math.Min(Math.Max(v, 0), n - 1);
+
+        // Unity uploads to the GPU here.
+        public void Apply() { }
+    }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(this Texture2D tex, byte[] data)
+        {
+            ImageResult image;
+            try { image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            if (image == null) return false;
+            int w = image.Width, h = image.Height;
+            byte[] px = image.Data;
+            tex.Resize(w, h);
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    int at = ((h - 1 - y) * w + x) * 4; // the file's rows run top down
+                    tex.pixels[y * w + x] = new Color(px[at] / 255f, px[at + 1] / 255f, px[at + 2] / 255f, px[at + 3] / 255f);
+                }
+            return true;
+        }
+    }
+
+    public class Sprite : Object
+    {
+        Sprite() { }
+
+        public Texture2D texture { get; private set; }
+
+        public Rect rect { get; private set; }
+
+        // In pixels, as Unity reports it; Create takes it normalised.
+        public Vector2 pivot { get; private set; }
+
+        public float pixelsPerUnit { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite
+        {
+            texture = texture,
+            rect = rect,
+            pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+            pixelsPerUnit = pixelsPerUnit,
+        };
+    }
+
+    public class Mesh : Object
+    {
+        Vector3[] verts, norms;
+
+        Vector2[][] uvs;
+
+        Color[] cols;
+
+        int[] tris;
+
+        BoneWeight[] weights;
+
+        Matrix4x4[] poses;
+
+        public Mesh() => Clear();
+
+        // The other arrays are replaced, never written in place, so they can be shared.
+        protected internal override Object Clone()
+        {
+            var copy = (Mesh)base.Clone();
+            copy.uvs = (Vector2[][])uvs.Clone();
+            return copy;
+        }
+
+        static T[] Copy<T>(T[] source) => source == null ? new T[0] : (T[])source.Clone();
+
+        // A per-vertex array must match the vertex count, or Unity refuses it.
+        T[] Fit<T>(T[] value, T[] old, string what)
+        {
+            if (value == null || value.Length == 0 || value.Length == verts.Length) return Copy(value);
+            Debug.LogError($"Mesh.{what} is out of bounds: it must be as long as Mesh.vertices.");
+            return old;
+        }
+
+        public IndexFormat indexFormat { get; set; }
+
+        public Vector3[] vertices
+        {
+            get => Copy(verts);
+            set
+            {
+                if (indexFormat == IndexFormat.UInt16 && value != null && value.Length > 65535)
+                    Debug.LogError("Mesh.vertices is too large for 16-bit indices.");
+                else verts = Copy(value);
+            }
+        }
+
+        public Vector3[] normals { get => Copy(norms); set => norms = Fit(value, norms, "normals"); }
+
+        public Vector2[] uv { get => Copy(uvs[0]); set => uvs[0] = Fit(value, uvs[0], "uv"); }
+
+        public Color[] colors { get => Copy(cols); set => cols = Fit(value, cols, "colors"); }
+
+        public int[] triangles { get => Copy(tris); set => SetTriangles(value, 0); }
+
+        public BoneWeight[] boneWeights { get => Copy(weights); set => weights = Fit(value, weights, "boneWeights"); }
+
+        public Matrix4x4[] bindposes { get => Copy(poses); set => poses = Copy(value); }
+
+        public Bounds bounds { get; set; }
+
+        public int vertexCount => verts.Length;
+
+        public void RecalculateBounds()
+        {
+            var box = new Bounds(verts.Length > 0 ? verts[0] : Vector3.zero, Vector3.zero);
+            foreach (Vector3 v in verts) box.Encapsulate(v);
+            bounds = box;
+        }
+
+        // Area-weighted face normals (clockwise front faces) summed per vertex.
+        public void RecalculateNormals()
+        {
+            var sum = new Vector3[verts.Length];
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 a = verts[tris[i]], face = Vector3.Cross(verts[tris[i + 1]] - a, verts[tris[i + 2]] - a);
+                sum[tris[i]] += face;
+                sum[tris[i + 1]] += face;
+                sum[tris[i + 2]] += face;
+            }
+            for (int i = 0; i < sum.Length; i++) sum[i] = sum[i].normalized;
+            norms = sum;
+        }
+
+        public void Clear()
+        {
+            verts = norms = new Vector3[0];
+            uvs = new Vector2[8][];
+            cols = new Color[0];
+            tris = new int[0];
+            weights = new BoneWeight[0];
+            poses = new Matrix4x4[0];
+            bounds = default;
+        }
+
+        // A GPU hint in Unity.
+        public void MarkDynamic() { }
+
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+
+        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+
+        public void SetUVs(int channel, List<Vector2> uvs) => this.uvs[channel] = Fit(uvs.ToArray(), this.uvs[channel], "uv");
+
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
+
+        public void SetTriangles(int[] triangles, int submesh)
+        {
+            triangles ??= new int[0];
+            if (submesh != 0 || triangles.Length % 3 != 0 || Array.Exists(triangles, i => i < 0 || i >= verts.Length))
+                Debug.LogError("Failed setting triangles: bad submesh, count or vertex index.");
+            else
+            {
+                tris = Copy(triangles);
+                RecalculateBounds();
+            }
+        }
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled = true;
+
+        [SerializeField] Material[] held = new Material[0];
+
+        HashSet<Material> owned;
+
+        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+
+        public bool receiveShadows = true;
+
+        // The renderer's own copy, made once per material (Unity's "(Instance)").
+        Material Own(Material m)
+        {
+            owned ??= new HashSet<Material>();
+            if (m == null || owned.Contains(m)) return m;
+            var copy = new Material(m) { name = m.name + " (Instance)" };
+            owned.Add(copy);
+            return copy;
+        }
+
+        public Material sharedMaterial
+        {
+            get => held.Length > 0 ? held[0] : null;
+            set
+            {
+                if (held.Length == 0) held = new Material[1];
+                held[0] = value;
+            }
+        }
+
+        public Material material
+        {
+            get
+            {
+                Material m = Own(sharedMaterial);
+                if (m != null) sharedMaterial = m;
+                return m;
+            }
+            set => sharedMaterial = value;
+        }
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])held.Clone();
+            set => held = value == null ? new Material[0] : (Material[])value.Clone();
+        }
+
+        public Material[] materials
+        {
+            get
+            {
+                for (int i = 0; i < held.Length; i++) held[i] = Own(held[i]);
+                return sharedMaterials;
+            }
+            set => sharedMaterials = value;
+        }
+
+        // World box of the mesh drawn; a point at the transform without one.
+        public Bounds bounds
+        {
+            get
+            {
+                Mesh mesh = this is SkinnedMeshRenderer skinned ? skinned.sharedMesh
+                    : this is MeshRenderer ? GetComponent<MeshFilter>()?.sharedMesh : null;
+                if (!mesh) return new Bounds(transform.position, Vector3.zero);
+                Vector3 lo = mesh.bounds.min, hi = mesh.bounds.max;
+                Matrix4x4 toWorld = transform.localToWorldMatrix;
+                var box = new Bounds(toWorld.MultiplyPoint3x4(lo), Vector3.zero);
+                for (int i = 1; i < 8; i++)
+                    box.Encapsulate(toWorld.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y,
+                        (i & 4) != 0 ? hi.z : lo.z)));
+                return box;
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+
+        Mesh owned;
+
+        // A new mesh when none is set, else this filter's own copy.
+        public Mesh mesh
+        {
+            get
+            {
+                if (sharedMesh == null) sharedMesh = owned = new Mesh();
+                else if (!ReferenceEquals(sharedMesh, owned))
+                {
+                    owned = (Mesh)sharedMesh.Clone();
+                    owned.name = sharedMesh.name + " Instance";
+                    sharedMesh = owned;
+                }
+                return sharedMesh;
+            }
+            set => sharedMesh = owned = value;
+        }
+    }
+
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh;
+
+        public Transform[] bones = new Transform[0];
+
+        public Transform rootBone;
+
+        public SkinQuality quality;
+
+        public bool updateWhenOffscreen;
+    }
+
+    public enum LineAlignment { View, TransformZ }
+
+    public enum LineTextureMode { Stretch, Tile }
+
+    public class LineRenderer : Renderer
+    {
+        public bool useWorldSpace = true;
+
+        public LineAlignment alignment;
+
+        public LineTextureMode textureMode;
+
+        public int numCapVertices;
+
+        public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
+
+        public float widthMultiplier = 1f;
+
+        public Color startColor = Color.white, endColor = Color.white;
+
+        [SerializeField] Vector3[] points = { Vector3.zero, Vector3.forward };
+
+        public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
+
+        public void SetPosition(int index, Vector3 position) => points[index] = position;
+
+        public Vector3 GetPosition(int index) => points[index];
+    }
+
+    public class TrailRenderer : Renderer
+    {
+        public float time = 5f;
+
+        public float minVertexDistance = 0.1f;
+
+        public bool autodestruct;
+
+        public bool emitting = true;
+
+        public LineAlignment alignment;
+
+        public LineTextureMode textureMode;
+
+        public int numCapVertices;
+
+        public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
+
+        public float widthMultiplier = 1f;
+
+        // No trail points are recorded.
+        public void Clear() { }
+    }
+
+    public enum LightType { Spot, Directional, Point }
+
+    public enum LightShadows { None, Hard, Soft }
+
+    public class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+
+        public Color color = Color.white;
+
+        public float intensity = 1f;
+
+        public float range = 10f;
+
+        public LightShadows shadows;
+    }
+
+    public class Camera : Behaviour
+    {
+        public float fieldOfView = 60f;
+
+        // No tags in the stand-in: the first live, enabled camera.
+        public static Camera main
+        {
+            get
+            {
+                foreach (Camera camera in FindObjectsOfType<Camera>())
+                    if (camera && camera.enabled && camera.gameObject.activeInHierarchy) return camera;
+                return null;
+            }
+        }
+    }
+
+    public class ParticleSystem : Component
+    {
+        public struct MinMaxCurve
+        {
+            public float constant;
+
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve { constant = constant };
+        }
+
+        public struct MinMaxGradient
+        {
+            public Color color;
+
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient { color = color };
+        }
+
+        public struct MainModule
+        {
+            readonly ParticleSystem system;
+
+            internal MainModule(ParticleSystem system) => this.system = system;
+
+            public MinMaxGradient startColor { get => system.colour; set => system.colour = value; }
+
+            public MinMaxCurve startSize { get => system.size; set => system.size = value; }
+
+            public MinMaxCurve startLifetime { get => system.lifetime; set => system.lifetime = value; }
+
+            public MinMaxCurve startSpeed { get => system.speed; set => system.speed = value; }
+
+            public float duration { get => system.length; set => system.length = value; }
+
+            public bool loop { get => system.looping; set => system.looping = value; }
+        }
+
+        public struct EmissionModule
+        {
+            readonly ParticleSystem system;
+
+            internal EmissionModule(ParticleSystem system) => this.system = system;
+
+            public bool enabled { get => system.emitting; set => system.emitting = value; }
+
+            public MinMaxCurve rateOverTime { get => system.rate; set => system.rate = value; }
+        }
+
+        [SerializeField] MinMaxGradient colour = Color.white;
+
+        [SerializeField] MinMaxCurve size = 1f, lifetime = 5f, speed = 5f, rate = 10f;
+
+        [SerializeField] float length = 5f;
+
+        [SerializeField] bool looping = true, emitting = true;
+
+        readonly List<(float at, float life, int count)> bursts = new();
+
+        bool playing;
+
+        float playAt = float.PositiveInfinity, stopAt = float.PositiveInfinity;
+
+        public MainModule main => new MainModule(this);
+
+        public EmissionModule emission => new EmissionModule(this);
+
+        // Emit calls plus rateOverTime from Play to Stop (or the duration's end) still within startLifetime, capped at
+        // Unity's default maxParticles.
+        public int particleCount
+        {
+            get
+            {
+                float now = Time.time;
+                bursts.RemoveAll(b => now >= b.at + b.life);
+                float alive = 0f;
+                foreach (var b in bursts) alive += b.count;
+                if (emitting && playAt <= now)
+                {
+                    float end = Math.Min(Math.Min(stopAt, now), looping ? float.PositiveInfinity : playAt + length);
+                    alive += (float)Math.Floor(rate.constant * Math.Max(0f, end - Math.Max(playAt, now - lifetime.constant)));
+                }
+                return (int)Math.Min(alive, 1000f);
+            }
+        }
+
+        public bool isPlaying => playing && (looping || Time.time < playAt + length || particleCount > 0);
+
+        public void Play()
+        {
+            if (isPlaying) return;
+            playing = true;
+            playAt = Time.time;
+            stopAt = float.PositiveInfinity;
+        }
+
+        // Unity's default StopEmitting: particles out live on.
+        public void Stop()
+        {
+            if (playing) stopAt = Math.Min(stopAt, Time.time);
+            playing = false;
+        }
+
+        public void Emit(int count)
+        {
+            if (count > 0) bursts.Add((Time.time, lifetime.constant, count));
+        }
+    }
+
+    public class ParticleSystemRenderer : Renderer { }
+}

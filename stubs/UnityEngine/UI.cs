@@ -1,0 +1,26 @@
+// Stand-in for the Unity engine (UnityEngine): the UI image (UnityEngine.UI) and Risk of Rain 2's UI text (RoR2.UI) as plain holders of what is shown, written for this project. Not Unity's code.
+namespace UnityEngine.UI
+{
+    public class Image : Behaviour
+    {
+        public Sprite sprite;
+
+        public Color color = Color.white;
+
+        [SerializeField] float fill = 1f;
+
+        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
+    }
+}
+
+namespace RoR2.UI
+{
+    public class HGTextMeshProUGUI : UnityEngine.Behaviour
+    {
+        public string text = "";
+
+        public UnityEngine.Color color = UnityEngine.Color.white;
+
+        public float fontSize = 36f;
+    }
+}
