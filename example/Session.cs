@@ -55,7 +55,7 @@ namespace AoiTodo.Example
                 case "spawn": Spawn(word[1], word[2], Point(word, 3)); return null;
                 case "place": Place(Point(word, 1)); return null;
                 case "aim": aimAt = Point(word, 1); return null;
-                case "press": Hold(word[1], Time.fixedDeltaTime * 0.5f); Step(); return null;
+                case "press": Hold(word[1], Time.fixedDeltaTime * 0.5f); Step(); Step(); return null;
                 case "hold": Hold(word[1], Number(word[2])); return null;
                 case "scroll": Input.SetScroll(Number(word[1])); Step(); return null;
                 case "wait": Wait(Number(word[1])); return null;

@@ -535,6 +535,13 @@ namespace RoR2
 
     public static class LocalUserManager
     {
-        public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList { get; internal set; }
+        private static ReadOnlyCollection<LocalUser> users;
+
+        // The local player belongs to the client machine when there is one; the host then has none.
+        public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList
+        {
+            get => NetworkServer.active && NetworkSides.RemoteClient ? new List<LocalUser>().AsReadOnly() : users;
+            internal set => users = value;
+        }
     }
 }

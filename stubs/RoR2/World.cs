@@ -11,12 +11,15 @@ namespace RoR2
     // Stand-in only: what the game's run, stage and spawn systems do, reduced to what the tests and the example need.
     public static class HostWorld
     {
+        private static LocalUser localUser;
+
         public static void StartRun(bool remoteClient)
         {
             HostLoop.Reset();
             NetworkServer.active = NetworkClient.active = true;
             NetworkSides.RemoteClient = remoteClient;
-            LocalUserManager.readOnlyLocalUsersList = new List<LocalUser> { new LocalUser() }.AsReadOnly();
+            localUser = new LocalUser();
+            LocalUserManager.readOnlyLocalUsersList = new List<LocalUser> { localUser }.AsReadOnly();
             // Loading the stage clears the scene, so the ground comes after it.
             SceneManager.LoadScene("stage");
             var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
@@ -38,8 +41,7 @@ namespace RoR2
                 body.master.bodyPrefab = bodyPrefab;
                 body.master.teamIndex = TeamIndex.Player;
                 body.master.body = body;
-                var users = LocalUserManager.readOnlyLocalUsersList;
-                if (users != null && users.Count > 0) users[0].cachedBody = body;
+                if (localUser != null) localUser.cachedBody = body;
                 body.RecalculateStats();
                 if (NetworkSides.RemoteClient)
                     go.GetComponent<NetworkIdentity>()?.AssignClientAuthority(NetworkSides.Client);

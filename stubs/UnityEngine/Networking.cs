@@ -1,8 +1,10 @@
 // Stand-in for the Unity engine's networking (UnityEngine.Networking): a one-process network in which the host and
 // one optional client share the world, written for this project. Not Unity's code.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 
 namespace UnityEngine.Networking
 {
@@ -10,8 +12,19 @@ namespace UnityEngine.Networking
     {
         private static readonly Dictionary<uint, GameObject> spawned = new Dictionary<uint, GameObject>();
 
+        private static bool activeValue;
+
         // Which machine's code is running now: true while the server (the host) runs.
-        public static bool active { get; set; }
+        public static bool active
+        {
+            get => activeValue;
+            set
+            {
+                if (activeValue == value) return;
+                activeValue = value;
+                Replicas.Show(value);
+            }
+        }
 
         public static GameObject FindLocalObject(NetworkInstanceId id)
             => spawned.TryGetValue(id.Value, out GameObject go) && go ? go : null;
@@ -110,7 +123,65 @@ namespace UnityEngine.Networking
         {
             clientAuthorityOwner = connection;
             foreach (Transform part in gameObject.GetComponentsInChildren<Transform>(true)) part.gameObject.server = false;
+            Replicas.Track(gameObject);
             return true;
+        }
+    }
+
+    // Each machine holds its own replica of a client-owned object. The game keeps the host's parts of it (body, health,
+    // motor, skills, states) in step between the two; a mod's own components are not, so here they keep one copy of
+    // their fields per machine, swapped in as the running machine changes.
+    internal static class Replicas
+    {
+        private sealed class Copy
+        {
+            internal MonoBehaviour owner;
+            internal List<FieldInfo> fields;
+            internal object[] other;
+            internal bool server;
+        }
+
+        private static readonly List<Copy> copies = new List<Copy>();
+        private static readonly HashSet<MonoBehaviour> tracked = new HashSet<MonoBehaviour>();
+
+        internal static bool Tracks(MonoBehaviour mb) => tracked.Contains(mb);
+
+        internal static void Track(GameObject go)
+        {
+            foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                if (mb.GetType().Assembly == typeof(Object).Assembly || !tracked.Add(mb)) continue;
+                var fields = new List<FieldInfo>();
+                for (Type at = mb.GetType(); at != typeof(MonoBehaviour); at = at.BaseType)
+                    fields.AddRange(at.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+                var other = new object[fields.Count];
+                for (int i = 0; i < other.Length; i++) other[i] = Separate(fields[i].GetValue(mb));
+                copies.Add(new Copy { owner = mb, fields = fields, other = other, server = NetworkServer.active });
+            }
+        }
+
+        // A collection gets a copy of its own on the other machine; anything else is shared as a reference.
+        private static object Separate(object value) => value switch
+        {
+            Array array => array.Clone(),
+            ICollection collection => Activator.CreateInstance(value.GetType(), collection),
+            _ => value,
+        };
+
+        internal static void Show(bool server)
+        {
+            copies.RemoveAll(copy => !copy.owner);
+            foreach (Copy copy in copies)
+            {
+                if (copy.server == server) continue;
+                copy.server = server;
+                for (int i = 0; i < copy.fields.Count; i++)
+                {
+                    object shown = copy.fields[i].GetValue(copy.owner);
+                    copy.fields[i].SetValue(copy.owner, copy.other[i]);
+                    copy.other[i] = shown;
+                }
+            }
         }
     }
 

@@ -650,11 +650,14 @@ namespace UnityEngine
 
         // With a remote client in the world, each object's code runs as the machine that object lives on.
         private static void AsMachineOf(GameObject go, Action action)
+            => AsMachine(NetworkSides.RemoteClient ? go.server : NetworkServer.active, action);
+
+        private static void AsMachine(bool server, Action action)
         {
-            bool server = NetworkServer.active, client = NetworkClient.active;
+            bool wasServer = NetworkServer.active, wasClient = NetworkClient.active;
             if (NetworkSides.RemoteClient)
             {
-                NetworkServer.active = go.server;
+                NetworkServer.active = server;
                 NetworkClient.active = true;
             }
             try
@@ -667,8 +670,8 @@ namespace UnityEngine
             }
             finally
             {
-                NetworkServer.active = server;
-                NetworkClient.active = client;
+                NetworkServer.active = wasServer;
+                NetworkClient.active = wasClient;
             }
         }
 
@@ -685,7 +688,13 @@ namespace UnityEngine
         private static void Each(int message)
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
-                if (mb.started && !mb.destroyed && mb.isActiveAndEnabled) Call(mb, message);
+            {
+                if (!mb.started || mb.destroyed || !mb.isActiveAndEnabled) continue;
+                Call(mb, message);
+                // The server's replica of a client-owned object simulates too; presenting it is the owner's.
+                if (message == FixedUpdate && Replicas.Tracks(mb) && mb.messages[message] != null)
+                    AsMachine(true, mb.messages[message]);
+            }
         }
 
         internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)

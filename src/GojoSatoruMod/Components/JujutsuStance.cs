@@ -1,6 +1,9 @@
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace GojoSatoruMod.Components
 {
@@ -16,7 +19,7 @@ namespace GojoSatoruMod.Components
         private CharacterBody body;
         private HGTextMeshProUGUI text;
 
-        // One process holds the one component, so the server's side of a clap reads this same state.
+        // Toggled on the owner's machine; the server's copy follows, since the host decides a client's crowd.
         internal bool Engaged { get; private set; }
 
         internal float ChangedAt { get; private set; }
@@ -48,6 +51,12 @@ namespace GojoSatoruMod.Components
             StripIcon = icon;
         }
 
+        internal void Follow(bool engaged)
+        {
+            Engaged = engaged;
+            ChangedAt = Time.time;
+        }
+
         private void Awake() => body = GetComponent<CharacterBody>();
 
         private void Update()
@@ -55,15 +64,51 @@ namespace GojoSatoruMod.Components
             if (!JujutsuInput.IsBlocked && body && body.isPlayerControlled && Util.HasEffectiveAuthority(gameObject)
                 && JujutsuInput.GetKeyDown(JujutsuConfig.StanceKey))
             {
-                Engaged = !Engaged;
-                ChangedAt = Time.time;
+                Follow(!Engaged);
                 Plugin.Log.LogInfo($"stance: toggled owner={owner} now={(Engaged ? engagedLabel : idleLabel)}");
+                if (!NetworkServer.active)
+                {
+                    new JujutsuStanceMessage(GetComponent<NetworkIdentity>().netId, Engaged).Send(NetworkDestination.Server);
+                }
             }
 
             string value = StripName != null && GojoExtraSkillHud.IsLocal(gameObject)
                 ? $"STANCE {(Engaged ? engagedLabel : idleLabel)} [{JujutsuInput.Describe(JujutsuConfig.StanceKey)}]"
                 : null;
             GojoExtraSkillHud.ShowLine(this, ref text, "HUD Stance", value, colour, Engaged ? engagedIcon : idleIcon);
+        }
+    }
+
+    public sealed class JujutsuStanceMessage : INetMessage
+    {
+        NetworkInstanceId owner;
+        bool engaged;
+
+        public JujutsuStanceMessage() { }
+        public JujutsuStanceMessage(NetworkInstanceId owner, bool engaged)
+        {
+            this.owner = owner;
+            this.engaged = engaged;
+        }
+
+        public void Serialize(NetworkWriter writer)
+        {
+            writer.Write(owner);
+            writer.Write(engaged);
+        }
+
+        public void Deserialize(NetworkReader reader)
+        {
+            owner = reader.ReadNetworkId();
+            engaged = reader.ReadBoolean();
+        }
+
+        public void OnReceived()
+        {
+            JujutsuDiagnostics.Sent("stance RECEIVED");
+            GameObject host = NetworkServer.active ? Util.FindNetworkObject(owner) : null;
+            JujutsuStance stance = host ? host.GetComponent<JujutsuStance>() : null;
+            if (stance) stance.Follow(engaged);
         }
     }
 }
