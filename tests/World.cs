@@ -45,7 +45,7 @@ namespace AoiTodo.Tests
         internal static float Health(this CharacterBody body) => body.healthComponent.health;
 
         internal static string Hud(string name)
-            => Object.FindObjectsOfType<RoR2.UI.HGTextMeshProUGUI>().FirstOrDefault(text => text.gameObject.name == name)?.text;
+            => Object.FindObjectsOfType<RoR2.UI.HGTextMeshProUGUI>().FirstOrDefault(text => text.enabled && text.gameObject.name == name)?.text;
 
         private sealed class Lines : ILogListener
         {

@@ -11,6 +11,7 @@ namespace GojoSatoruMod
         private static int steps;
         private static int failures;
         private static int stepsAtMark;
+        private static int running;
         private static BaseUnityPlugin host;
 
         internal static int FailureMark()
@@ -45,6 +46,7 @@ namespace GojoSatoruMod
                 {
                     throw new InvalidOperationException("no host to run the routine (UseHost was not called)");
                 }
+                running++;
                 host.StartCoroutine(Run(label, routine()));
             }
             catch (Exception ex)
@@ -55,9 +57,25 @@ namespace GojoSatoruMod
 
         internal static void Survivor(string key, Action initialize) => Step("survivor " + key, initialize);
 
+        // A routine step counts when it ends, so the summary waits for the routines still running.
         internal static void Loaded(string name, string version, int failuresBefore, ManualLogSource log)
         {
-            log.LogInfo($"{name} {version}: Loaded steps={steps - stepsAtMark} failures={failures - failuresBefore}");
+            int counted = steps - stepsAtMark;
+            if (running > 0 && host)
+            {
+                host.StartCoroutine(LoadedOnceDone(name, version, counted, failuresBefore, log));
+                return;
+            }
+            log.LogInfo($"{name} {version}: Loaded steps={counted} failures={failures - failuresBefore}");
+        }
+
+        private static IEnumerator LoadedOnceDone(string name, string version, int counted, int failuresBefore, ManualLogSource log)
+        {
+            while (running > 0)
+            {
+                yield return null;
+            }
+            log.LogInfo($"{name} {version}: Loaded steps={counted} failures={failures - failuresBefore}");
         }
 
         private static IEnumerator Run(string label, IEnumerator inner)
@@ -75,11 +93,13 @@ namespace GojoSatoruMod
                 }
                 catch (Exception ex)
                 {
+                    running--;
                     Failed(label, ex);
                     yield break;
                 }
                 yield return current;
             }
+            running--;
             Plugin.Log.LogInfo($"startup: step ok label={label}");
         }
 

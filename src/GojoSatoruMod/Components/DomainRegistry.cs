@@ -47,13 +47,5 @@ namespace GojoSatoruMod.Components
             Plugin.Log.LogInfo($"domain: open caster={(caster ? caster.GetDisplayName() : "none")} centre={centre:F1} radius={radius:F1}m");
             return room;
         }
-
-        internal static void Close(Room room)
-        {
-            if (room != null && rooms.Remove(room))
-            {
-                Plugin.Log.LogInfo($"domain: close caster={(room.Caster ? room.Caster.GetDisplayName() : "none")}");
-            }
-        }
     }
 }

@@ -15,7 +15,6 @@ namespace GojoSatoruMod.Guide
 
         private static GuideReader instance;
 
-        private readonly Dictionary<JujutsuCharacter, GuideBook> books = new Dictionary<JujutsuCharacter, GuideBook>();
         private readonly List<GuidePage> visible = new List<GuidePage>();
         private CharacterBody body;
         private GuideContext context;
@@ -57,22 +56,14 @@ namespace GojoSatoruMod.Guide
             body = local;
             context = new GuideContext(local);
             JujutsuCharacter character = local ? JujutsuCharacters.ForBody(local) : null;
-            book = character == null ? null : BookOf(character);
+            // A fresh book for every body, so a new run starts with its goals to do again.
+            book = character?.Guide?.Invoke();
             open = false;
             moment = null;
-        }
-
-        private GuideBook BookOf(JujutsuCharacter character)
-        {
-            if (books.TryGetValue(character, out GuideBook built)) return built;
-
-            // Remembered before building, so a book that fails to build is not retried every frame.
-            books[character] = null;
-            built = character.Guide?.Invoke();
-            books[character] = built;
-            Plugin.Log.LogInfo($"guide: book character={character.Key} pages={built?.Pages.Count ?? 0} "
-                               + $"moments={built?.Moments.Count ?? 0}");
-            return built;
+            if (book != null)
+            {
+                Plugin.Log.LogInfo($"guide: book character={character.Key} pages={book.Pages.Count} moments={book.Moments.Count}");
+            }
         }
 
         // Visible pages, their goals, and the moments whose condition has just turned true.

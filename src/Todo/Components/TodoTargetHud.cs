@@ -68,6 +68,7 @@ namespace GojoSatoruMod.Components
         {
             if (watched) watched.SweepRefused -= Refused;
             watched = woogie;
+            refusedAt = float.NegativeInfinity;
             stance = woogie ? woogie.GetComponent<JujutsuStance>() : null;
             if (woogie) woogie.SweepRefused += Refused;
         }
