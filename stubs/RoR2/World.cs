@@ -66,6 +66,8 @@ namespace RoR2
                 body = go.AddComponent<CharacterBody>();
                 body.baseNameToken = name.ToUpperInvariant().Replace(' ', '_') + "_BODY_NAME";
                 body.isChampion = champion;
+                // An ally in a run is another player's body.
+                body.isPlayerControlled = team == TeamIndex.Player;
                 body.baseMaxHealth = champion ? 2100f : 160f;
                 body.baseDamage = champion ? 40f : 12f;
                 body.baseArmor = champion ? 20f : 0f;
