@@ -234,24 +234,6 @@ namespace BepInEx.Configuration
                 $"The setting {section}.{key} is already bound with a type other than {typeof(T).Name}");
         }
     }
-
-    public struct KeyboardShortcut
-    {
-        readonly KeyCode[] modifiers;
-
-        public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) => (MainKey, this.modifiers) = (mainKey, modifiers);
-
-        public KeyCode MainKey { get; }
-
-        public IEnumerable<KeyCode> Modifiers => modifiers ?? Array.Empty<KeyCode>();
-
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-
-        public override string ToString() =>
-            MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Prepend(MainKey));
-    }
 }
 
 namespace BepInEx.Logging
@@ -314,9 +296,5 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
 
         public void LogError(object data) => Log(LogLevel.Error, data);
-
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }

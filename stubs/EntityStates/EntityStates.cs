@@ -142,25 +142,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState
     {
         public GenericSkill activatorSkillSlot;
-
-        public bool IsKeyDownAuthority()
-        {
-            SkillLocator skills = skillLocator;
-            InputBankTest input = inputBank;
-            if (!isAuthority || !skills || !input || !activatorSkillSlot)
-            {
-                return false;
-            }
-
-            switch (skills.FindSkillSlot(activatorSkillSlot))
-            {
-                case SkillSlot.Primary: return input.skill1.down;
-                case SkillSlot.Secondary: return input.skill2.down;
-                case SkillSlot.Utility: return input.skill3.down;
-                case SkillSlot.Special: return input.skill4.down;
-                default: return false;
-            }
-        }
     }
 
     public class GenericCharacterMain : BaseState

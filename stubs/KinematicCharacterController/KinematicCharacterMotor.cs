@@ -9,8 +9,6 @@ namespace KinematicCharacterController
         public CapsuleCollider Capsule;
         private float ungroundUntil = float.NegativeInfinity;
 
-        public Vector3 TransientPosition => transform.position;
-
         internal bool Ungrounding => Time.time < ungroundUntil;
 
         private void Awake()

@@ -24,7 +24,6 @@ namespace RoR2
         public string baseNameToken;
         public string subtitleNameToken;
         public float baseMaxHealth = 100f;
-        public float baseRegen = 1f;
         public float baseDamage = 12f;
         public float baseAttackSpeed = 1f;
         public float baseArmor;
@@ -151,16 +150,10 @@ namespace RoR2
             statsDirty = true;
         }
 
-        public void AddBuff(BuffIndex buffType) => SetBuffCount(buffType, GetBuffCount(buffType) + 1);
-
-        public void RemoveBuff(BuffIndex buffType) => SetBuffCount(buffType, GetBuffCount(buffType) - 1);
-
         public int GetBuffCount(BuffIndex buffType) =>
             buffs != null && buffs.TryGetValue(buffType, out int count) ? count : 0;
 
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
-
-        public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
 
         public string GetDisplayName() => string.IsNullOrEmpty(baseNameToken) ? "" : Language.GetString(baseNameToken);
 
@@ -325,8 +318,6 @@ namespace RoR2
 
             public bool justPressed => down && !wasDown;
 
-            public bool justReleased => !down && wasDown;
-
             public void PushState(bool newState)
             {
                 hasPressBeenClaimed &= newState;
@@ -366,8 +357,6 @@ namespace RoR2
         public GameObject bodyPrefab;
         public TeamIndex teamIndex;
         internal CharacterBody body;
-
-        public CharacterBody GetBody() => body ? body : null;
     }
 
     public class ModelLocator : MonoBehaviour
@@ -386,8 +375,6 @@ namespace RoR2
         {
             public Renderer renderer;
             public Material defaultMaterial;
-            public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
         }
     }
 
@@ -439,15 +426,11 @@ namespace RoR2
         [Serializable]
         public struct ProjectileGhostReplacement
         {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
         }
 
         [Serializable]
         public struct MinionSkinReplacement
         {
-            public GameObject minionBodyPrefab;
-            public SkinDef minionSkin;
         }
     }
 
@@ -511,7 +494,6 @@ namespace RoR2
         public string descriptionToken;
         public string outroFlavorToken;
         public string mainEndingEscapeFailureFlavorToken;
-        public float desiredSortPosition;
         public string cachedName;
     }
 

@@ -47,8 +47,6 @@ namespace RoR2
 
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageSource.Secondary);
 
-        public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageSource.Utility);
-
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageSource.Special);
 
         public static implicit operator DamageTypeCombo(DamageType damageType)
@@ -118,14 +116,6 @@ namespace RoR2
             return Valid(teamIndex) && (a & (1 << (int)teamIndex)) != 0;
         }
 
-        public void AddTeam(TeamIndex teamIndex)
-        {
-            if (Valid(teamIndex))
-            {
-                a |= (byte)(1 << (int)teamIndex);
-            }
-        }
-
         public void RemoveTeam(TeamIndex teamIndex)
         {
             if (Valid(teamIndex))
@@ -152,8 +142,6 @@ namespace RoR2
         }
 
         public LayerMask mask => 1 << intVal;
-
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
 
         public static readonly LayerIndex body = new LayerIndex(8);
 
@@ -431,11 +419,6 @@ namespace RoR2
                 HashSet<HealthComponent> seen = new HashSet<HealthComponent>();
                 candidates.RemoveAll(c => !seen.Add(c.hurtBox.healthComponent));
             }
-        }
-
-        public void FilterOutGameObject(GameObject gameObject)
-        {
-            candidates.RemoveAll(c => !c.hurtBox || (c.hurtBox.healthComponent && c.hurtBox.healthComponent.gameObject == gameObject));
         }
 
         public IEnumerable<HurtBox> GetResults()

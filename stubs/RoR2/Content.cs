@@ -29,9 +29,6 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
-        public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
-        public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
-        public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
     }
 
     public interface IContentPackProvider
@@ -90,16 +87,6 @@ namespace RoR2
     {
         private static GameObject[] bodyPrefabs = Array.Empty<GameObject>();
 
-        public static BodyIndex FindBodyIndex(string bodyName)
-        {
-            for (int i = 0; i < bodyPrefabs.Length; i++)
-                if (bodyPrefabs[i].name == bodyName) return (BodyIndex)i;
-            return BodyIndex.None;
-        }
-
-        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) =>
-            bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex] : null;
-
         internal static void Set(List<GameObject> prefabs)
         {
             prefabs.RemoveAll(prefab => !prefab || !prefab.GetComponent<CharacterBody>());
@@ -113,19 +100,6 @@ namespace RoR2
         private static SurvivorDef[] survivorDefs = Array.Empty<SurvivorDef>();
 
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
-
-        // A spawned body matches its prefab's survivor through the body index it copied.
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
-        {
-            var index = body && body.GetComponent<CharacterBody>() ? body.GetComponent<CharacterBody>().bodyIndex : BodyIndex.None;
-            foreach (var def in survivorDefs)
-            {
-                if (def.bodyPrefab && (def.bodyPrefab == body
-                    || index != BodyIndex.None && def.bodyPrefab.GetComponent<CharacterBody>()?.bodyIndex == index))
-                    return def;
-            }
-            return null;
-        }
 
         internal static void Set(List<SurvivorDef> defs)
         {

@@ -11,9 +11,6 @@ namespace RoR2
         public static string GetString(string token) =>
             token != null && strings.TryGetValue(token, out string value) ? value : token;
 
-        public static string GetStringFormatted(string token, params object[] args) =>
-            string.Format(CultureInfo.InvariantCulture, GetString(token), args);
-
         public static void SetString(string token, string value) => strings[token] = value;
     }
 }

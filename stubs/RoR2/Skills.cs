@@ -291,11 +291,6 @@ namespace RoR2
             stock = Math.Max(0, stock - count);
         }
 
-        public void AddOneStock()
-        {
-            stock++;
-        }
-
         public void Reset()
         {
             rechargeStopwatch = 0f;
@@ -366,35 +361,6 @@ namespace RoR2
         public GenericSkill special;
 
         public PassiveSkill passiveSkill;
-
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill skill in allSkills)
-            {
-                if (skill.skillName == skillName)
-                {
-                    return skill;
-                }
-            }
-
-            return null;
-        }
-
-        public SkillSlot FindSkillSlot(GenericSkill skill)
-        {
-            if (!skill)
-            {
-                return SkillSlot.None;
-            }
-
-            return skill == primary ? SkillSlot.Primary
-                : skill == secondary ? SkillSlot.Secondary
-                : skill == utility ? SkillSlot.Utility
-                : skill == special ? SkillSlot.Special
-                : SkillSlot.None;
-        }
     }
 
     public class SetStateOnHurt : NetworkBehaviour
@@ -477,8 +443,6 @@ namespace RoR2.Skills
         public bool mustKeyPress;
 
         public bool fullRestockOnAssign = true;
-
-        public bool isCombatSkill = true;
 
         public virtual bool CanExecute(GenericSkill skillSlot)
         {

@@ -26,20 +26,11 @@ namespace UnityEngine
             pcm = new float[Math.Max(0, lengthSamples * channels)],
         };
 
-        public bool SetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, true);
-
-        public bool GetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, false);
-
         // Interleaved values from a sample-frame offset, wrapping round as Unity does.
-        bool Copy(float[] data, int offsetSamples, bool write)
+        public bool SetData(float[] data, int offsetSamples)
         {
             if (data == null || pcm.Length == 0 || offsetSamples < 0) return false;
-            for (int i = 0; i < data.Length; i++)
-            {
-                int at = (offsetSamples * channels + i) % pcm.Length;
-                if (write) pcm[at] = data[i];
-                else data[i] = pcm[at];
-            }
+            for (int i = 0; i < data.Length; i++) pcm[(offsetSamples * channels + i) % pcm.Length] = data[i];
             return true;
         }
     }
@@ -57,8 +48,6 @@ namespace UnityEngine
         public bool loop;
 
         public bool playOnAwake = true;
-
-        public float minDistance = 1f;
 
         public float maxDistance = 500f;
 
@@ -97,11 +86,6 @@ namespace UnityEngine
             startedAt = float.NaN;
             offset = 0f;
             oneShotsEnd = float.NegativeInfinity;
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            if (clip) oneShotsEnd = Math.Max(oneShotsEnd, Time.time + clip.length / Rate);
         }
     }
 }

@@ -25,11 +25,7 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !before.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && before.Contains(key);
-
         public static Vector2 mouseScrollDelta => new Vector2(0f, scroll);
-
-        public static bool anyKeyDown => !before.IsSupersetOf(held);
 
         // Stand-in only: the host sets keys between frames.
         public static void SetKey(KeyCode key, bool down)

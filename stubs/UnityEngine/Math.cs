@@ -112,12 +112,6 @@ namespace UnityEngine
             return current + to / dist * maxDistanceDelta;
         }
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            return sqr < Mathf.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sqr);
-        }
-
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {
             float sqr = Dot(planeNormal, planeNormal);
@@ -297,31 +291,6 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float d = Dot(a, b);
-            if (d < 0f)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                d = -d;
-            }
-            float wa, wb;
-            if (d > 0.9995f)
-            {
-                wa = 1f - t;
-                wb = t;
-            }
-            else
-            {
-                float theta = (float)Math.Acos(d), sin = (float)Math.Sin(theta);
-                wa = (float)Math.Sin((1f - t) * theta) / sin;
-                wb = (float)Math.Sin(t * theta) / sin;
-            }
-            return Normalized(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb,
-                a.w * wa + b.w * wb));
-        }
-
         public static float Angle(Quaternion a, Quaternion b)
         {
             float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
@@ -397,14 +366,6 @@ namespace UnityEngine
         public Vector4 GetColumn(int index) =>
             new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             float x = q.x, y = q.y, z = q.z, w = q.w;
@@ -456,22 +417,10 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 v = MultiplyPoint3x4(p);
-            float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
-            return v * w;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -489,7 +438,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
 
         public static float Abs(float f) => Math.Abs(f);
 
@@ -514,10 +462,6 @@ namespace UnityEngine
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
@@ -546,8 +490,6 @@ namespace UnityEngine
 
         public static float Floor(float f) => (float)Math.Floor(f);
 
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
-
         // Math.Round rounds half to even, as Unity does.
         public static float Round(float f) => (float)Math.Round(f);
 
@@ -563,25 +505,6 @@ namespace UnityEngine
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 
         public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Math.Abs(t - length);
-        }
-
-        public static float SmoothStep(float from, float to, float t)
-        {
-            t = Clamp01(t);
-            t = -2f * t * t * t + 3f * t * t;
-            return to * t + from * (1f - t);
-        }
-
-        public static float DeltaAngle(float current, float target)
-        {
-            float delta = Repeat(target - current, 360f);
-            return delta > 180f ? delta - 360f : delta;
-        }
     }
 
     public struct Color : IFormattable
@@ -614,16 +537,6 @@ namespace UnityEngine
         public static Color green => new Color(0f, 1f, 0f, 1f);
 
         public static Color blue => new Color(0f, 0f, 1f, 1f);
-
-        public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
-
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-
-        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -686,8 +599,6 @@ namespace UnityEngine
             get => dir;
             set => dir = value.normalized;
         }
-
-        public Vector3 GetPoint(float distance) => origin + dir * distance;
     }
 
     public struct RaycastHit
@@ -794,26 +705,6 @@ namespace UnityEngine
                 return p;
             }
         }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                Vector3 p;
-                do p = insideUnitSphere; while (p.sqrMagnitude < 1e-4f);
-                return p.normalized;
-            }
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                Vector2 p;
-                do p = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f);
-                return p;
-            }
-        }
     }
 
     public struct Keyframe
@@ -852,32 +743,6 @@ namespace UnityEngine
         }
 
         public int length => points.Count;
-
-        public int AddKey(float time, float value)
-        {
-            int i = 0;
-            while (i < points.Count && points[i].time < time)
-                i++;
-            if (i < points.Count && points[i].time == time)
-                return -1;
-            points.Insert(i, new Keyframe(time, value));
-            return i;
-        }
-
-        public float Evaluate(float time)
-        {
-            if (points.Count == 0)
-                return 0f;
-            if (time <= points[0].time)
-                return points[0].value;
-            for (int i = 1; i < points.Count; i++)
-            {
-                Keyframe a = points[i - 1], b = points[i];
-                if (time <= b.time)
-                    return b.time > a.time ? Mathf.LerpUnclamped(a.value, b.value, (time - a.time) / (b.time - a.time)) : b.value;
-            }
-            return points[points.Count - 1].value;
-        }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));

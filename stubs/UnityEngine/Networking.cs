@@ -281,13 +281,9 @@ namespace UnityEngine.Networking
 
         public string ReadString() => reader.ReadString();
 
-        public Vector2 ReadVector2() => new Vector2(reader.ReadSingle(), reader.ReadSingle());
-
         public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 
         public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-
-        public Color ReadColor() => new Color(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(reader.ReadUInt32());
     }

@@ -268,13 +268,6 @@ namespace UnityEngine
         internal Action[] messages;
 
         public Coroutine StartCoroutine(IEnumerator routine) => HostLoop.StartRoutine(this, routine);
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.done = true;
-        }
-
-        public void StopAllCoroutines() => HostLoop.StopRoutines(this);
     }
 
     public class ScriptableObject : Object
@@ -390,8 +383,6 @@ namespace UnityEngine
             else localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
         }
 
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-
         public Transform Find(string path)
         {
             Transform at = this;
@@ -413,8 +404,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
 
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     }
@@ -453,16 +442,8 @@ namespace UnityEngine
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        public static float fixedTime => time;
-
-        public static float unscaledTime => time;
-
-        public static float unscaledDeltaTime => fixedDeltaTime;
-
         // Simulated too, so waits measured in real time follow the simulated clock.
         public static float realtimeSinceStartup => time;
-
-        public static float timeScale { get; set; } = 1f;
 
         public static int frameCount { get; internal set; }
     }

@@ -317,9 +317,6 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction qti) =>
             Linecast(start, end, out _, layerMask, qti);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
-            int layerMask, QueryTriggerInteraction qti) => Cast(origin, direction, out hitInfo, maxDistance, layerMask, qti, radius);
-
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction qti)
         {
             var hits = new List<Collider>();

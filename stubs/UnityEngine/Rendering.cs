@@ -85,24 +85,16 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => floats[name] = value;
 
-        public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
-
         public void SetTexture(string name, Texture value) => textures[name] = value;
 
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
 
     public enum TextureWrapMode { Repeat, Clamp }
-
-    public enum FilterMode { Point, Bilinear, Trilinear }
 
     public class Texture : Object
     {
@@ -111,13 +103,11 @@ namespace UnityEngine
         public int height { get; protected set; }
 
         public TextureWrapMode wrapMode { get; set; }
-
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
     {
-        static Texture2D white, black;
+        static Texture2D white;
 
         internal Color[] pixels;
 
@@ -133,8 +123,6 @@ namespace UnityEngine
         }
 
         public static Texture2D whiteTexture => white ? white : (white = Solid("UnityWhite", Color.white));
-
-        public static Texture2D blackTexture => black ? black : (black = Solid("UnityBlack", Color.black));
 
         static Texture2D Solid(string name, Color colour)
         {
@@ -152,10 +140,6 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() => (Color[])pixels.Clone();
-
-        public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
 
         int Index(int x, int y) => Wrap(y, height) * width + Wrap(x, width);
 
@@ -306,12 +290,6 @@ namespace UnityEngine
 
         // A GPU hint in Unity.
         public void MarkDynamic() { }
-
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-
-        public void SetUVs(int channel, List<Vector2> uvs) => this.uvs[channel] = Fit(uvs.ToArray(), this.uvs[channel], "uv");
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
 
@@ -472,8 +450,6 @@ namespace UnityEngine
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
 
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public class TrailRenderer : Renderer
@@ -519,7 +495,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
 
         // No tags in the stand-in: the first live, enabled camera.
         public static Camera main

@@ -20,8 +20,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static Scene GetActiveScene() => active;
-
         // A single-scene load: every scene object goes, as Unity does.
         public static void LoadScene(string sceneName)
         {

@@ -6,10 +6,6 @@ namespace UnityEngine.UI
         public Sprite sprite;
 
         public Color color = Color.white;
-
-        [SerializeField] float fill = 1f;
-
-        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
     }
 }
 
@@ -20,7 +16,5 @@ namespace RoR2.UI
         public string text = "";
 
         public UnityEngine.Color color = UnityEngine.Color.white;
-
-        public float fontSize = 36f;
     }
 }
