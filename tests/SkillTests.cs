@@ -64,6 +64,23 @@ namespace AoiTodo.Tests
         }
 
         [Fact]
+        public void OverheadInTheAirDivesAtAnEnemyJustClappedBelow()
+        {
+            var session = Start();
+            session.Run("place 0 12 0");
+            CharacterBody marked = session.Enemy(20, 20), below = session.Enemy(0, 20);
+            session.Run("aim 20 1 20");
+            session.Run("press mark");
+            session.Run("aim 0 1 20");
+            session.Run("press clap");
+            Assert.Equal(20f, below.footPosition.x, 1);
+            session.Run("press secondary");
+            session.Run("wait 1.5");
+            Assert.InRange(Flat(session.Todo.footPosition - below.footPosition).magnitude, 0f, 3f);
+            Assert.True(below.Health() < 160f - 4f * 12f);
+        }
+
+        [Fact]
         public void AClapBeforeTheOverheadLandsHalvesItsCooldownButNotAfter()
         {
             foreach (bool landed in new[] { false, true })
