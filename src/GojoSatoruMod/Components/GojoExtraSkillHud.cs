@@ -51,11 +51,19 @@ namespace GojoSatoruMod.Components
             }
         }
 
-        // Whether this is the local player's body (the first local user's).
+        // The local player's body (the first local user's), or null.
+        internal static CharacterBody LocalBody
+        {
+            get
+            {
+                var users = LocalUserManager.readOnlyLocalUsersList;
+                return users != null && users.Count > 0 ? users[0].cachedBody : null;
+            }
+        }
+
         internal static bool IsLocal(GameObject body)
         {
-            var users = LocalUserManager.readOnlyLocalUsersList;
-            CharacterBody local = users != null && users.Count > 0 ? users[0].cachedBody : null;
+            CharacterBody local = LocalBody;
             return local && local.gameObject == body;
         }
 

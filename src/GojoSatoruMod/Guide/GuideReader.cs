@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
+using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
 using RoR2;
 using RoR2.UI;
@@ -38,17 +39,16 @@ namespace GojoSatoruMod.Guide
 
         private void Update()
         {
-            var users = LocalUserManager.readOnlyLocalUsersList;
-            CharacterBody local = users != null && users.Count > 0 ? users[0].cachedBody : null;
+            CharacterBody local = GojoExtraSkillHud.LocalBody;
             if (!local) local = null;
             if (!ReferenceEquals(local, body)) Follow(local);
 
             if (book != null) Watch();
             if (book != null && visible.Count > 0 && JujutsuInput.GetKeyDown(JujutsuConfig.GuideKey)) Turn();
 
-            Show(ref pageText, "HUD Guide page", book != null && open ? PageText() : null);
+            GojoExtraSkillHud.ShowLine(this, ref pageText, "HUD Guide page", book != null && open ? PageText() : null, Color.white, null);
             bool momentShown = book != null && moment != null && Time.time < momentUntil;
-            Show(ref momentText, "HUD Guide moment", momentShown ? MomentText() : null);
+            GojoExtraSkillHud.ShowLine(this, ref momentText, "HUD Guide moment", momentShown ? MomentText() : null, Color.white, null);
         }
 
         private void Follow(CharacterBody local)
@@ -142,23 +142,5 @@ namespace GojoSatoruMod.Guide
         }
 
         // A HUD text child of the reader, disabled while there is nothing to show.
-        private void Show(ref HGTextMeshProUGUI text, string name, string value)
-        {
-            if (value == null)
-            {
-                if (text) text.enabled = false;
-                return;
-            }
-
-            if (!text)
-            {
-                var holder = new GameObject(name);
-                holder.transform.SetParent(transform, false);
-                text = holder.AddComponent<HGTextMeshProUGUI>();
-            }
-
-            text.enabled = true;
-            text.text = value;
-        }
     }
 }

@@ -1,3 +1,4 @@
+using GojoSatoruMod.Content;
 using GojoSatoruMod.Guide;
 using RoR2;
 using RoR2.UI;
@@ -28,40 +29,20 @@ namespace GojoSatoruMod.Components
             GuideTarget.Register("todo.crowd", () => "the CROWD clock");
         }
 
-        private void Awake()
-        {
-            mark = Line("HUD Todo mark");
-            crowd = Line("HUD Todo crowd");
-        }
-
-        private HGTextMeshProUGUI Line(string name)
-        {
-            var line = new GameObject(name);
-            line.transform.SetParent(transform, false);
-            line.SetActive(false);
-            return line.AddComponent<HGTextMeshProUGUI>();
-        }
-
         private void Update()
         {
-            TodoBoogieWoogie woogie = LocalTodo();
+            CharacterBody body = GojoExtraSkillHud.LocalBody;
+            TodoBoogieWoogie woogie = body ? body.GetComponent<TodoBoogieWoogie>() : null;
             if (woogie != watched) Watch(woogie);
-            mark.gameObject.SetActive(woogie);
-            crowd.gameObject.SetActive(woogie && stance && stance.Engaged);
-            if (!woogie) return;
 
-            mark.text = "MARK " + woogie.NameOf(woogie.Mark);
-            float fill = woogie.SweepReadyFraction;
-            crowd.text = Time.time - refusedAt < RefusalShown
+            float fill = woogie ? woogie.SweepReadyFraction : 0f;
+            string clock = Time.time - refusedAt < RefusalShown
                 ? $"CROWD early: {stayed} stayed"
                 : $"CROWD {Mathf.RoundToInt(fill * 100f)}%" + (fill >= 1f ? " ready" : string.Empty);
-        }
-
-        private static TodoBoogieWoogie LocalTodo()
-        {
-            var users = LocalUserManager.readOnlyLocalUsersList;
-            CharacterBody body = users != null && users.Count > 0 ? users[0].cachedBody : null;
-            return body ? body.GetComponent<TodoBoogieWoogie>() : null;
+            GojoExtraSkillHud.ShowLine(this, ref mark, "HUD Todo mark", woogie ? "MARK " + woogie.NameOf(woogie.Mark) : null,
+                TodoLanguage.Colour, null);
+            GojoExtraSkillHud.ShowLine(this, ref crowd, "HUD Todo crowd", woogie && stance && stance.Engaged ? clock : null,
+                TodoLanguage.Colour, null);
         }
 
         private void Watch(TodoBoogieWoogie woogie)
