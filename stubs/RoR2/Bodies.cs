@@ -169,6 +169,7 @@ namespace RoR2
     public class HealthComponent : NetworkBehaviour
     {
         public float health;
+        public GameObject lastHitAttacker;
         private bool filled;
 
         public float fullHealth { get; private set; }
@@ -196,6 +197,7 @@ namespace RoR2
                 return;
             }
             if (damageInfo == null || !alive) return;
+            if (damageInfo.attacker) lastHitAttacker = damageInfo.attacker;
             var motor = GetComponent<CharacterMotor>();
             if (motor && motor.mass > 0f) motor.velocity += damageInfo.force / motor.mass;
             float amount = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
