@@ -18,15 +18,9 @@ namespace GojoSatoruMod.Visuals
                 JujutsuFxMesh.Ring(wave, 0.72f, 1f, new Color(1f, 1f, 1f, 0.1f), Color.white, new Color(1f, 1f, 1f, 0f), 48, 0.4f, 3);
             }
             var normal = axis.sqrMagnitude > 1e-6f ? axis.normalized : Vector3.up;
-            var item = new GameObject("GojoBurst " + style);
+            var item = JujutsuFxMesh.Dressed("GojoBurst " + style, wave, colour, JujutsuFxLayer.EnergyArc, null, out Material material);
             item.transform.SetPositionAndRotation(at, Quaternion.FromToRotation(Vector3.up, normal));
             item.transform.localScale = Vector3.one * (radius * 0.2f);
-            item.AddComponent<MeshFilter>().sharedMesh = wave;
-            var renderer = item.AddComponent<MeshRenderer>();
-            var material = JujutsuFxMaterials.CreateLayerMaterial("matGojoBurst", colour, JujutsuFxLayer.EnergyArc, null);
-            renderer.sharedMaterial = material;
-            JujutsuFxMaterials.PrepareRenderer(renderer);
-            JujutsuFxMaterials.Claim(item, material);
             var glow = JujutsuFxMaterials.GlowFor(JujutsuFxLayer.EnergyArc);
             JujutsuFxSequence.Run(seconds).While(t =>
             {

@@ -10,9 +10,25 @@ namespace GojoSatoruMod.Visuals
         // A GameObject with a fresh mesh (the caller owns and destroys it) and a prepared renderer.
         internal static GameObject Object(string name, out Mesh mesh, out MeshRenderer renderer)
         {
-            var item = new GameObject(name);
             mesh = new Mesh { name = name };
             mesh.MarkDynamic();
+            return Showing(name, mesh, out renderer);
+        }
+
+        // A GameObject showing a shared mesh in a new material of that layer, which goes with it.
+        internal static GameObject Dressed(string name, Mesh mesh, Color colour, JujutsuFxLayer layer, Texture2D texture,
+            out Material material)
+        {
+            GameObject item = Showing(name, mesh, out MeshRenderer renderer);
+            material = JujutsuFxMaterials.CreateLayerMaterial("mat" + name, colour, layer, texture);
+            renderer.sharedMaterial = material;
+            JujutsuFxMaterials.Claim(item, material);
+            return item;
+        }
+
+        private static GameObject Showing(string name, Mesh mesh, out MeshRenderer renderer)
+        {
+            var item = new GameObject(name);
             item.AddComponent<MeshFilter>().sharedMesh = mesh;
             renderer = item.AddComponent<MeshRenderer>();
             JujutsuFxMaterials.PrepareRenderer(renderer);

@@ -32,15 +32,9 @@ namespace GojoSatoruMod.Visuals
                 JujutsuFxMesh.Ring(disc, 0.02f, 1f, Color.white, new Color(1f, 1f, 1f, 0.7f), new Color(1f, 1f, 1f, 0f), 32, 0.5f, 11);
             }
             var up = normal.sqrMagnitude > 1e-6f ? normal.normalized : Vector3.up;
-            var item = new GameObject("JujutsuScorch");
+            var item = JujutsuFxMesh.Dressed("JujutsuScorch", disc, tint, JujutsuFxLayer.MeetFlash, null, out Material material);
             item.transform.SetPositionAndRotation(at + up * 0.03f, Quaternion.FromToRotation(Vector3.up, up));
             item.transform.localScale = Vector3.one * radius;
-            item.AddComponent<MeshFilter>().sharedMesh = disc;
-            var renderer = item.AddComponent<MeshRenderer>();
-            var material = JujutsuFxMaterials.CreateLayerMaterial("matJujutsuScorch", tint, JujutsuFxLayer.MeetFlash, null);
-            renderer.sharedMaterial = material;
-            JujutsuFxMaterials.PrepareRenderer(renderer);
-            JujutsuFxMaterials.Claim(item, material);
             JujutsuFxSequence.Run(seconds).While(t => JujutsuFxMaterials.SetEnvelope(material, tint,
                 1f - JujutsuEase.InQuad(JujutsuEase.Window(t, 0.5f, 1f)), 1f));
             Object.Destroy(item, seconds);

@@ -9,17 +9,12 @@ namespace GojoSatoruMod.Visuals
         {
             var camera = Camera.main;
             if (!camera) return;
-            var item = new GameObject("JujutsuScreenFlash");
+            var item = JujutsuFxMesh.Dressed("JujutsuScreenFlash", JujutsuPrimitives.Quad, colour, JujutsuFxLayer.MeetFlash, null,
+                out Material material);
+            material.renderQueue = 4000;
             item.transform.SetParent(camera.transform, false);
             item.transform.localPosition = Vector3.forward * 0.35f;
             item.transform.localScale = Vector3.one * 4f;
-            item.AddComponent<MeshFilter>().sharedMesh = JujutsuPrimitives.Quad;
-            var renderer = item.AddComponent<MeshRenderer>();
-            var material = JujutsuFxMaterials.CreateLayerMaterial("matJujutsuScreenFlash", colour, JujutsuFxLayer.MeetFlash, null);
-            material.renderQueue = 4000;
-            renderer.sharedMaterial = material;
-            JujutsuFxMaterials.PrepareRenderer(renderer);
-            JujutsuFxMaterials.Claim(item, material);
             JujutsuFxSequence.Run(seconds).While(t => JujutsuFxMaterials.SetEnvelope(material, colour, 1f - JujutsuEase.InQuad(t), 1f));
             Object.Destroy(item, seconds);
         }

@@ -26,13 +26,9 @@ namespace GojoSatoruMod.Visuals
         // second about the view axis. Callers own the scale from then on.
         internal static GameObject Flare(string name, Vector3 position, Color colour, float size, float spin)
         {
-            var flare = new GameObject(name) { transform = { position = position, localScale = Vector3.one * size } };
-            flare.AddComponent<MeshFilter>().sharedMesh = Quad;
-            var renderer = flare.AddComponent<MeshRenderer>();
-            JujutsuFxMaterials.PrepareRenderer(renderer);
-            var material = JujutsuFxMaterials.CreateLayerMaterial("mat" + name, colour, JujutsuFxLayer.CoreFlare, JujutsuFxTextures.Dot);
-            renderer.sharedMaterial = material;
-            JujutsuFxMaterials.Claim(flare, material);
+            var flare = JujutsuFxMesh.Dressed(name, Quad, colour, JujutsuFxLayer.CoreFlare, JujutsuFxTextures.Dot, out _);
+            flare.transform.position = position;
+            flare.transform.localScale = Vector3.one * size;
             flare.AddComponent<Spinner>().Spin = spin;
             return flare;
         }
