@@ -113,11 +113,9 @@ namespace AoiTodo.Tests
         {
             var session = World.Start();
             var lemurian = session.Enemy(0, 8);
-            var titan = session.Spawn("champion", "Titan", new Vector3(8f, 0f, 0f));
             var walled = session.Enemy(-8, 0);
 
             Refused(session, "0 10 0", lemurian, Refusal.NoStone);
-            Refused(session, "8 1 0", titan, Refusal.Anchored);
             DomainRegistry.Open(walled, walled.corePosition, 3f);
             Refused(session, "-8 1 0", walled, Refusal.Walled);
             var roof = new GameObject("Roof") { layer = LayerIndex.world.intVal };
@@ -127,6 +125,19 @@ namespace AoiTodo.Tests
             UnityEngine.Object.DestroyImmediate(roof);
             session.Energy().TrySpendPriced(95f);
             Refused(session, "0 1 8", lemurian, Refusal.NotAffordable);
+        }
+
+        [Fact]
+        public void OnlyAnArenaBossAnchorsAClap()
+        {
+            var session = World.Start();
+            var brother = session.Spawn("champion", "Brother", new Vector3(8f, 0f, 0f));
+            var queen = session.Spawn("champion", "BeetleQueen", new Vector3(0f, 0f, 8f));
+
+            Refused(session, "8 1 0", brother, Refusal.Anchored);
+            Assert.Equal(9f, Spent(session, "0 1 8"));
+            Assert.Equal(8f, session.Todo.footPosition.z, 1);
+            Assert.True(Stunned(queen));
         }
 
         [Fact]

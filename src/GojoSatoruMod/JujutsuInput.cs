@@ -6,7 +6,7 @@ namespace GojoSatoruMod
     // Key polling through the config entries.
     internal static class JujutsuInput
     {
-        // Meant for a focused text field; the host has none, so it stays false unless set.
+        // True while a text field has focus, so typing doesn't fire skills.
         internal static bool IsBlocked { get; set; }
 
         internal static bool GetKey(ConfigEntry<KeyCode> key) => key != null && Input.GetKey(key.Value);

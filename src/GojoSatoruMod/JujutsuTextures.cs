@@ -7,12 +7,12 @@ namespace GojoSatoruMod
     internal static class JujutsuTextures
     {
         // An image file decoded into a named texture; fallback (the fifth argument) is returned when it can't be.
-        // `linear` names the colour space the texture is meant for; the host's textures have none.
+        // `linear`: the file holds data rather than colours, so it is read without sRGB conversion.
         internal static Texture2D Load(string path, string name, TextureWrapMode wrap, bool linear, Texture2D fallback)
         {
             try
             {
-                var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = name, wrapMode = wrap };
+                var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, linear) { name = name, wrapMode = wrap };
                 if (texture.LoadImage(File.ReadAllBytes(path)))
                 {
                     texture.Apply();

@@ -109,7 +109,7 @@ namespace UnityEngine.Networking
 
         public bool isClient => NetworkClient.active;
 
-        // Only live objects get an id: a prefab under the inactive prefab root never wakes.
+        // Only live objects get an id: a prefab under an inactive holder never wakes.
         private void Awake()
         {
             netId = new NetworkInstanceId(++nextId);

@@ -469,20 +469,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<Coroutine> routines = new List<Coroutine>();
         private static readonly List<(Object target, float at)> doomed = new List<(Object, float)>();
-        private static Transform prefabRoot;
         internal static readonly List<GameObject> Live = new List<GameObject>();
-
-        // Prefabs live under this inactive object: they never run; their clones do.
-        public static Transform PrefabRoot
-        {
-            get
-            {
-                if (prefabRoot) return prefabRoot;
-                var holder = new GameObject("Prefabs") { persistent = true };
-                holder.SetActive(false);
-                return prefabRoot = holder.transform;
-            }
-        }
 
         public static void Step()
         {
@@ -809,8 +796,11 @@ namespace UnityEngine
             }
             Type type = value.GetType();
             if (!type.IsValueType || type.IsPrimitive || type.IsEnum || type.Namespace == "UnityEngine") return value;
+            // As Unity's serializer: a struct's fields that are neither public nor [SerializeField] come back empty.
             foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (!field.FieldType.IsPrimitive) field.SetValue(value, Remap(field.GetValue(value), map));
+                if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
+                    field.SetValue(value, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                else if (!field.FieldType.IsPrimitive) field.SetValue(value, Remap(field.GetValue(value), map));
             return value;
         }
     }

@@ -115,6 +115,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
 
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) => Resize(width, height);
+
         internal void Resize(int w, int h)
         {
             width = w;

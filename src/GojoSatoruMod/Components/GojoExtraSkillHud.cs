@@ -20,11 +20,11 @@ namespace GojoSatoruMod.Components
         [Serializable]
         internal struct Slot
         {
-            internal GenericSkill Skill { get; set; }
-            internal Sprite Icon { get; set; }
-            internal BindKey Key { get; set; }
-            internal string ShortName { get; set; }
-            internal Color Accent { get; set; }
+            [field: SerializeField] internal GenericSkill Skill { get; set; }
+            [field: SerializeField] internal Sprite Icon { get; set; }
+            [field: SerializeField] internal BindKey Key { get; set; }
+            [field: SerializeField] internal string ShortName { get; set; }
+            [field: SerializeField] internal Color Accent { get; set; }
         }
 
         [SerializeField] private Slot[] slots = Array.Empty<Slot>();

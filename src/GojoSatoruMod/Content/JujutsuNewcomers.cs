@@ -18,6 +18,8 @@ namespace GojoSatoruMod.Content
         private const float CapsuleHeight = 2f;
         private const float CapsuleRadius = 0.5f;
 
+        private static Transform prefabHolder;
+
         internal sealed class SkillSlot
         {
             internal string Name { get; set; }
@@ -55,9 +57,9 @@ namespace GojoSatoruMod.Content
             Dictionary<string, SkillSlot> sideSkills, Texture2D portrait, Sprite passiveIcon,
             Action<GameObject, SideSlots> configureBody, Action<GameObject> configureDisplay, bool networked)
         {
-            // Parented under the inactive prefab root before anything is added, so nothing on it wakes.
+            // Parented under the inactive prefab holder before anything is added, so nothing on it wakes.
             var bodyPrefab = new GameObject(bodyName) { layer = LayerIndex.body.intVal };
-            bodyPrefab.transform.SetParent(HostLoop.PrefabRoot, false);
+            bodyPrefab.transform.SetParent(PrefabHolder(), false);
             if (networked)
             {
                 bodyPrefab.AddComponent<NetworkIdentity>();
@@ -76,7 +78,7 @@ namespace GojoSatoruMod.Content
             body.baseMoveSpeed = baseMoveSpeed;
             body.bodyColor = colour;
             body.portraitIcon = portrait;
-            bodyPrefab.AddComponent<HealthComponent>();
+            HealthComponent healthComponent = bodyPrefab.AddComponent<HealthComponent>();
             bodyPrefab.AddComponent<TeamComponent>();
             bodyPrefab.AddComponent<InputBankTest>();
             bodyPrefab.AddComponent<CharacterMotor>();
@@ -96,7 +98,7 @@ namespace GojoSatoruMod.Content
             trigger.height = CapsuleHeight;
             trigger.isTrigger = true;
             HurtBox hurtBox = box.AddComponent<HurtBox>();
-            hurtBox.healthComponent = body.healthComponent;
+            hurtBox.healthComponent = healthComponent;
             hurtBox.isBullseye = true;
 
             GameObject model = AddModel(bodyPrefab.transform, rig, body);
@@ -106,11 +108,11 @@ namespace GojoSatoruMod.Content
             model.GetComponent<ModelSkinController>().skins = new[] { defaultSkin };
 
             var displayPrefab = new GameObject(displayName);
-            displayPrefab.transform.SetParent(HostLoop.PrefabRoot, false);
+            displayPrefab.transform.SetParent(PrefabHolder(), false);
             AddModel(displayPrefab.transform, rig, null).GetComponent<ModelSkinController>().skins = new[] { defaultSkin };
 
             var masterPrefab = new GameObject(masterName);
-            masterPrefab.transform.SetParent(HostLoop.PrefabRoot, false);
+            masterPrefab.transform.SetParent(PrefabHolder(), false);
             if (networked)
             {
                 masterPrefab.AddComponent<NetworkIdentity>();
@@ -185,6 +187,19 @@ namespace GojoSatoruMod.Content
             Color colour = bodyPrefab.GetComponent<CharacterBody>().bodyColor;
             skins.skins[0].icon = GojoAssets.LoadIcon(iconName,
                 () => GojoAssets.CreateSkinIcon("tex" + iconName, colour, colour * 0.35f));
+        }
+
+        // One inactive holder for every prefab, kept across scenes: prefabs never run, their clones do.
+        private static Transform PrefabHolder()
+        {
+            if (!prefabHolder)
+            {
+                var holder = new GameObject("JujutsuPrefabs");
+                holder.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(holder);
+                prefabHolder = holder.transform;
+            }
+            return prefabHolder;
         }
 
         private static EntityStateMachine AddMachine(GameObject bodyPrefab, string name, Type main)

@@ -17,7 +17,7 @@ namespace GojoSatoruMod.Guide
         private Type[] anchors;
         private GuideTimeline timeline;
 
-        // Set once the goal's probe said yes; stays set (the book lives as long as the game).
+        // Set once the goal's probe said yes; stays set for this body's book.
         internal bool Done { get; private set; }
 
         private GuideCard(string title)
@@ -189,7 +189,7 @@ namespace GojoSatoruMod.Guide
     {
         internal readonly string Text;
 
-        // The last argument's meaning is not known (every caller passes false); it is not drawn.
+        // The last argument is not drawn.
         internal GuideZone(float from, float to, string label, bool flag)
         {
             Text = GuideText.Number(from) + "–" + GuideText.Seconds(to) + ": " + label;

@@ -6,8 +6,7 @@ namespace GojoSatoruMod.States
 {
     internal static class GojoDamageUtility
     {
-        // One hit on one body (server). Nothing says what the last four do: the one caller sets only a tint, which
-        // has nothing to colour here (no damage numbers), and draws its own impact; so they are taken and unused.
+        // One hit on one body (server). The tint and impact arguments are not used: the caller draws its own impact.
         internal static void ApplyDamage(GameObject attacker, HealthComponent victim, float damage, Vector3 force, bool crit,
             float procCoefficient, DamageTypeCombo type, DamageColorIndex colour, Color? tint, float? impactRadius,
             float? impactWeight, bool impact)
@@ -31,7 +30,7 @@ namespace GojoSatoruMod.States
             });
         }
 
-        // Knockback passes unchanged: no knockback setting exists (JujutsuConfig binds none).
+        // Knockback passes unchanged: no setting scales it.
         internal static float Knockback(float force) => force;
 
         internal static Vector3 Knockback(Vector3 force) => force;

@@ -3,8 +3,7 @@ using UnityEngine;
 
 namespace GojoSatoruMod.Visuals
 {
-    // No sound files exist for these four: each plays a silent clip of the sound's length, named after it, so the
-    // sound's object, place and timing exist (and a file-backed clip can take its place later).
+    // The four melee sounds: each is a silent clip of the sound's length, named after it, played at the blow's place.
     internal static class JujutsuSfxAssets
     {
         private static readonly Dictionary<string, AudioClip> clips = new Dictionary<string, AudioClip>();
