@@ -6,7 +6,16 @@ using AoiTodo.Example;
 bool client = Array.IndexOf(args, "--client") >= 0;
 string script = Array.Find(args, a => a != "--client");
 TextReader input = script != null ? new StreamReader(script) : Console.In;
-var session = new Session(client);
+Session session;
+try
+{
+    session = new Session(client);
+}
+catch (InvalidOperationException exception)
+{
+    Console.WriteLine(exception.Message);
+    return 1;
+}
 for (string line = input.ReadLine(); line != null; line = input.ReadLine())
 {
     int hash = line.IndexOf('#');
@@ -23,3 +32,4 @@ for (string line = input.ReadLine(); line != null; line = input.ReadLine())
         Console.WriteLine("! " + exception.Message);
     }
 }
+return 0;

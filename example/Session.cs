@@ -5,11 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using EntityStates;
 using RoR2;
 using RoR2.ContentManagement;
 using RoR2.UI;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace AoiTodo.Example
 {
@@ -17,14 +19,15 @@ namespace AoiTodo.Example
     // body prefab as the local player, and his input written every frame from the commands.
     public sealed class Session
     {
-        // The core's default keys for the side skills, the stance and the guide (README).
-        private static readonly Dictionary<string, KeyCode> Keys = new Dictionary<string, KeyCode>
+        // The side skills, the stance and the guide press the keys the core's config holds, under [Keys].
+        private static readonly Dictionary<string, string> Keys = new Dictionary<string, string>
         {
-            ["mark"] = KeyCode.F, ["clap"] = KeyCode.C, ["stance"] = KeyCode.V, ["guide"] = KeyCode.F1,
+            ["mark"] = "Side skill 1", ["clap"] = "Side skill 2", ["stance"] = "Stance", ["guide"] = "Guide",
         };
 
         private static readonly string[] Buttons = { "primary", "secondary", "utility", "special", "jump" };
         private static bool loaded;
+        private static ConfigFile coreConfig;
         private readonly Dictionary<string, float> heldUntil = new Dictionary<string, float>();
         private Vector3? aimAt;
 
@@ -34,13 +37,15 @@ namespace AoiTodo.Example
             {
                 loaded = true;
                 Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "AoiTodo.dll"));
+                coreConfig = Chainloader.PluginInfos["dev.draralix.satorugojo"].Instance.Config;
                 ContentManager.Load();
                 // The start-up coroutines (the sounds) finish before the run.
                 HostLoop.Run(1f);
             }
 
             HostWorld.StartRun(client);
-            SurvivorDef todo = SurvivorCatalog.allSurvivorDefs.First(def => def.bodyPrefab && def.bodyPrefab.name == "AoiTodoBody");
+            SurvivorDef todo = SurvivorCatalog.allSurvivorDefs.FirstOrDefault(def => def.bodyPrefab && def.bodyPrefab.name == "AoiTodoBody")
+                ?? throw new InvalidOperationException("Todo's survivor was not registered; see the log above.");
             Todo = HostWorld.SpawnPlayer(todo.bodyPrefab, new Vector3(0f, 1f, 0f));
             Wait(0.5f);
         }
@@ -60,6 +65,7 @@ namespace AoiTodo.Example
                 case "scroll": Input.SetScroll(Number(word[1])); Step(); return null;
                 case "wait": Wait(Number(word[1])); return null;
                 case "loadout": Loadout(word[1], (int)Number(word[2])); return null;
+                case "hurt": Hurt(Number(word[1])); return null;
                 case "skin": Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin((int)Number(word[1])); return null;
                 case "status": return Status();
                 default: throw new ArgumentException("unknown command " + word[0]);
@@ -106,8 +112,17 @@ namespace AoiTodo.Example
                 if (aimAt is Vector3 at) bank.aimDirection = at - bank.aimOrigin;
             }
 
-            foreach (KeyValuePair<string, KeyCode> key in Keys) Input.SetKey(key.Value, Down(key.Key));
+            foreach (KeyValuePair<string, string> key in Keys)
+                if (coreConfig.TryGetEntry("Keys", key.Value, out ConfigEntry<KeyCode> entry)) Input.SetKey(entry.Value, Down(key.Key));
             HostLoop.Step();
+        }
+
+        // As an enemy's blow: the game's damage path on the server, so armour counts.
+        private void Hurt(float damage)
+        {
+            NetworkSides.OnServer(() => Todo.healthComponent.TakeDamage(new DamageInfo
+                { damage = damage, position = Todo.corePosition, procCoefficient = 1f }));
+            Step();
         }
 
         private void Loadout(string slotName, int variant)
@@ -137,8 +152,10 @@ namespace AoiTodo.Example
             }
 
             GameObject stone = UnityEngine.Object.FindObjectsOfType<GameObject>().FirstOrDefault(go => go.name == "TodoBoogieWoogieStone");
-            text.AppendLine($"todo at={Todo.footPosition:F1} health={Health(Todo)} beat={beat} buffs={string.Join(",", buffs)} "
-                + $"stone={(stone ? stone.transform.position.ToString("F1") : "none")}");
+            ModelSkinController skins = Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+            text.AppendLine($"todo at={Todo.footPosition:F1} health={Health(Todo)} attackSpeed={Todo.attackSpeed:F2} "
+                + $"armour={Todo.armor:F0} (base {Todo.baseArmor:F0}) skin={Language.GetString(skins.skins[Math.Max(0, skins.currentSkinIndex)].nameToken)} "
+                + $"beat={beat} buffs={string.Join(",", buffs)} stone={(stone ? stone.transform.position.ToString("F1") : "none")}");
             foreach (GenericSkill skill in Todo.GetComponents<GenericSkill>())
                 text.AppendLine($"todo skill {skill.skillName}: {Language.GetString(skill.skillDef.skillNameToken)} "
                     + $"stock={skill.stock}/{skill.maxStock} cooldown={skill.cooldownRemaining:F1}s");

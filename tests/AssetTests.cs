@@ -32,7 +32,7 @@ namespace AoiTodo.Tests
             Assert.All(tokens, token => Assert.StartsWith("CODEX_TODO_", token));
             Assert.Contains("<style=cIsDamage>510%</style> total", Language.GetString("CODEX_TODO_PRIMARY_DESCRIPTION"));
             Assert.Contains("<style=cIsDamage>750%</style>", Language.GetString("CODEX_TODO_UTILITY_DESCRIPTION"));
-            Assert.StartsWith("Toggle with V:", Language.GetString("CODEX_TODO_STANCE_DESCRIPTION"));
+            Assert.StartsWith("Toggle with B:", Language.GetString("CODEX_TODO_STANCE_DESCRIPTION"));
         }
 
         [Fact]

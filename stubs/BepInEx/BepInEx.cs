@@ -1,6 +1,7 @@
 // Stand-in for BepInEx: loads plugins, config and logging as the mod loader would; written for this project, not BepInEx's code.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -84,7 +85,8 @@ namespace BepInEx
             Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info) && info.Type == type
                 ? info : PluginInfo.For(type, type.Assembly.Location);
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine("BepInEx", "config", metadata.GUID + ".cfg"), false);
+            // The game's folder is the program's own: BepInEx/config beside it.
+            Config = new ConfigFile(Path.Combine(AppContext.BaseDirectory, "BepInEx", "config", metadata.GUID + ".cfg"), false);
         }
 
         public PluginInfo Info { get; }
@@ -222,16 +224,47 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         readonly Dictionary<(string, string), object> entries = new Dictionary<(string, string), object>();
+        readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
 
-        // Kept in memory: nothing is read from or written to configPath.
-        public ConfigFile(string configPath, bool saveOnInit) { }
+        // Read once when configPath exists: [Section] headers, Key = Value lines, # comments. Never written.
+        public ConfigFile(string configPath, bool saveOnInit)
+        {
+            if (!File.Exists(configPath)) return;
+            string section = "";
+            foreach (string raw in File.ReadAllLines(configPath))
+            {
+                string line = raw.Trim();
+                int equals = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (!line.StartsWith("#") && equals > 0)
+                    saved[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
+            }
+        }
 
+        // The file's value, parsed as the entry's type (bool, float, an enum), else the default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (!entries.TryGetValue((section, key), out object entry))
-                entries.Add((section, key), entry = new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue));
+            {
+                var made = new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue);
+                if (saved.TryGetValue((section, key), out string text))
+                {
+                    try { made.Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); }
+                    catch (Exception)
+                    {
+                        Logger.CreateLogSource("BepInEx").LogWarning($"Config {section}.{key} = {text} is not a {typeof(T).Name}; default used");
+                    }
+                }
+                entries.Add((section, key), entry = made);
+            }
             return entry as ConfigEntry<T> ?? throw new ArgumentException(
                 $"The setting {section}.{key} is already bound with a type other than {typeof(T).Name}");
+        }
+
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        {
+            entry = entries.TryGetValue((section, key), out object found) ? found as ConfigEntry<T> : null;
+            return entry != null;
         }
     }
 }
