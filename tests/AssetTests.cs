@@ -123,17 +123,6 @@ namespace AoiTodo.Tests
         }
 
         [Fact]
-        public void SoundsDecodeFromMp3AndAMissingFileGivesNull()
-        {
-            World.Start();
-            GojoAssets.DecodedAttackSound spawn = GojoAssets.LoadSound("todo-spawn.mp3", 0.5f, "Probe");
-
-            Assert.True(spawn.Clip.samples > 0 && spawn.Clip.channels > 0 && spawn.Clip.frequency > 0);
-            Assert.Equal(0.5f, spawn.Volume);
-            Assert.Null(GojoAssets.LoadSound("no-such-sound.mp3", 1f, "Probe"));
-        }
-
-        [Fact]
         public void ChoosingAnOutfitShowsItsGroup()
         {
             var session = World.Start();

@@ -81,7 +81,7 @@ namespace AoiTodo.Tests
         public void JabJustAfterAClapRewindsTheBlastClock()
         {
             var session = World.Start();
-            var lemurian = session.Enemy(0, 4);
+            var lemurian = session.Enemy(0, 4).Sturdy();
             session.Run("aim 0 1 4");
             session.Run("press clap");
             session.Run("aim 0 1 0");

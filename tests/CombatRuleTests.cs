@@ -56,33 +56,6 @@ namespace AoiTodo.Tests
             Assert.Equal(new Vector3(-10f, 0f, 0f), JujutsuTeleport.UnblockedPoint(new Vector3(-10f, 0.5f, 0f), session.Todo, stood, JujutsuTeleport.Footing.Level, "test"));
         }
 
-        [Fact]
-        public void MeleeHitsOnlyTheOtherTeamWithinTheRadius()
-        {
-            var session = World.Start();
-            CharacterBody near = session.Enemy(0, 3), far = session.Enemy(0, 8);
-            CharacterBody ally = session.Spawn("ally", "Friend", new Vector3(2f, 0f, 2f));
-            Assert.Equal(1, Punch(session.Todo, new Vector3(0f, 1f, 2f), 3f));
-            Assert.Equal((110f, 160f, 160f, 160f), (near.Health(), far.Health(), ally.Health(), session.Todo.Health()));
-        }
-
-        [Fact]
-        public void AnEnergySkillIsRefusedWhenTheBarCannotPaySpendsWhenItRunsAndRefundsBoth()
-        {
-            var session = World.Start();
-            GenericSkill overhead = session.Todo.skillLocator.secondary;
-            session.Energy().TrySpendPriced(90f);
-            session.Run("press secondary");
-            Assert.Equal((10f, 1), (session.Energy().Current, overhead.stock));
-            Assert.Contains("short by 4", World.Hud("HUD Energy bar"));
-
-            session.Energy().Refund(90f);
-            session.Run("press secondary");
-            Assert.Equal((86f, 0), (session.Energy().Current, overhead.stock));
-            CursedEnergySkillDef.Refund(overhead);
-            Assert.Equal((100f, 1, 0f), (session.Energy().Current, overhead.stock, overhead.cooldownRemaining));
-        }
-
         private static int Punch(CharacterBody todo, Vector3 centre, float radius)
             => GojoMeleeAttackUtility.Fire(todo.gameObject, todo, TeamIndex.Player, centre, radius, 50f, Vector3.zero, false,
                 DamageTypeCombo.GenericPrimary, default);

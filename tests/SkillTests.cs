@@ -1,5 +1,4 @@
 using System.Linq;
-using AoiTodo.Example;
 using EntityStates;
 using GojoSatoruMod.Content;
 using RoR2;
@@ -13,8 +12,8 @@ namespace AoiTodo.Tests
         [Fact]
         public void ConsecutiveBlowsHurtRestoreEnergyAndTheHookKnocksBack()
         {
-            var session = Start();
-            CharacterBody enemy = session.Enemy(0, 3);
+            var session = World.Start();
+            CharacterBody enemy = session.Enemy(0, 3).Sturdy();
             session.Run("aim 0 1 3");
             session.Energy().TrySpendPriced(90f);
             float[] loss = { 1.4f * 12f, 1.5f * 12f, 2.2f * 12f }, energy = { 12f, 14f, 18f }, pushed = new float[3];
@@ -23,7 +22,7 @@ namespace AoiTodo.Tests
                 float health = enemy.Health(), z = enemy.footPosition.z;
                 session.Run("press primary");
                 session.Run("wait 0.6");
-                Assert.Equal(loss[blow], health - enemy.Health(), 3);
+                Assert.True(PlainOrBlackFlash(loss[blow], health - enemy.Health()), (health - enemy.Health()).ToString());
                 Assert.Equal(energy[blow], session.Energy().Current);
                 pushed[blow] = enemy.footPosition.z - z;
             }
@@ -34,8 +33,8 @@ namespace AoiTodo.Tests
         [Fact]
         public void OverheadOnTheGroundSmashesAllAroundKnocksOutAndRefundsOnAHit()
         {
-            var session = Start();
-            CharacterBody[] enemies = { session.Enemy(0, 3), session.Enemy(-4, -2) };
+            var session = World.Start();
+            CharacterBody[] enemies = { session.Enemy(0, 3).Sturdy(), session.Enemy(-4, -2).Sturdy() };
             session.Run("aim 0 1 5");
             session.Run("press secondary");
             Assert.Equal(86f, session.Energy().Current);
@@ -43,7 +42,7 @@ namespace AoiTodo.Tests
             Assert.Equal(92f, session.Energy().Current);
             foreach (CharacterBody enemy in enemies)
             {
-                Assert.Equal(160f - 13f * 12f, enemy.Health(), 3);
+                Assert.True(PlainOrBlackFlash(13f * 12f, 2000f - enemy.Health()), enemy.Health().ToString());
                 Assert.True(Flat(enemy.footPosition).magnitude > 12f, enemy.footPosition.ToString());
             }
         }
@@ -51,7 +50,7 @@ namespace AoiTodo.Tests
         [Fact]
         public void OverheadInTheAirDivesForwardAndHitsWhereItEnds()
         {
-            var session = Start();
+            var session = World.Start();
             session.Run("place 0 10 0");
             session.Run("aim 0 10 20");
             CharacterBody ahead = session.Enemy(0, 6), behind = session.Enemy(0, -8);
@@ -66,7 +65,7 @@ namespace AoiTodo.Tests
         [Fact]
         public void OverheadInTheAirDivesAtAnEnemyJustClappedBelow()
         {
-            var session = Start();
+            var session = World.Start();
             session.Run("place 0 12 0");
             CharacterBody marked = session.Enemy(20, 20), below = session.Enemy(0, 20);
             session.Run("aim 20 1 20");
@@ -85,7 +84,7 @@ namespace AoiTodo.Tests
         {
             foreach (bool landed in new[] { false, true })
             {
-                var session = Start();
+                var session = World.Start();
                 session.Enemy(0, 3);
                 session.Run("aim 0 1 5");
                 session.Run("press secondary");
@@ -101,8 +100,8 @@ namespace AoiTodo.Tests
         [Fact]
         public void PlusUltraStopsAtTheFirstEnemyAndKicksACriticalBlackFlash()
         {
-            var session = Start();
-            CharacterBody first = Sturdy(session.Enemy(0, 12)), second = session.Enemy(0, 20);
+            var session = World.Start();
+            CharacterBody first = session.Enemy(0, 12).Sturdy(), second = session.Enemy(0, 20);
             session.Run("aim 0 1 100");
             session.Run("hold special 0.5");
             session.Run("wait 1.5");
@@ -127,7 +126,7 @@ namespace AoiTodo.Tests
         [Fact]
         public void RevisedSetsTheTenNearestVisibleNonBossEnemiesDownOnStonesStunnedAndHit()
         {
-            var session = Start();
+            var session = World.Start();
             session.Run("loadout special 1");
             CharacterBody[] row = Enumerable.Range(0, 11).Select(i => session.Enemy(5 + i * 3, 10)).ToArray();
             var wall = new GameObject("Wall") { layer = LayerIndex.world.intVal };
@@ -157,7 +156,7 @@ namespace AoiTodo.Tests
         [Fact]
         public void RevisedIsRefusedWithNobodyInReachOrAShortBarAndSpendsNothing()
         {
-            var session = Start();
+            var session = World.Start();
             session.Run("loadout special 1");
             session.Enemy(0, 50);
             session.Run("aim 0 1 10");
@@ -180,8 +179,8 @@ namespace AoiTodo.Tests
         [Fact]
         public void TheBeatCountsHitsFillsOnAClapRaisesStatsHealsFromThreeAndDecays()
         {
-            var session = Start();
-            Sturdy(session.Enemy(0, 3));
+            var session = World.Start();
+            session.Enemy(0, 3).Sturdy();
             CharacterBody todo = session.Todo;
             todo.healthComponent.health = 100f;
             session.Run("aim 0 1 3");
@@ -203,17 +202,13 @@ namespace AoiTodo.Tests
             Assert.Equal((1, 1.12f), (Beat(todo), Speed(todo)));
         }
 
-        // A fresh run, reseeded so the Black Flash and crit rolls come out the same in any test order.
-        private static Session Start()
-        {
-            var session = World.Start();
-            Random.InitState(11);
-            return session;
-        }
+        // Each blow rolls a Black Flash (x2.5, and a forced crit x2): either outcome is right.
+        private static bool PlainOrBlackFlash(float plain, float lost)
+            => Mathf.Abs(lost - plain) < 1e-3f || Mathf.Abs(lost - plain * 2.5f * 2f) < 1e-3f;
 
         private static float Dash(float hold, bool air = false, bool clap = false)
         {
-            var session = Start();
+            var session = World.Start();
             if (air) session.Run("place 0 5 0");
             if (clap)
             {
@@ -229,13 +224,6 @@ namespace AoiTodo.Tests
             Assert.InRange(session.Todo.footPosition.y, start.y - 0.05f, start.y + 0.05f);
             session.Run("wait 1");
             return Flat(session.Todo.footPosition - start).magnitude;
-        }
-
-        private static CharacterBody Sturdy(CharacterBody body)
-        {
-            body.baseMaxHealth = 2000f;
-            body.RecalculateStats();
-            return body;
         }
 
         private static int Beat(CharacterBody todo) => todo.GetBuffCount(TodoBuffs.Rhythm);

@@ -24,6 +24,9 @@ namespace AoiTodo.Tests
         internal static Session Start(bool client = false)
         {
             var session = new Session(client);
+            // No crit chance, so no damage depends on a crit roll (a Black Flash's crit is forced, not rolled).
+            session.Todo.baseCrit = 0f;
+            session.Todo.RecalculateStats();
             since = log.Items.Count;
             return session;
         }
@@ -41,6 +44,14 @@ namespace AoiTodo.Tests
         // A plain host body standing at the point (the start's `spawn`).
         internal static CharacterBody Enemy(this Session session, float x, float z, string name = "Lemurian")
             => session.Spawn("enemy", name, new Vector3(x, 0f, z));
+
+        // 2000 health, so no roll's blow can leave too little for the next to show.
+        internal static CharacterBody Sturdy(this CharacterBody body)
+        {
+            body.baseMaxHealth = 2000f;
+            body.RecalculateStats();
+            return body;
+        }
 
         internal static float Health(this CharacterBody body) => body.healthComponent.health;
 
