@@ -34,8 +34,7 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) =>
@@ -274,14 +273,9 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Info = 16
     }
 
     public class LogEventArgs : EventArgs

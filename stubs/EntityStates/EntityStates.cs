@@ -11,11 +11,7 @@ namespace EntityStates
         Any,
         Skill,
         PrioritySkill,
-        Pain,
-        Stun,
-        Frozen,
-        Vehicle,
-        Death
+        Stun
     }
 
     [Serializable]
@@ -50,10 +46,6 @@ namespace EntityStates
         public InputBankTest inputBank => Get<InputBankTest>();
 
         public SkillLocator skillLocator => Get<SkillLocator>();
-
-        public HealthComponent healthComponent => Get<HealthComponent>();
-
-        public ModelLocator modelLocator => Get<ModelLocator>();
 
         public bool isAuthority => outer && Util.HasEffectiveAuthority(outer.gameObject);
 
@@ -171,7 +163,6 @@ namespace EntityStates
                 return;
             }
 
-            motor.moveDirection = input.moveVector;
             if (input.jump.justPressed && motor.isGrounded && body)
             {
                 Vector3 v = motor.velocity;

@@ -17,8 +17,7 @@ namespace R2API.Utils
 {
     public enum CompatibilityLevel
     {
-        NoNeedForSync,
-        EveryoneMustHaveMod
+        EveryoneMustHaveMod = 1
     }
 
     public enum VersionStrictness

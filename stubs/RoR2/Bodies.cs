@@ -329,7 +329,6 @@ namespace RoR2
         }
 
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
-        public Vector3 moveVector;
         private Vector3 origin, direction;
         private bool originSet;
 

@@ -10,13 +10,7 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0,
-        NonLethal = 1,
-        BypassArmor = 2,
-        ResetCooldownsOnKill = 4,
-        SlowOnHit = 8,
-        WeakPointHit = 16,
-        Stun1s = 32
+        Generic = 0
     }
 
     [Flags]
@@ -25,7 +19,6 @@ namespace RoR2
         NoneSpecified = 0,
         Primary = 1,
         Secondary = 2,
-        Utility = 4,
         Special = 8
     }
 
@@ -41,34 +34,22 @@ namespace RoR2
             this.damageSource = damageSource;
         }
 
-        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageSource.NoneSpecified);
-
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageSource.Primary);
 
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageSource.Secondary);
 
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageSource.Special);
-
-        public static implicit operator DamageTypeCombo(DamageType damageType)
-        {
-            return new DamageTypeCombo(damageType, DamageSource.NoneSpecified);
-        }
     }
 
     public enum DamageColorIndex
     {
-        Default,
-        Bleed,
-        Heal,
-        Item
+        Default
     }
 
     public enum AttackerFiltering
     {
         Default,
-        AlwaysHit,
-        NeverHitSelf,
-        AlwaysHitSelf
+        NeverHitSelf
     }
 
     public struct ProcChainMask
@@ -155,14 +136,12 @@ namespace RoR2
         public enum FalloffModel
         {
             None,
-            Linear,
-            SweetSpot
+            Linear
         }
 
         public enum LoSType
         {
-            None,
-            NearestHit
+            None
         }
 
         public struct HitPoint
@@ -243,11 +222,6 @@ namespace RoR2
                     away = bounds.center - position;
                 }
 
-                if (losType == LoSType.NearestHit && Physics.Linecast(position, hit, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                {
-                    continue;
-                }
-
                 HitPoint point = new HitPoint
                 {
                     hurtBox = hurtBox,
@@ -267,14 +241,9 @@ namespace RoR2
 
         bool Hits(HealthComponent health, TeamMask enemies)
         {
-            if (attacker && health.gameObject == attacker)
+            if (attacker && health.gameObject == attacker && attackerFiltering == AttackerFiltering.NeverHitSelf)
             {
-                switch (attackerFiltering)
-                {
-                    case AttackerFiltering.NeverHitSelf: return false;
-                    case AttackerFiltering.AlwaysHit:
-                    case AttackerFiltering.AlwaysHitSelf: return true;
-                }
+                return false;
             }
 
             TeamComponent team = health.GetComponent<TeamComponent>();
@@ -309,9 +278,7 @@ namespace RoR2
                 }
 
                 float distance = Mathf.Sqrt(hit.distanceSqr);
-                float falloff = falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(distance / radius)
-                    : falloffModel == FalloffModel.SweetSpot ? (distance > radius / 2f ? 0.25f : 1f)
-                    : 1f;
+                float falloff = falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(distance / radius) : 1f;
                 Vector3 direction = hit.hitNormal.sqrMagnitude > 0f ? hit.hitNormal : (hit.hitPosition - position).normalized;
                 health.TakeDamage(new DamageInfo
                 {
@@ -334,9 +301,7 @@ namespace RoR2
     {
         public enum SortMode
         {
-            None,
             Distance,
-            Angle,
             DistanceAndAngle
         }
 
@@ -355,8 +320,6 @@ namespace RoR2
 
         public Vector3 searchDirection;
 
-        public float minDistanceFilter;
-
         public float maxDistanceFilter = float.PositiveInfinity;
 
         public float maxAngleFilter = 180f;
@@ -364,8 +327,6 @@ namespace RoR2
         public TeamMask teamMaskFilter = TeamMask.allButNeutral;
 
         public bool filterByLoS = true;
-
-        public bool filterByDistinctEntity;
 
         public SortMode sortMode = SortMode.Distance;
 
@@ -387,7 +348,7 @@ namespace RoR2
                     Vector3 to = centre - searchOrigin;
                     float distance = to.magnitude;
                     float angle = searchDirection.sqrMagnitude > 0f ? Vector3.Angle(searchDirection, to) : 0f;
-                    if (distance < minDistanceFilter || distance > maxDistanceFilter || angle > maxAngleFilter)
+                    if (distance > maxDistanceFilter || angle > maxAngleFilter)
                     {
                         continue;
                     }
@@ -406,18 +367,9 @@ namespace RoR2
                 case SortMode.Distance:
                     candidates = candidates.OrderBy(c => c.distance).ToList();
                     break;
-                case SortMode.Angle:
-                    candidates = candidates.OrderBy(c => c.angle).ToList();
-                    break;
                 case SortMode.DistanceAndAngle:
                     candidates = candidates.OrderBy(c => c.distance).ThenBy(c => c.angle).ToList();
                     break;
-            }
-
-            if (filterByDistinctEntity)
-            {
-                HashSet<HealthComponent> seen = new HashSet<HealthComponent>();
-                candidates.RemoveAll(c => !seen.Add(c.hurtBox.healthComponent));
             }
         }
 

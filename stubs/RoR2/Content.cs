@@ -12,10 +12,6 @@ namespace RoR2.ContentManagement
     {
         private readonly List<T> assets = new List<T>();
 
-        public int Count => assets.Count;
-
-        public T this[int index] => assets[index];
-
         public void Add(params T[] newAssets) => assets.AddRange(newAssets);
 
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
@@ -33,8 +29,6 @@ namespace RoR2.ContentManagement
 
     public interface IContentPackProvider
     {
-        string identifier { get; }
-
         ContentPack GetContentPack();
     }
 

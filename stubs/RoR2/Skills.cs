@@ -125,7 +125,6 @@ namespace RoR2
 
     public enum SkillSlot
     {
-        None = -1,
         Primary,
         Secondary,
         Utility,
@@ -227,11 +226,6 @@ namespace RoR2
             }
 
             SkillDef def = _skillFamily.defaultSkillDef;
-            if (!def && _skillFamily.variants != null && _skillFamily.variants.Length > 0)
-            {
-                def = _skillFamily.variants[0].skillDef;
-            }
-
             if (def)
             {
                 baseDef = def;
@@ -259,12 +253,6 @@ namespace RoR2
             return def && def.CanExecute(this);
         }
 
-        public bool IsReady()
-        {
-            SkillDef def = skillDef;
-            return def && def.IsReady(this);
-        }
-
         public bool ExecuteIfReady()
         {
             if (!CanExecute())
@@ -289,12 +277,6 @@ namespace RoR2
             }
 
             stock = Math.Max(0, stock - count);
-        }
-
-        public void Reset()
-        {
-            rechargeStopwatch = 0f;
-            stock = maxStock;
         }
 
         public void RunRecharge(float dt)

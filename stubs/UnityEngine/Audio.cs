@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        float[] pcm = new float[0];
-
         AudioClip() { }
 
         public int samples { get; private set; }
@@ -23,16 +21,10 @@ namespace UnityEngine
             samples = lengthSamples,
             channels = channels,
             frequency = frequency,
-            pcm = new float[Math.Max(0, lengthSamples * channels)],
         };
 
-        // Interleaved values from a sample-frame offset, wrapping round as Unity does.
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || pcm.Length == 0 || offsetSamples < 0) return false;
-            for (int i = 0; i < data.Length; i++) pcm[(offsetSamples * channels + i) % pcm.Length] = data[i];
-            return true;
-        }
+        // Nothing is heard, so the samples are not kept.
+        public bool SetData(float[] data, int offsetSamples) => data != null && offsetSamples >= 0;
     }
 
     public class AudioSource : Behaviour
@@ -45,47 +37,13 @@ namespace UnityEngine
 
         public float spatialBlend;
 
-        public bool loop;
-
         public bool playOnAwake = true;
 
-        public float maxDistance = 500f;
+        float startedAt = float.NaN;
 
-        float startedAt = float.NaN, offset, oneShotsEnd = float.NegativeInfinity;
+        // From Play until the clip's length has passed at this pitch.
+        public bool isPlaying => !float.IsNaN(startedAt) && clip && (Time.time - startedAt) * Math.Max(Math.Abs(pitch), 1e-6f) < clip.length;
 
-        float Rate => Math.Max(Math.Abs(pitch), 1e-6f);
-
-        bool ClipPlaying => !float.IsNaN(startedAt) && clip && (loop || (Time.time - startedAt) * Rate < clip.length);
-
-        public bool isPlaying => ClipPlaying || Time.time < oneShotsEnd;
-
-        // Position in the clip; set before Play, it is where Play starts.
-        public float time
-        {
-            get
-            {
-                if (!ClipPlaying) return offset;
-                float at = (Time.time - startedAt) * Rate;
-                return clip.length > 0f ? at % clip.length : 0f;
-            }
-            set
-            {
-                if (ClipPlaying) startedAt = Time.time - value / Rate;
-                else offset = value;
-            }
-        }
-
-        public void Play()
-        {
-            startedAt = Time.time - offset / Rate;
-            offset = 0f;
-        }
-
-        public void Stop()
-        {
-            startedAt = float.NaN;
-            offset = 0f;
-            oneShotsEnd = float.NegativeInfinity;
-        }
+        public void Play() => startedAt = Time.time;
     }
 }

@@ -1,8 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): maths types, written for this project. Not Unity's code.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -17,25 +15,9 @@ namespace UnityEngine
             this.y = y;
         }
 
-        public static Vector2 zero => new Vector2(0f, 0f);
-
-        public static Vector2 one => new Vector2(1f, 1f);
-
         public float sqrMagnitude => x * x + y * y;
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
         public override string ToString() => ToString(null, null);
-
-        public string ToString(string format) => ToString(format, null);
 
         public string ToString(string format, IFormatProvider formatProvider) =>
             "(" + Vector3.Part(x, format, formatProvider) + ", " + Vector3.Part(y, format, formatProvider) + ")";
@@ -63,10 +45,6 @@ namespace UnityEngine
         public static Vector3 down => new Vector3(0f, -1f, 0f);
 
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
-
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
         public static Vector3 right => new Vector3(1f, 0f, 0f);
 
@@ -100,8 +78,6 @@ namespace UnityEngine
                 return 0f;
             return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
         }
-
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
         {
@@ -139,8 +115,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
 
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
 
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
@@ -182,7 +156,6 @@ namespace UnityEngine
 
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
     }
 
     public struct Quaternion
@@ -217,8 +190,6 @@ namespace UnityEngine
         // Z first, then X, then Y (about fixed axes), like Unity.
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         public Vector3 eulerAngles
         {
@@ -290,12 +261,6 @@ namespace UnityEngine
         }
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return d > 1f - 1e-6f ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
-        }
 
         public static Quaternion operator *(Quaternion l, Quaternion r) => new Quaternion(
             l.w * r.x + l.x * r.w + l.y * r.z - l.z * r.y,
@@ -447,13 +412,9 @@ namespace UnityEngine
 
         public static int Min(int a, int b) => a < b ? a : b;
 
-        public static float Min(params float[] values) => values.Length == 0 ? 0f : values.Min();
-
         public static float Max(float a, float b) => a > b ? a : b;
 
         public static int Max(int a, int b) => a > b ? a : b;
-
-        public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 
@@ -463,20 +424,11 @@ namespace UnityEngine
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
-
         public static float Sin(float f) => (float)Math.Sin(f);
 
         public static float Cos(float f) => (float)Math.Cos(f);
 
-        public static float Tan(float f) => (float)Math.Tan(f);
-
         public static float Asin(float f) => (float)Math.Asin(f);
-
-        public static float Acos(float f) => (float)Math.Acos(f);
-
-        public static float Atan(float f) => (float)Math.Atan(f);
 
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
 
@@ -484,22 +436,13 @@ namespace UnityEngine
 
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
 
-        public static float Exp(float power) => (float)Math.Exp(power);
-
-        public static float Log(float f) => (float)Math.Log(f);
-
         public static float Floor(float f) => (float)Math.Floor(f);
-
-        // Math.Round rounds half to even, as Unity does.
-        public static float Round(float f) => (float)Math.Round(f);
 
         public static int FloorToInt(float f) => (int)Math.Floor(f);
 
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 
         public static int RoundToInt(float f) => (int)Math.Round(f);
-
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
@@ -546,17 +489,7 @@ namespace UnityEngine
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
 
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
-
         public override string ToString() => ToString(null, null);
-
-        public string ToString(string format) => ToString(format, null);
 
         public string ToString(string format, IFormatProvider formatProvider) =>
             "RGBA(" + Vector3.Part(r, format, formatProvider, "F3") + ", " + Vector3.Part(g, format, formatProvider, "F3") +
@@ -603,8 +536,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        private Transform hitTransform;
-
         public Vector3 point { get; set; }
 
         public Vector3 normal { get; set; }
@@ -612,13 +543,6 @@ namespace UnityEngine
         public float distance { get; set; }
 
         public Collider collider { get; set; }
-
-        // Falls back to the collider's transform when not set, as in Unity.
-        public Transform transform
-        {
-            get => hitTransform != null ? hitTransform : collider != null ? collider.transform : null;
-            set => hitTransform = value;
-        }
     }
 
     public struct BoneWeight
@@ -652,12 +576,6 @@ namespace UnityEngine
 
         public Vector3 extents { get; set; }
 
-        public Vector3 size
-        {
-            get => extents * 2f;
-            set => extents = value * 0.5f;
-        }
-
         public Vector3 min => center - extents;
 
         public Vector3 max => center + extents;
@@ -667,13 +585,6 @@ namespace UnityEngine
             Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
             extents = (hi - lo) * 0.5f;
             center = lo + extents;
-        }
-
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y &&
-                point.z >= lo.z && point.z <= hi.z;
         }
     }
 
@@ -720,31 +631,11 @@ namespace UnityEngine
         public float value { get; set; }
     }
 
-    // Evaluates linearly between keys and clamps outside them.
+    // A plain holder of its keys: nothing evaluates a curve here.
     public class AnimationCurve
     {
-        private readonly List<Keyframe> points = new List<Keyframe>();
+        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
 
-        public AnimationCurve(params Keyframe[] keys)
-        {
-            this.keys = keys;
-        }
-
-        public Keyframe[] keys
-        {
-            get => points.ToArray();
-            set
-            {
-                points.Clear();
-                if (value != null)
-                    points.AddRange(value);
-                points.Sort((p, q) => p.time.CompareTo(q.time));
-            }
-        }
-
-        public int length => points.Count;
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+        public Keyframe[] keys { get; set; }
     }
 }

@@ -103,12 +103,6 @@ namespace UnityEngine.Networking
 
         public NetworkConnection clientAuthorityOwner { get; private set; }
 
-        public bool hasAuthority => clientAuthorityOwner != null ? !NetworkServer.active : NetworkServer.active;
-
-        public bool isServer => NetworkServer.active;
-
-        public bool isClient => NetworkClient.active;
-
         // Only live objects get an id: a prefab under an inactive holder never wakes.
         private void Awake()
         {
@@ -187,27 +181,6 @@ namespace UnityEngine.Networking
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        public bool isServer => NetworkServer.active;
-
-        public bool isClient => NetworkClient.active;
-
-        public bool hasAuthority
-        {
-            get
-            {
-                NetworkIdentity identity = GetComponent<NetworkIdentity>();
-                return identity && identity.hasAuthority;
-            }
-        }
-
-        public NetworkInstanceId netId
-        {
-            get
-            {
-                NetworkIdentity identity = GetComponent<NetworkIdentity>();
-                return identity ? identity.netId : NetworkInstanceId.Invalid;
-            }
-        }
     }
 
     public class NetworkWriter
@@ -225,39 +198,11 @@ namespace UnityEngine.Networking
 
         public void Write(int value) => writer.Write(value);
 
-        public void Write(uint value) => writer.Write(value);
-
-        public void Write(float value) => writer.Write(value);
-
-        public void Write(string value) => writer.Write(value ?? string.Empty);
-
-        public void Write(Vector2 value)
-        {
-            writer.Write(value.x);
-            writer.Write(value.y);
-        }
-
         public void Write(Vector3 value)
         {
             writer.Write(value.x);
             writer.Write(value.y);
             writer.Write(value.z);
-        }
-
-        public void Write(Quaternion value)
-        {
-            writer.Write(value.x);
-            writer.Write(value.y);
-            writer.Write(value.z);
-            writer.Write(value.w);
-        }
-
-        public void Write(Color value)
-        {
-            writer.Write(value.r);
-            writer.Write(value.g);
-            writer.Write(value.b);
-            writer.Write(value.a);
         }
 
         public void Write(NetworkInstanceId value) => writer.Write(value.Value);
@@ -275,15 +220,7 @@ namespace UnityEngine.Networking
 
         public int ReadInt32() => reader.ReadInt32();
 
-        public uint ReadUInt32() => reader.ReadUInt32();
-
-        public float ReadSingle() => reader.ReadSingle();
-
-        public string ReadString() => reader.ReadString();
-
         public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-
-        public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(reader.ReadUInt32());
     }

@@ -9,7 +9,7 @@ using UnityEngine.Networking;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public enum Space { World, Self }
 
@@ -101,12 +101,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public sealed class GameObject : Object
@@ -115,8 +109,6 @@ namespace UnityEngine
         internal bool server = NetworkServer.active;   // the machine it was made on
         internal bool persistent;
         private bool activeSelfValue = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -135,8 +127,6 @@ namespace UnityEngine
         public bool activeSelf => activeSelfValue;
 
         public bool activeInHierarchy => activeSelfValue && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-
-        public GameObject gameObject => this;
 
         public void SetActive(bool value)
         {
@@ -205,16 +195,6 @@ namespace UnityEngine
                 if (c is T t && !c.destroyed) found.Add(t);
             foreach (Transform child in go.transform.children) Collect(child.gameObject, includeInactive, found);
         }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform at = transform; at is not null; at = at.parent)
-            {
-                T found = at.gameObject.GetComponent<T>();
-                if (found is not null) return found;
-            }
-            return default;
-        }
     }
 
     public class Component : Object
@@ -222,8 +202,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
 
         public Transform transform => gameObject.transform;
-
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
@@ -236,28 +214,13 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
     {
         [SerializeField] private bool enabledValue = true;
 
-        public bool enabled
-        {
-            get => enabledValue;
-            set
-            {
-                if (enabledValue == value) return;
-                enabledValue = value;
-                if (this is MonoBehaviour mb && mb.awoken && gameObject.activeInHierarchy)
-                {
-                    if (value) HostLoop.Enable(mb);
-                    else HostLoop.Disable(mb);
-                }
-            }
-        }
+        public bool enabled => enabledValue;
 
         public bool isActiveAndEnabled => enabledValue && gameObject.activeInHierarchy;
     }
@@ -288,11 +251,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentValue;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentValue;
 
         public Transform root => parentValue is null ? this : parentValue.root;
 
@@ -327,25 +286,9 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentValue is null ? localScale : Vector3.Scale(parentValue.lossyScale, localScale);
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 localEulerAngles => localRotation.eulerAngles;
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
-
-        public Vector3 right => rotation * Vector3.right;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 up => rotation * Vector3.up;
 
@@ -410,28 +353,11 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-
-    public sealed class WaitUntil : YieldInstruction
-    {
-        internal readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal bool done;
-        internal float resumeAt;
-        internal Coroutine waitFor;
-        internal Func<bool> until;
     }
 
     public static class Time
@@ -450,8 +376,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-
         public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
 
         public static void LogError(object message) => Console.WriteLine("[Unity error] " + message);
@@ -667,8 +591,7 @@ namespace UnityEngine
 
         internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { owner = owner };
-            co.stack.Push(routine);
+            var co = new Coroutine { owner = owner, routine = routine };
             routines.Add(co);
             Advance(co);
             return co;
@@ -685,47 +608,24 @@ namespace UnityEngine
             foreach (Coroutine co in routines.ToArray())
             {
                 if (co.done || !co.owner || !co.owner.gameObject.activeInHierarchy) { co.done = true; continue; }
-                if (co.waitFor != null && !co.waitFor.done) continue;
-                if (Time.time < co.resumeAt - 1e-4f) continue;
-                if (co.until != null && !co.until()) continue;
-                co.waitFor = null;
-                co.until = null;
                 Advance(co);
             }
             routines.RemoveAll(co => co.done);
         }
 
+        // Whatever a routine yields, it goes on at the next frame (the mod's routines yield null).
         private static void Advance(Coroutine co)
         {
             AsMachineOf(co.owner.gameObject, () =>
             {
-                while (!co.done)
+                try
                 {
-                    IEnumerator top = co.stack.Peek();
-                    bool moved;
-                    try
-                    {
-                        moved = top.MoveNext();
-                    }
-                    catch
-                    {
-                        co.done = true;
-                        throw;
-                    }
-                    if (!moved)
-                    {
-                        co.stack.Pop();
-                        if (co.stack.Count == 0) co.done = true;
-                        continue;
-                    }
-                    switch (top.Current)
-                    {
-                        case IEnumerator nested: co.stack.Push(nested); continue;
-                        case Coroutine other: co.waitFor = other; return;
-                        case WaitForSeconds wait: co.resumeAt = Time.time + wait.seconds; return;
-                        case WaitUntil wait: co.until = wait.predicate; return;
-                        default: return;
-                    }
+                    co.done = !co.routine.MoveNext();
+                }
+                catch
+                {
+                    co.done = true;
+                    throw;
                 }
             });
         }

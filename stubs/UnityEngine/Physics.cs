@@ -126,41 +126,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center;
-
-        public float radius = 0.5f;
-
-        Vector3 Centre => transform.TransformPoint(center);
-
-        float Radius
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                return radius * Math.Max(MaxAbs(s.x, s.y), Math.Abs(s.z));
-            }
-        }
-
-        public override Bounds bounds => new Bounds(Centre, Vector3.one * (2f * Radius));
-
-        internal override Vector3 Closest(Vector3 p)
-        {
-            Vector3 c = Centre, off = p - c;
-            float r = Radius;
-            return off.sqrMagnitude <= r * r ? p : c + off.normalized * r;
-        }
-
-        internal override float Enter(Vector3 o, Vector3 d, float r, float max, out Vector3 normal)
-        {
-            Vector3 c = Centre;
-            float t = Ball(o, d, c, Radius + r);
-            normal = (o + d * t - c).normalized;
-            return t <= max ? t : -1f;
-        }
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center;
@@ -169,18 +134,14 @@ namespace UnityEngine
 
         public float height = 2f;
 
-        public int direction = 1;
-
-        // World segment between the cap centres, and the world radius.
+        // World segment between the cap centres, and the world radius; the capsule stands along its Y axis.
         void Segment(out Vector3 a, out Vector3 b, out float r)
         {
             Transform t = transform;
             Vector3 s = t.lossyScale;
-            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            float along = direction == 0 ? s.x : direction == 2 ? s.z : s.y;
-            r = radius * (direction == 0 ? MaxAbs(s.y, s.z) : direction == 2 ? MaxAbs(s.x, s.y) : MaxAbs(s.x, s.z));
-            float half = Math.Max(0f, Math.Abs(height * along) / 2f - r);
-            Vector3 c = t.TransformPoint(center), w = t.rotation * axis * half;
+            r = radius * MaxAbs(s.x, s.z);
+            float half = Math.Max(0f, Math.Abs(height * s.y) / 2f - r);
+            Vector3 c = t.TransformPoint(center), w = t.rotation * Vector3.up * half;
             a = c - w;
             b = c + w;
         }
@@ -292,7 +253,7 @@ namespace UnityEngine
                     best = t;
                     found = c;
                     hitInfo = new RaycastHit
-                        { point = origin + d * t - n * r, normal = n, distance = t, collider = c, transform = c.transform };
+                        { point = origin + d * t - n * r, normal = n, distance = t, collider = c };
                 }
             }
             return found != null;
@@ -301,15 +262,8 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
             QueryTriggerInteraction qti) => Cast(origin, direction, out hitInfo, maxDistance, layerMask, qti);
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = float.PositiveInfinity, int layerMask = DefaultLayers) =>
-            Cast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
             Cast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction qti) =>
-            Cast(origin, direction, out _, maxDistance, layerMask, qti);
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction qti) =>
             Cast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, qti);

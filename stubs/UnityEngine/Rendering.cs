@@ -45,14 +45,6 @@ namespace UnityEngine
             if (HasProperty("_Color")) colors["_Color"] = Color.white;
         }
 
-        public Material(Material source)
-        {
-            name = source.name;
-            shader = source.shader;
-            renderQueue = source.renderQueue;
-            CopyValues(source);
-        }
-
         void CopyValues(Material source)
         {
             colors = new(source.colors);
@@ -72,27 +64,21 @@ namespace UnityEngine
 
         public int renderQueue { get; set; } = 2000;
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Texture mainTexture { set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => (shader != null && shader.properties.Contains(name)) || colors.ContainsKey(name)
             || floats.ContainsKey(name) || textures.ContainsKey(name);
 
         public void SetColor(string name, Color value) => colors[name] = value;
 
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : default;
-
         public void SetFloat(string name, float value) => floats[name] = value;
 
         public void SetTexture(string name, Texture value) => textures[name] = value;
 
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
-
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public enum TextureWrapMode { Repeat, Clamp }
 
@@ -142,10 +128,6 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() => (Color[])pixels.Clone();
-
-        int Index(int x, int y) => Wrap(y, height) * width + Wrap(x, width);
-
-        int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Math.Min(Math.Max(v, 0), n - 1);
 
         // Unity uploads to the GPU here.
         public void Apply() { }
@@ -253,31 +235,12 @@ namespace UnityEngine
 
         public Matrix4x4[] bindposes { get => Copy(poses); set => poses = Copy(value); }
 
-        public Bounds bounds { get; set; }
-
         public int vertexCount => verts.Length;
 
-        public void RecalculateBounds()
-        {
-            var box = new Bounds(verts.Length > 0 ? verts[0] : Vector3.zero, Vector3.zero);
-            foreach (Vector3 v in verts) box.Encapsulate(v);
-            bounds = box;
-        }
+        // Unity computes these for drawing and culling; nothing is drawn here.
+        public void RecalculateBounds() { }
 
-        // Area-weighted face normals (clockwise front faces) summed per vertex.
-        public void RecalculateNormals()
-        {
-            var sum = new Vector3[verts.Length];
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 a = verts[tris[i]], face = Vector3.Cross(verts[tris[i + 1]] - a, verts[tris[i + 2]] - a);
-                sum[tris[i]] += face;
-                sum[tris[i + 1]] += face;
-                sum[tris[i + 2]] += face;
-            }
-            for (int i = 0; i < sum.Length; i++) sum[i] = sum[i].normalized;
-            norms = sum;
-        }
+        public void RecalculateNormals() { }
 
         public void Clear()
         {
@@ -287,7 +250,6 @@ namespace UnityEngine
             tris = new int[0];
             weights = new BoneWeight[0];
             poses = new Matrix4x4[0];
-            bounds = default;
         }
 
         // A GPU hint in Unity.
@@ -312,78 +274,11 @@ namespace UnityEngine
     {
         public bool enabled = true;
 
-        [SerializeField] Material[] held = new Material[0];
-
-        HashSet<Material> owned;
+        public Material sharedMaterial;
 
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
 
         public bool receiveShadows = true;
-
-        // The renderer's own copy, made once per material (Unity's "(Instance)").
-        Material Own(Material m)
-        {
-            owned ??= new HashSet<Material>();
-            if (m == null || owned.Contains(m)) return m;
-            var copy = new Material(m) { name = m.name + " (Instance)" };
-            owned.Add(copy);
-            return copy;
-        }
-
-        public Material sharedMaterial
-        {
-            get => held.Length > 0 ? held[0] : null;
-            set
-            {
-                if (held.Length == 0) held = new Material[1];
-                held[0] = value;
-            }
-        }
-
-        public Material material
-        {
-            get
-            {
-                Material m = Own(sharedMaterial);
-                if (m != null) sharedMaterial = m;
-                return m;
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])held.Clone();
-            set => held = value == null ? new Material[0] : (Material[])value.Clone();
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < held.Length; i++) held[i] = Own(held[i]);
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
-        }
-
-        // World box of the mesh drawn; a point at the transform without one.
-        public Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = this is SkinnedMeshRenderer skinned ? skinned.sharedMesh
-                    : this is MeshRenderer ? GetComponent<MeshFilter>()?.sharedMesh : null;
-                if (!mesh) return new Bounds(transform.position, Vector3.zero);
-                Vector3 lo = mesh.bounds.min, hi = mesh.bounds.max;
-                Matrix4x4 toWorld = transform.localToWorldMatrix;
-                var box = new Bounds(toWorld.MultiplyPoint3x4(lo), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    box.Encapsulate(toWorld.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y,
-                        (i & 4) != 0 ? hi.z : lo.z)));
-                return box;
-            }
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -391,28 +286,9 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-
-        Mesh owned;
-
-        // A new mesh when none is set, else this filter's own copy.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh == null) sharedMesh = owned = new Mesh();
-                else if (!ReferenceEquals(sharedMesh, owned))
-                {
-                    owned = (Mesh)sharedMesh.Clone();
-                    owned.name = sharedMesh.name + " Instance";
-                    sharedMesh = owned;
-                }
-                return sharedMesh;
-            }
-            set => sharedMesh = owned = value;
-        }
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Bone4 = 4 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -427,9 +303,9 @@ namespace UnityEngine
         public bool updateWhenOffscreen;
     }
 
-    public enum LineAlignment { View, TransformZ }
+    public enum LineAlignment { View }
 
-    public enum LineTextureMode { Stretch, Tile }
+    public enum LineTextureMode { Stretch }
 
     public class LineRenderer : Renderer
     {
@@ -478,9 +354,9 @@ namespace UnityEngine
         public void Clear() { }
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Point = 2 }
 
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
@@ -497,17 +373,8 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-
-        // No tags in the stand-in: the first live, enabled camera.
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera camera in FindObjectsOfType<Camera>())
-                    if (camera && camera.enabled && camera.gameObject.activeInHierarchy) return camera;
-                return null;
-            }
-        }
+        // No camera is made here: the game's main camera belongs to its renderer.
+        public static Camera main => null;
     }
 
     public class ParticleSystem : Component
@@ -564,56 +431,16 @@ namespace UnityEngine
 
         [SerializeField] bool looping = true, emitting = true;
 
-        readonly List<(float at, float life, int count)> bursts = new();
-
-        bool playing;
-
-        float playAt = float.PositiveInfinity, stopAt = float.PositiveInfinity;
-
         public MainModule main => new MainModule(this);
 
         public EmissionModule emission => new EmissionModule(this);
 
-        // Emit calls plus rateOverTime from Play to Stop (or the duration's end) still within startLifetime, capped at
-        // Unity's default maxParticles.
-        public int particleCount
-        {
-            get
-            {
-                float now = Time.time;
-                bursts.RemoveAll(b => now >= b.at + b.life);
-                float alive = 0f;
-                foreach (var b in bursts) alive += b.count;
-                if (emitting && playAt <= now)
-                {
-                    float end = Math.Min(Math.Min(stopAt, now), looping ? float.PositiveInfinity : playAt + length);
-                    alive += (float)Math.Floor(rate.constant * Math.Max(0f, end - Math.Max(playAt, now - lifetime.constant)));
-                }
-                return (int)Math.Min(alive, 1000f);
-            }
-        }
+        // Nothing is drawn, so nothing is simulated.
+        public void Play() { }
 
-        public bool isPlaying => playing && (looping || Time.time < playAt + length || particleCount > 0);
+        public void Stop() { }
 
-        public void Play()
-        {
-            if (isPlaying) return;
-            playing = true;
-            playAt = Time.time;
-            stopAt = float.PositiveInfinity;
-        }
-
-        // Unity's default StopEmitting: particles out live on.
-        public void Stop()
-        {
-            if (playing) stopAt = Math.Min(stopAt, Time.time);
-            playing = false;
-        }
-
-        public void Emit(int count)
-        {
-            if (count > 0) bursts.Add((Time.time, lifetime.constant, count));
-        }
+        public void Emit(int count) { }
     }
 
     public class ParticleSystemRenderer : Renderer { }

@@ -2,8 +2,6 @@
 // scene changes and the namespaces the mod imports, written for this project. Not Unity's code.
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
