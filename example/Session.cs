@@ -52,6 +52,8 @@ namespace AoiTodo.Example
 
         public CharacterBody Todo { get; }
 
+        private ModelSkinController Skins => Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+
         public string Run(string command)
         {
             string[] word = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -66,7 +68,7 @@ namespace AoiTodo.Example
                 case "wait": Wait(Number(word[1])); return null;
                 case "loadout": Loadout(word[1], (int)Number(word[2])); return null;
                 case "hurt": Hurt(Number(word[1])); return null;
-                case "skin": Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin((int)Number(word[1])); return null;
+                case "skin": Skins.ApplySkin((int)Number(word[1])); return null;
                 case "status": return Status();
                 default: throw new ArgumentException("unknown command " + word[0]);
             }
@@ -152,9 +154,8 @@ namespace AoiTodo.Example
             }
 
             GameObject stone = UnityEngine.Object.FindObjectsOfType<GameObject>().FirstOrDefault(go => go.name == "TodoBoogieWoogieStone");
-            ModelSkinController skins = Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>();
             text.AppendLine($"todo at={Todo.footPosition:F1} health={Health(Todo)} attackSpeed={Todo.attackSpeed:F2} "
-                + $"armour={Todo.armor:F0} (base {Todo.baseArmor:F0}) skin={Language.GetString(skins.skins[Math.Max(0, skins.currentSkinIndex)].nameToken)} "
+                + $"armour={Todo.armor:F0} (base {Todo.baseArmor:F0}) skin={Language.GetString(Skins.skins[Math.Max(0, Skins.currentSkinIndex)].nameToken)} "
                 + $"beat={beat} buffs={string.Join(",", buffs)} stone={(stone ? stone.transform.position.ToString("F1") : "none")}");
             foreach (GenericSkill skill in Todo.GetComponents<GenericSkill>())
                 text.AppendLine($"todo skill {skill.skillName}: {Language.GetString(skill.skillDef.skillNameToken)} "
