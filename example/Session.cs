@@ -9,6 +9,7 @@ using BepInEx.Configuration;
 using EntityStates;
 using RoR2;
 using RoR2.ContentManagement;
+using RoR2.Skills;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -137,7 +138,8 @@ namespace AoiTodo.Example
                 "special" => Todo.skillLocator.special,
                 _ => throw new ArgumentException("loadout primary|secondary|utility|special N"),
             };
-            slot.SetBaseSkill(slot.skillFamily.variants[variant].skillDef);
+            // As the game's loadout: the slot's family is looked up by its place in the skill catalog.
+            slot.SetBaseSkill(SkillCatalog.GetSkillFamily(slot.skillFamily.catalogIndex).variants[variant].skillDef);
         }
 
         public string Status()

@@ -1,7 +1,10 @@
 using System;
+using System.Linq;
 using AoiTodo.Example;
 using GojoSatoruMod.Content;
 using GojoSatoruMod.Guide;
+using RoR2.UI;
+using UnityEngine.UI;
 using Xunit;
 
 namespace AoiTodo.Tests
@@ -49,6 +52,8 @@ namespace AoiTodo.Tests
 
             Assert.Equal("MARK [F] ready", World.Hud("HUD Skill MARK"));
             Assert.Equal("CLAP [C] ready", World.Hud("HUD Skill CLAP"));
+            HGTextMeshProUGUI line = UnityEngine.Object.FindObjectsOfType<HGTextMeshProUGUI>().Single(text => text.name == "HUD Skill MARK");
+            Assert.Same(TodoAssets.CycleIcon, line.GetComponentInChildren<Image>().sprite);
         }
 
         [Fact]

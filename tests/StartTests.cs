@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Logging;
 using GojoSatoruMod;
 using RoR2;
+using RoR2.Skills;
 using Xunit;
 
 namespace AoiTodo.Tests
@@ -27,6 +28,9 @@ namespace AoiTodo.Tests
             Assert.All(skills, skill => Assert.NotNull(skill.skillDef));
             Assert.Equal(new[] { "TodoPlusUltra", "TodoRevised" },
                 session.Todo.skillLocator.special.skillFamily.variants.Select(variant => variant.skillDef.skillName));
+            Assert.All(skills, skill => Assert.Same(skill.skillFamily, SkillCatalog.GetSkillFamily(skill.skillFamily.catalogIndex)));
+            Assert.All(skills.SelectMany(skill => skill.skillFamily.variants), variant =>
+                Assert.Same(variant.skillDef, SkillCatalog.GetSkillDef(variant.skillDef.skillIndex)));
         }
 
         [Fact]

@@ -46,8 +46,10 @@ namespace GojoSatoruMod
                 {
                     throw new InvalidOperationException("no host to run the routine (UseHost was not called)");
                 }
+                // Made before it counts as running, so a factory that throws leaves the count as it was.
+                IEnumerator inner = routine();
                 running++;
-                host.StartCoroutine(Run(label, routine()));
+                host.StartCoroutine(Run(label, inner));
             }
             catch (Exception ex)
             {

@@ -12,8 +12,9 @@ namespace GojoSatoruMod
         {
             try
             {
+                byte[] data = File.ReadAllBytes(path);
                 var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, linear) { name = name, wrapMode = wrap };
-                if (texture.LoadImage(File.ReadAllBytes(path)))
+                if (texture.LoadImage(data))
                 {
                     texture.Apply();
                     return texture;

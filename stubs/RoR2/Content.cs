@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (RoR2): content packs and the buff, body and survivor catalogs, written for this project. Not the game's code.
+// Stand-in for Risk of Rain 2 (RoR2): content packs and the buff, body, survivor and skill catalogs, written for this project. Not the game's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,6 +25,8 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
+        public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
     }
 
     public interface IContentPackProvider
@@ -43,6 +45,8 @@ namespace RoR2.ContentManagement
             var buffs = new List<BuffDef>();
             var bodies = new List<GameObject>();
             var survivors = new List<SurvivorDef>();
+            var skillDefs = new List<SkillDef>();
+            var skillFamilies = new List<SkillFamily>();
             foreach (var provider in providers)
             {
                 ContentPack pack = provider.GetContentPack();
@@ -50,10 +54,13 @@ namespace RoR2.ContentManagement
                 buffs.AddRange(pack.buffDefs);
                 bodies.AddRange(pack.bodyPrefabs);
                 survivors.AddRange(pack.survivorDefs);
+                skillDefs.AddRange(pack.skillDefs);
+                skillFamilies.AddRange(pack.skillFamilies);
             }
             BuffCatalog.Set(buffs);
             BodyCatalog.Set(bodies);
             SurvivorCatalog.Set(survivors);
+            SkillCatalog.Set(skillDefs, skillFamilies);
         }
     }
 }
@@ -99,6 +106,32 @@ namespace RoR2
         {
             defs.RemoveAll(def => !def);
             survivorDefs = defs.ToArray();
+        }
+    }
+}
+
+namespace RoR2.Skills
+{
+    // What a loadout names a skill by: a family's and a skill def's place in the catalog (-1 when not registered).
+    public static class SkillCatalog
+    {
+        private static SkillDef[] skillDefs = Array.Empty<SkillDef>();
+        private static SkillFamily[] skillFamilies = Array.Empty<SkillFamily>();
+
+        public static SkillDef GetSkillDef(int skillDefIndex) =>
+            skillDefIndex >= 0 && skillDefIndex < skillDefs.Length ? skillDefs[skillDefIndex] : null;
+
+        public static SkillFamily GetSkillFamily(int skillFamilyIndex) =>
+            skillFamilyIndex >= 0 && skillFamilyIndex < skillFamilies.Length ? skillFamilies[skillFamilyIndex] : null;
+
+        internal static void Set(List<SkillDef> defs, List<SkillFamily> families)
+        {
+            defs.RemoveAll(def => !def);
+            families.RemoveAll(family => !family);
+            skillDefs = defs.ToArray();
+            skillFamilies = families.ToArray();
+            for (int i = 0; i < skillDefs.Length; i++) skillDefs[i].skillIndex = i;
+            for (int i = 0; i < skillFamilies.Length; i++) skillFamilies[i].catalogIndex = i;
         }
     }
 }

@@ -396,6 +396,8 @@ namespace RoR2.Skills
 {
     public class SkillDef : ScriptableObject
     {
+        public int skillIndex { get; set; } = -1;
+
         public string skillName;
 
         public string skillNameToken;
@@ -473,6 +475,8 @@ namespace RoR2.Skills
         {
             public SkillDef skillDef;
         }
+
+        public int catalogIndex { get; set; } = -1;
 
         public Variant[] variants = Array.Empty<Variant>();
 

@@ -16,6 +16,10 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
+    // One component of the marked class (or any class under it) per GameObject.
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DisallowMultipleComponent : Attribute { }
+
     public class Object
     {
         private static int nextId;
@@ -140,6 +144,14 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            for (Type marked = type; marked != null; marked = marked.BaseType)
+            {
+                if (!marked.IsDefined(typeof(DisallowMultipleComponent), false)) continue;
+                if (GetComponent(marked) == null) break;
+                Debug.LogError($"Can't add component '{type.Name}' to {name} because such a component is already added to the game object!");
+                return null;
+            }
+
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             components.Add(component);

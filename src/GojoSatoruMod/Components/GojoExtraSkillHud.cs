@@ -82,12 +82,18 @@ namespace GojoSatoruMod.Components
                 var holder = new GameObject(name);
                 holder.transform.SetParent(owner.transform, false);
                 text = holder.AddComponent<HGTextMeshProUGUI>();
-                if (icon) holder.AddComponent<Image>();
+                // A GameObject holds one UI graphic, so the icon has a child of its own.
+                if (icon)
+                {
+                    var iconHolder = new GameObject(name + " Icon");
+                    iconHolder.transform.SetParent(holder.transform, false);
+                    iconHolder.AddComponent<Image>();
+                }
             }
             text.gameObject.SetActive(true);
             text.color = colour;
             text.text = value;
-            Image image = text.GetComponent<Image>();
+            Image image = text.GetComponentInChildren<Image>();
             if (image) image.sprite = icon;
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using RoR2;
 using RoR2.ContentManagement;
+using RoR2.Skills;
 using UnityEngine;
 
 namespace GojoSatoruMod.Content
@@ -13,6 +14,8 @@ namespace GojoSatoruMod.Content
         internal static readonly List<GameObject> Bodies = new List<GameObject>();
         internal static readonly List<GameObject> Masters = new List<GameObject>();
         internal static readonly List<SurvivorDef> Survivors = new List<SurvivorDef>();
+        internal static readonly List<SkillDef> SkillDefs = new List<SkillDef>();
+        internal static readonly List<SkillFamily> SkillFamilies = new List<SkillFamily>();
 
         internal static void Collect(Action<IContentPackProvider> add) => add(new Provider());
 
@@ -27,6 +30,8 @@ namespace GojoSatoruMod.Content
                 pack.bodyPrefabs.Add(Bodies.ToArray());
                 pack.masterPrefabs.Add(Masters.ToArray());
                 pack.survivorDefs.Add(Survivors.ToArray());
+                pack.skillDefs.Add(SkillDefs.ToArray());
+                pack.skillFamilies.Add(SkillFamilies.ToArray());
                 Plugin.Log.LogInfo($"content: pack buffs={Buffs.Count} bodies={Bodies.Count} masters={Masters.Count} survivors={Survivors.Count}");
                 return pack;
             }

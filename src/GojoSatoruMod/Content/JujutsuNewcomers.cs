@@ -252,6 +252,7 @@ namespace GojoSatoruMod.Content
             SkillFamily family = ScriptableObject.CreateInstance<SkillFamily>();
             family.name = bodyPrefab.name + key + "Family";
             family.variants = variants.ToArray();
+            JujutsuContentPack.SkillFamilies.Add(family);
             GenericSkill skill = bodyPrefab.AddComponent<GenericSkill>();
             skill.skillName = key;
             skill._skillFamily = family;
@@ -277,6 +278,7 @@ namespace GojoSatoruMod.Content
             def.baseRechargeInterval = slot.Cooldown;
             def.baseMaxStock = slot.MaxStock;
             def.mustKeyPress = slot.MustKeyPress;
+            JujutsuContentPack.SkillDefs.Add(def);
             return def;
         }
     }
