@@ -106,7 +106,7 @@ namespace GojoSatoruMod.Components
         private void OnDisable()
         {
             active--;
-            stacks = 0;
+            Set(0);
             Dismiss();
         }
 

@@ -543,20 +543,20 @@ namespace GojoSatoruMod.States
                 JujutsuMotes.Burst(characterBody.corePosition, -dive, TodoLanguage.Colour, TodoFx.Reach(characterBody, 0.9f), JujutsuMoteKind.Drift, 4);
             }
 
-            if (!isAuthority || !characterMotor)
+            if (isAuthority && !characterMotor)
             {
-                if (isAuthority)
-                {
-                    outer.SetNextStateToMain();
-                }
-
+                outer.SetNextStateToMain();
                 return;
             }
 
             Vector3 point = characterBody.corePosition;
 
-            characterMotor.moveDirection = Vector3.zero;
-            characterMotor.velocity = dive * DiveSpeed;
+            // Only the owner drives the fall; every machine watches where it ends and strikes there.
+            if (isAuthority)
+            {
+                characterMotor.moveDirection = Vector3.zero;
+                characterMotor.velocity = dive * DiveSpeed;
+            }
 
             float fallen = (point - lastPoint).magnitude;
 

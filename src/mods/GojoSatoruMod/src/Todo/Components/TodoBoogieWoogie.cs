@@ -1567,6 +1567,12 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
 
     internal void PlaceStone(Vector3 position)
     {
+        // A stone mark whose stone is already gone doesn't pass to the new one.
+        if (mark.IsStone && !HasStone)
+        {
+            ClearMark();
+        }
+
         if (stone)
         {
             Destroy(stone!);
