@@ -107,7 +107,6 @@ namespace GojoSatoruMod.Components
         {
             active--;
             Set(0);
-            Dismiss();
         }
 
         private bool Simulates => Util.HasEffectiveAuthority(gameObject) || NetworkServer.active;
