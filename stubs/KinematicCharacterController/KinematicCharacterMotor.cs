@@ -20,7 +20,6 @@ namespace KinematicCharacterController
 
         public void ForceUnground(float time = 0.1f) => ungroundUntil = Mathf.Max(ungroundUntil, Time.time + time);
 
-        // needed by core-gameplay (JujutsuSureFooting)
         public bool MustUnground() => Ungrounding;
     }
 }

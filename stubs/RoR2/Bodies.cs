@@ -159,7 +159,6 @@ namespace RoR2
 
         public void SetAimTimer(float duration) => aimTimer = duration;
 
-        // needed by core combat rules (JujutsuCloseDash)
         [Flags]
         public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1 }
 

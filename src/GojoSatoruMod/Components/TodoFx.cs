@@ -6,7 +6,7 @@ using UnityEngine;
 namespace GojoSatoruMod.Components
 {
     /// <summary>
-    /// Presentation for one technique's magic (spec 5.2): every glowing shape is a mesh or a flare
+    /// Presentation for one technique's magic: every glowing shape is a mesh or a flare
     /// with a timed lifetime, animated by a sequence. Gameplay happens elsewhere; a failure here only
     /// rests the effects for a while and leaves gameplay alone.
     /// </summary>
@@ -59,7 +59,7 @@ namespace GojoSatoruMod.Components
         }
 
         /// <summary>
-        /// The two finger-gun circles (spec 5.2): a plate opens from this foot facing its partner and
+        /// The two finger-gun circles: a plate opens from this foot facing its partner and
         /// the rings swell from the meet. The snap brings the burst, shake, light and sparks, plus a
         /// screen flash for the local player; the wake lifts motes and throws debris after it.
         /// </summary>
@@ -151,7 +151,7 @@ namespace GojoSatoruMod.Components
 
         /// <summary>
         /// A ring, its haze and a flare that follow the body's gather point and close in over the
-        /// given seconds (spec 5.3); each ring is rebuilt from the same seed every frame.
+        /// given seconds; each ring is rebuilt from the same seed every frame.
         /// </summary>
         internal static void Gather(CharacterBody body, float forward, float rise, float seconds, float radius)
         {
@@ -192,7 +192,7 @@ namespace GojoSatoruMod.Components
         private static Vector3 GatherPoint(CharacterBody body, float forward, float rise)
             => JujutsuFxScale.Core(body) + Axis(body.transform.forward, Vector3.forward) * forward + Vector3.up * rise;
 
-        /// <summary>Perfect Clap's acknowledgement (spec 5.5) -- wider and whiter than the starting
+        /// <summary>Perfect Clap's acknowledgement -- wider and whiter than the starting
         /// flare, nothing after it: the clean clap is the reward, not a stage of the art.</summary>
         internal static void PerfectFlare(CharacterBody who)
         {
@@ -210,8 +210,8 @@ namespace GojoSatoruMod.Components
         }
 
         /// <summary>
-        /// A finished mark closes a bright sigil onto the point with a small flare and a few sparks
-        /// (spec 7.2); clearing one widens a darker ring as it fades (spec 7.3).
+        /// A finished mark closes a bright sigil onto the point with a small flare and a few sparks;
+        /// clearing one widens a darker ring as it fades.
         /// </summary>
         internal static void Seal(Vector3 foot, bool set)
         {
@@ -265,7 +265,7 @@ namespace GojoSatoruMod.Components
             catch (System.Exception exception) { Fail(exception); }
         }
 
-        /// <summary>The quiet, longer ring every stone shows where the ground gives it size (spec 7.5).</summary>
+        /// <summary>The quiet, longer ring every stone shows where the ground gives it size.</summary>
         internal static void GroundWave(Vector3 at, Color colour, float radius, float life)
         {
             if (Resting()) return;
@@ -298,7 +298,7 @@ namespace GojoSatoruMod.Components
 
         /// <summary>
         /// The level ground-hugging band in its own right, for the standing seal's circle and the
-        /// sealed head's mark where the shape is a ring rather than a wheel (spec 5.4). Returned so
+        /// sealed head's mark where the shape is a ring rather than a wheel. Returned so
         /// the seal can keep it and let it breathe under the locked sigil.
         /// </summary>
         internal static TodoFxPart FloorRing(Vector3 at, Color colour, float radius, float life)
@@ -343,7 +343,7 @@ namespace GojoSatoruMod.Components
                 radius + band * 0.35f, RingInner, RingMiddle, RingOuter, 40, MeetShare, seed, LiftOf);
         }
 
-        /// <summary>A quick Place ping (spec 7.6) -- mark calls and the loss burst. One breath, down.</summary>
+        /// <summary>A quick Place ping -- mark calls and the loss burst. One breath, down.</summary>
         internal static void Ping(Vector3 at, Color colour, float radius, float life)
         {
             if (Resting()) return;
