@@ -77,7 +77,7 @@ namespace GojoSatoruMod.Content
             => GojoAssets.PlayAttackSound(bestFriend, position, 1f, 0f, "Todo", spatial: true);
 
         internal static void PlayClap(Vector3 position)
-            => GojoAssets.PlayAttackSound(clap, position, 0.6f, 0.08f, "Todo");
+            => GojoAssets.PlayAttackSound(clap, position, ClapVolume, 0.08f, "Todo");
 
         internal static void Initialize()
         {
@@ -128,10 +128,10 @@ namespace GojoSatoruMod.Content
                     break;
                 case Shape.Slam:
                     // His clap: a disc and two fading rings stepped out from it.
-                    var r5 = Mathf.Sqrt(u * u + (v + 0.3f) * (v + 0.3f));
-                    if (r5 < 0.17f) colour = Ink;
-                    else if (Mathf.Abs(r5 - 0.40f) < 0.07f) colour = new Color(Ink.r, Ink.g, Ink.b, 0.8f);
-                    else if (Mathf.Abs(r5 - 0.66f) < 0.05f) colour = new Color(Ink.r, Ink.g, Ink.b, 0.5f);
+                    var radius = Mathf.Sqrt(u * u + (v + 0.3f) * (v + 0.3f));
+                    if (radius < 0.17f) colour = Ink;
+                    else if (Mathf.Abs(radius - 0.40f) < 0.07f) colour = new Color(Ink.r, Ink.g, Ink.b, 0.8f);
+                    else if (Mathf.Abs(radius - 0.66f) < 0.05f) colour = new Color(Ink.r, Ink.g, Ink.b, 0.5f);
                     break;
                 case Shape.Stone:
                     // A head and a stalk: the stone, thrown.
@@ -160,9 +160,9 @@ namespace GojoSatoruMod.Content
                     // Three bars beside a slanted block and a diamond.
                     for (var i = 0; i < 3; i++)
                     {
-                        var ring = -0.30f + i * 0.30f;
+                        var barOffset = -0.30f + i * 0.30f;
                         var left = -0.8f + Mathf.Abs(i - 1) * 0.2f;
-                        if (u > left && u < 0.02f && Mathf.Abs(v - ring * 0.55f) < 0.062f)
+                        if (u > left && u < 0.02f && Mathf.Abs(v - barOffset * 0.55f) < 0.062f)
                             colour = new Color(Ink.r, Ink.g, Ink.b, i == 1 ? 1f : 0.6f);
                     }
                     if (u > 0.06f && u < 0.52f && Mathf.Abs(v - (u * 0.30f - 0.06f)) < 0.20f)
@@ -196,8 +196,8 @@ namespace GojoSatoruMod.Content
                     {
                         for (var i = 0; i < 3; i++)
                         {
-                            var a = 0.017453292f * (100f + i * 35f);
-                            float cos = Mathf.Cos(a), sin = Mathf.Sin(a);
+                            var angle = Mathf.Deg2Rad * (100f + i * 35f);
+                            float cos = Mathf.Cos(angle), sin = Mathf.Sin(angle);
                             var along = cu * cos + cv * sin;
                             var across = Mathf.Abs(cu * sin - cv * cos);
                             if (along > 0.22f && along < 0.40f && across < 0.035f)

@@ -26,7 +26,7 @@ namespace GojoSatoruMod.Content
 
             Rhythm = def;
             GojoSatoruMod.Plugin.Log.LogInfo(
-                $"buffs: registered rhythm=bdTodoRhythm stacks=beat writer=host nectar=counted");
+                "buffs: registered rhythm=bdTodoRhythm stacks=beat writer=host nectar=counted");
         }
     }
 }

@@ -3,6 +3,7 @@ namespace GojoSatoruMod.Content
     using System;
     using GojoSatoruMod.Components;
     using GojoSatoruMod.Guide;
+    using GojoSatoruMod.States;
     using RoR2;
     using UnityEngine;
 
@@ -38,27 +39,27 @@ namespace GojoSatoruMod.Content
             const string Ultra = "{Skill:" + SpecialToken + "}";
             const string Revised = "{Skill:" + RevisedToken + "}";
 
-            string stone = GuideText.Number(4f) + " to " + GuideText.Number(32f);
+            string clapPrice = GuideText.Number(TodoBoogieWoogie.StoneClapEnergy) + " to " + GuideText.Number(TodoBoogieWoogie.RemoteClapEnergy);
 
-            GuideEnergy full = GuideEnergy.Of()
-                .Pay(Blows, 2f)
-                .Pay(Smash, 6f)
-                .Pay(Ultra, 6f)
-                .Spend("a clap", stone)
+            GuideEnergy plusUltraEnergy = GuideEnergy.Of()
+                .Pay(Blows, TodoSurvivor.Costs.StepRestore)
+                .Pay(Smash, TodoSurvivor.Costs.HitRefund)
+                .Pay(Ultra, TodoSurvivor.Costs.HitRefund)
+                .Spend("a clap", clapPrice)
                 .NoDomain();
 
-            GuideEnergy mended = GuideEnergy.Of()
-                .Pay(Blows, 2f)
-                .Pay(Smash, 6f)
-                .Spend("a clap", stone)
-                .Spend(Revised, 30f)
+            GuideEnergy revisedEnergy = GuideEnergy.Of()
+                .Pay(Blows, TodoSurvivor.Costs.StepRestore)
+                .Pay(Smash, TodoSurvivor.Costs.HitRefund)
+                .Spend("a clap", clapPrice)
+                .Spend(Revised, TodoSurvivor.Costs.RevisedEnergy)
                 .NoDomain();
 
             GuideBook book = new GuideBook();
             book.Add(GuideShared.Welcome())
                 .Add(Different())
-                .Add(GuideShared.Energy(full)?.If(SpecialIs(SpecialToken)).As("energy@2"))
-                .Add(GuideShared.Energy(mended)?.If(SpecialIs(RevisedToken)).As("todo.energy.revised@2"))
+                .Add(GuideShared.Energy(plusUltraEnergy)?.If(SpecialIs(SpecialToken)).As("energy@2"))
+                .Add(GuideShared.Energy(revisedEnergy)?.If(SpecialIs(RevisedToken)).As("todo.energy.revised@2"))
                 .Add(Fists())
                 .Add(Stone())
                 .Add(Clap())
@@ -140,7 +141,7 @@ namespace GojoSatoruMod.Content
                     .Teaches(UtilityToken),
                 GuideCard.Of("One stone at a time")
                     .Say("It hits every enemy it passes and where it lands, then stands under a beam for "
-                         + GuideText.Seconds(26f) + ". A new throw replaces it.")
+                         + GuideText.Seconds(TodoBoogieWoogie.StoneLifetime) + ". A new throw replaces it.")
                     .Teaches(UtilityToken),
                 GuideCard.Of("A stone that hit someone")
                     .Keys(GuideCap.Release(GuideKey.Utility),
@@ -175,10 +176,10 @@ namespace GojoSatoruMod.Content
                     .Do("Mark something", HasMark)
                     .Teaches(MarkToken, ClapToken),
                 GuideCard.Of("No cooldown, only energy")
-                    .Say("A clap costs " + GuideText.Number(4f) + " to your stone, "
-                         + GuideText.Number(9f) + " with an enemy, "
-                         + GuideText.Number(20f) + " with an ally, "
-                         + GuideText.Number(32f) + " if a mark leaves you out. Its slot never greys.")
+                    .Say("A clap costs " + GuideText.Number(TodoBoogieWoogie.StoneClapEnergy) + " to your stone, "
+                         + GuideText.Number(TodoBoogieWoogie.EnemyClapEnergy) + " with an enemy, "
+                         + GuideText.Number(TodoBoogieWoogie.AllyClapEnergy) + " with an ally, "
+                         + GuideText.Number(TodoBoogieWoogie.RemoteClapEnergy) + " if a mark leaves you out. Its slot never greys.")
                     .At(GuideTarget.Energy(GuideBarPart.Bar))
                     .Teaches(ClapToken));
         }
@@ -209,7 +210,7 @@ namespace GojoSatoruMod.Content
                 GuideCard.Of("{Stance} switches the clap")
                     .Keys(GuideCap.Tap(GuideKey.Ascend))
                     .Say("Pair is the plain clap. In Crowd, enemies near each end ride to the other end too, up "
-                         + "to " + GuideText.Number(6f) + " a side. Bosses never ride.")
+                         + "to " + GuideText.Number(TodoBoogieWoogie.CrowdLimit) + " a side. Bosses never ride.")
                     .At(GuideTarget.Stance)
                     .Do("Switch to Crowd", InCrowd)
                     .Teaches(StanceToken),
@@ -229,8 +230,8 @@ namespace GojoSatoruMod.Content
 
         private static GuidePage PlusUltra()
         {
-            const float HoldStart = 0.13461539f;
-            const float HoldEnd = 0.61538464f;
+            const float HoldStart = TodoPlusUltraState.LeastDash / TodoPlusUltraState.MetresPerSecond;
+            const float HoldEnd = TodoPlusUltraState.HoldEnd;
 
             return GuidePage.Of("todo.ultra", "Dash and kick",
                 GuideCard.Of("Hold {Special} to dash far")
@@ -240,8 +241,8 @@ namespace GojoSatoruMod.Content
                         Length = HoldEnd,
                         Marks = new[]
                         {
-                            new GuideMark(HoldStart, GuideText.Metres(7f)),
-                            new GuideMark(HoldEnd, GuideText.Metres(32f)),
+                            new GuideMark(HoldStart, GuideText.Metres(TodoPlusUltraState.LeastDash)),
+                            new GuideMark(HoldEnd, GuideText.Metres(TodoPlusUltraState.MostDash)),
                         },
                         Zones = new[]
                         {
@@ -267,7 +268,7 @@ namespace GojoSatoruMod.Content
                         GuideCap.Tap(GuideKey.Special).Then,
                         GuideCap.Words("bigger kick").Then)
                     .Say("At a full beat the dash goes farther and the kick is wider and harder. A clap fills "
-                         + "the beat: press {Special} within " + GuideText.Seconds(1.4f) + ".")
+                         + "the beat: press {Special} within " + GuideText.Seconds(TodoRhythm.DecaySeconds) + ".")
                     .At(BeatIcon)
                     .Teaches(SpecialToken, ClapToken));
         }
@@ -278,7 +279,7 @@ namespace GojoSatoruMod.Content
                 GuideCard.Of("One tap gathers them")
                     .Keys(GuideCap.Tap(GuideKey.Special),
                         GuideCap.Words("the nearest land round you").Then)
-                    .Say("{Special} stomps: up to " + GuideText.Number(10f)
+                    .Say("{Special} stomps: up to " + GuideText.Number(TodoSurvivor.Costs.RevisedStrikes)
                          + " of the nearest enemies are clapped onto stones round you, stunned "
                          + "and hit. Never a boss.")
                     .At(GuideTarget.Skill(SkillSlot.Special))
@@ -316,7 +317,7 @@ namespace GojoSatoruMod.Content
         private static bool FullBeat(CharacterBody body)
         {
             Look(body);
-            return seenBeat && seenBeat.Stacks >= 6;
+            return seenBeat && seenBeat.Stacks >= TodoRhythm.MaximumStacks;
         }
 
         private static bool HasStone(CharacterBody body)

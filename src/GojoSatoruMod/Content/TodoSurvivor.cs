@@ -172,8 +172,7 @@ namespace GojoSatoruMod.Content
                 JujutsuNewcomers.AddStanceStrip(bodyPrefab, "Todo", "CODEX_TODO_STANCE_NAME", "CODEX_TODO_STANCE_DESCRIPTION",
                     TodoAssets.StanceCrowdIcon);
 
-                TodoBoogieWoogie boogie = bodyPrefab.AddComponent<TodoBoogieWoogie>();
-                boogie.Configure(slots.Made["SideCycleTarget"], slots.Made["SideSwap"]);
+                bodyPrefab.AddComponent<TodoBoogieWoogie>().Configure(slots.Made["SideCycleTarget"], slots.Made["SideSwap"]);
 
                 bodyPrefab.AddComponent<GojoExtraSkillHud>().Configure(
                     new GojoExtraSkillHud.Slot { Skill = slots.Made["SideCycleTarget"], Icon = TodoAssets.CycleIcon, Key = GojoExtraSkillHud.BindKey.ExtraSkill1, ShortName = "MARK", Accent = slots.Accent },
