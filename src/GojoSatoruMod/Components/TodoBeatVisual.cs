@@ -106,8 +106,8 @@ namespace GojoSatoruMod.Components
                 * JujutsuEase.FlickerScaled(Time.time, 0.82f, 6.5f) * visible;
 
             // From the healing stack on, the colours turn warm.
-            bool fullBeat = shown >= TodoRhythm.HealFromStack;
-            if (fullBeat != healing) { healing = fullBeat; Recolour(); }
+            bool healsNow = shown >= TodoRhythm.HealFromStack;
+            if (healsNow != healing) { healing = healsNow; Recolour(); }
             float orbit = radius * (1.15f + 0.05f * shown);
             for (int i = 0; i < motes.Length; i++)
             {
@@ -143,7 +143,7 @@ namespace GojoSatoruMod.Components
         private void Recolour()
         {
             var hue = Hue(shown);
-            for (int i = 0; i < motes.Length; i++) motes[i]?.Retint(hue, 4.4f);
+            for (int i = 0; i < motes.Length; i++) motes[i]?.Retint(hue, TodoFx.TodoGlow);
             band?.Retint(TodoFx.Tinted(hue, JujutsuFxLayer.Secondary), 1.6f);
             skirt?.Retint(TodoFx.Tinted(hue, JujutsuFxLayer.Accent), 0.55f);
         }

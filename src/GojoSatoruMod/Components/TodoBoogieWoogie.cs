@@ -100,13 +100,13 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
     internal GenericSkill? CycleSkill => markSkill;
     internal GenericSkill? SwapSkill => swapSkill;
     internal bool HasStone => stone && Time.time - stoneThrownAt < StoneLifetime;
-    internal float ThrowReach { get; private set; } = 70f;
+    internal float ThrowReach { get; private set; } = ThrowRange;
 
     bool WalledEnd(ClapTarget near, ClapTarget far, out ClapTarget walled, out DomainRegistry.Room? room)
     {
         walled = ClapTarget.None;
         room = null;
-        if (DomainBarrier.WalledCount == 0 || !(body is { } todo))
+        if (DomainBarrier.WalledCount == 0 || body is null)
         {
             return false;
         }
@@ -466,39 +466,39 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
             return false;
         }
 
-        CharacterBody? gutPunchIs = GutPunchTarget(near, far);
-        if (gutPunchIs && body!.TryGetComponent(out CursedEnergyController? gutEnergy) &&
+        CharacterBody? gutPunchTarget = GutPunchTarget(near, far);
+        if (gutPunchTarget && body!.TryGetComponent(out CursedEnergyController? gutEnergy) &&
             !gutEnergy!.CanAfford(EnemyClapEnergy))
         {
-            gutPunchIs = null;
+            gutPunchTarget = null;
         }
 
-        if (gutPunchIs && DomainBarrier.Divides(body!, gutPunchIs!) is not null)
+        if (gutPunchTarget && DomainBarrier.Divides(body!, gutPunchTarget!) is not null)
         {
-            gutPunchIs = null;
+            gutPunchTarget = null;
         }
 
-        float price = gutPunchIs ? EnemyClapEnergy : ClapPrice(near, far);
+        float price = gutPunchTarget ? EnemyClapEnergy : ClapPrice(near, far);
         if (!Afford(price))
         {
             LastRefusal = ClapRefusal.NotAffordable;
             return false;
         }
 
-        if (!Perform(near, far, true, true, gutPunchIs, gutPunchIs))
+        if (!Perform(near, far, true, true, gutPunchTarget, gutPunchTarget))
         {
             LastRefusal = ClapRefusal.NoRoom;
             return false;
         }
 
         Spend(gutPunched ? EnemyClapEnergy : ClapPrice(near, far));
-        Remember(near, far, gutPunched ? gutPunchIs : null);
-        if (body!.TryGetComponent(out TodoRhythm? next))
+        Remember(near, far, gutPunched ? gutPunchTarget : null);
+        if (body!.TryGetComponent(out TodoRhythm? rhythm))
         {
-            next!.Clapped();
+            rhythm!.Clapped();
             if (gutPunched)
             {
-                next!.PrimeHook();
+                rhythm!.PrimeHook();
             }
         }
 
@@ -509,7 +509,7 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
 
     bool Afford(float price)
     {
-        CursedEnergyController? energy = body!.TryGetComponent(out CursedEnergyController? e) ? e! : null;
+        body!.TryGetComponent(out CursedEnergyController? energy);
         if (!energy! || energy!.CanAfford(price))
         {
             return true;
@@ -530,14 +530,14 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
     // 4 energy to a stone end, 9 for an enemy, 20 for an ally, 32 anywhere else.
     float ClapPrice(ClapTarget near, ClapTarget far)
     {
-        bool self = !near.IsStone && near.Body == body;
-        bool selfFar = !far.IsStone && far.Body == body;
-        if (!self && !selfFar)
+        bool nearIsSelf = !near.IsStone && near.Body == body;
+        bool farIsSelf = !far.IsStone && far.Body == body;
+        if (!nearIsSelf && !farIsSelf)
         {
             return RemoteClapEnergy;
         }
 
-        ClapTarget other = self ? far : near;
+        ClapTarget other = nearIsSelf ? far : near;
         if (other.IsStone)
         {
             return StoneClapEnergy;
@@ -652,7 +652,7 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
 
     bool StruckLately(CharacterBody? enemy)
     {
-        return enemy && stoneStrikes.TryGetValue(enemy!, out float struck) && Time.time - struck <= 2.1f;
+        return enemy && stoneStrikes.TryGetValue(enemy!, out float struck) && Time.time - struck <= GutPunchWindow + GutPunchLeeway;
     }
 
     void ForgetStaleStrikes()
@@ -660,7 +660,7 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
         List<CharacterBody>? gone = null;
         foreach (KeyValuePair<CharacterBody, float> struck in stoneStrikes)
         {
-            if (!struck.Key || Time.time - struck.Value > 2.1f)
+            if (!struck.Key || Time.time - struck.Value > GutPunchWindow + GutPunchLeeway)
             {
                 (gone ??= new List<CharacterBody>()).Add(struck.Key);
             }
@@ -943,9 +943,8 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
 
         TodoStoneFlight? flight = stone ? stone!.GetComponent<TodoStoneFlight>() : null;
         bool carried = !gutPunch && flight && flight!.InFlight && (near.IsStone || far.IsStone);
-        Vector3 velocity = carried ? flight!.Velocity : Vector3.zero;
         CharacterBody? rider = carried ? (near.IsStone ? far.Body : near.Body) : null;
-        Vector3 launch = carried ? Vector3.ClampMagnitude(velocity, MostCarriedSpeed) : Vector3.zero;
+        Vector3 launch = carried ? Vector3.ClampMagnitude(flight!.Velocity, MostCarriedSpeed) : Vector3.zero;
         bool riderRemote = rider && !Util.HasEffectiveAuthority(rider!.gameObject);
         bool nearSent = Send(near, nearLands, riderRemote && !near.IsStone ? launch : Vector3.zero);
         bool farSent = Send(far, farLands, riderRemote && !far.IsStone ? launch : Vector3.zero);
@@ -1267,7 +1266,7 @@ internal sealed class TodoBoogieWoogie : MonoBehaviour
             thereBlast.Fire();
         }
 
-        float weight = JujutsuFxScale.Weight(4f);
+        float weight = JujutsuFxScale.Weight(ImpactCoefficient);
         float reach = TodoFx.Reach(body, ImpactRadius);
         JujutsuImpact.Detonate(here, TodoFx.Colour, reach, weight, true, true);
         JujutsuImpact.Detonate(there, TodoFx.Colour, reach, weight, true, true);

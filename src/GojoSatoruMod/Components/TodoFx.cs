@@ -100,28 +100,27 @@ namespace GojoSatoruMod.Components
                 // evenly toward nothing.
                 var travel = arriving ? JujutsuEase.Window(t, 0f, 0.55f) : JujutsuEase.Window(t, 0f, meet);
                 var span = arriving ? spread * JujutsuEase.OutExpo(travel) : spread * (1f - JujutsuEase.InCubic(travel));
-                var gone = arriving ? 1f - JujutsuEase.OutCubic(travel)
-                    : Mathf.Min(1f, RepeatSeconds + JujutsuEase.InQuad(travel)) * (1f - JujutsuEase.OutCubic(JujutsuEase.Window(t, meet, meet + 0.18f)));
-                var reach = radius * Mathf.Lerp(PortalLife, 0.18f, travel);
+                var plateAlpha = arriving ? 1f - JujutsuEase.OutCubic(travel)
+                    : Mathf.Min(1f, 0.2f + JujutsuEase.InQuad(travel)) * (1f - JujutsuEase.OutCubic(JujutsuEase.Window(t, meet, meet + 0.18f)));
+                var reach = radius * Mathf.Lerp(0.62f, 0.18f, travel);
                 var stretch = new Vector3(Mathf.Max(0.001f, reach), Mathf.Max(0.001f, reach), Mathf.Max(0.001f, span));
                 nearPlate?.Scale(stretch);
                 farPlate?.Scale(stretch);
-                nearPlate?.Envelope(gone);
-                farPlate?.Envelope(gone);
+                nearPlate?.Envelope(plateAlpha);
+                farPlate?.Envelope(plateAlpha);
 
-                var near = JujutsuEase.Window(t, meet, 1f);
+                var afterMeet = JujutsuEase.Window(t, meet, 1f);
                 var up = t < meet ? 0f : 1f;
-                var swell = radius * JujutsuEase.OutExpo(near);
-                var height = radius * Mathf.Lerp(0.34f, 0.06f, JujutsuEase.OutCubic(near));
-                var surge = up * JujutsuEase.Snap(near, 0.11f);
+                var swell = radius * JujutsuEase.OutExpo(afterMeet);
+                var height = radius * Mathf.Lerp(0.34f, 0.06f, JujutsuEase.OutCubic(afterMeet));
+                var surge = up * JujutsuEase.Snap(afterMeet, 0.11f);
                 Ring(core, swell, height * MeetShare, segments, seed, surge);
                 Ring(ring, swell, height, segments, seed + 3, surge * 0.9f);
                 Ring(halo, swell, height * 2.1f, segments, seed + 7, surge * 0.75f);
 
                 var hold = arriving ? 0f : 0.4f * JujutsuEase.InCubic(JujutsuEase.Window(t, 0f, meet));
-                var surging = up * JujutsuEase.Snap(near, 0.16f);
-                var swelling = Mathf.Max(hold, surging);
-                flare?.Envelope(swelling);
+                var surging = up * JujutsuEase.Snap(afterMeet, 0.16f);
+                flare?.Envelope(Mathf.Max(hold, surging));
                 flare?.Scale(Vector3.one * Mathf.Max(0.001f, radius * 0.8f * Mathf.Lerp(0.35f, 1f, Mathf.Max(hold, surging))));
             };
             apply(0f);
@@ -181,7 +180,7 @@ namespace GojoSatoruMod.Components
                     Ring(haze, diameter, band * 2.4f, segments, seed + 13, active * 0.7f);
                     flare?.Place(point);
                     flare?.Envelope(0.15f + 0.85f * ease);
-                    flare?.Scale(Vector3.one * Mathf.Max(0.001f, radius * Mathf.Lerp(0.2f, PortalLife, ease)));
+                    flare?.Scale(Vector3.one * Mathf.Max(0.001f, radius * Mathf.Lerp(0.2f, 0.62f, ease)));
                 };
                 apply(0f);
                 JujutsuFxSequence.Run(seconds).While(apply);
@@ -287,7 +286,7 @@ namespace GojoSatoruMod.Components
                     var height = radius * Mathf.Lerp(0.3f, 0.05f, JujutsuEase.OutCubic(t));
                     var fade = JujutsuEase.Snap(t, 0.1f);
                     GroundRing(core, field, floor, centre.y, swell, height * 0.35f, segments, seed, fade);
-                    GroundRing(band, field, floor, centre.y, swell, height, segments, seed + 3, fade * PlateSpread);
+                    GroundRing(band, field, floor, centre.y, swell, height, segments, seed + 3, fade * 0.95f);
                     GroundRing(skirt, field, floor, centre.y, swell * 1.04f, height * 2.3f, segments, seed + 9, fade * 0.7f);
                 };
                 apply(0f);
@@ -340,7 +339,7 @@ namespace GojoSatoruMod.Components
         {
             if (part == null || !part.Mesh) return;
             JujutsuFxMesh.Ring(part.Mesh, Mathf.Max(0.02f, radius - band),
-                radius + band * 0.35f, RingInner, RingMiddle, RingOuter, 40, MeetShare, seed, LiftOf);
+                radius + band * 0.35f, RingInner, RingMiddle, RingOuter, 40, 0.45f, seed, LiftOf);
         }
 
         /// <summary>A quick Place ping -- mark calls and the loss burst. One breath, down.</summary>
@@ -397,7 +396,7 @@ namespace GojoSatoruMod.Components
         }
 
         /// <summary>The brightness ceiling a flare part carries.</summary>
-        private const float TodoGlow = 4.4f;
+        internal const float TodoGlow = 4.4f;
 
         private static void Ring(TodoFxPart part, float reach, float band, int segments, int seed, float alpha)
         {
@@ -426,7 +425,7 @@ namespace GojoSatoruMod.Components
             liftClearance = 0.09f;
             liftReach = reach;
             JujutsuFxMesh.Ring(part.Mesh, Mathf.Max(0.01f, reach - width), Mathf.Max(0.02f, reach + width * 0.35f),
-                RingInner, RingMiddle, RingOuter, segments, 0.42f, ringSeed, floor ? LiftOf : (System.Func<float, float>)null);
+                RingInner, RingMiddle, RingOuter, segments, 0.42f, ringSeed, floor ? LiftOf : null);
             liftField = null;
             part.Envelope(alpha);
         }

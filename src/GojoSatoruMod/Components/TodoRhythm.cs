@@ -17,7 +17,7 @@ namespace GojoSatoruMod.Components
         // A hit landed while the beat already holds this many stacks also heals (server only).
         internal const int HealFromStack = 3;
         internal const float HealPerHit = 0.015f;
-        private static int active;
+        private static int activeCount;
         private static bool hooked;
         private CharacterBody body;
         private int stacks;
@@ -102,10 +102,10 @@ namespace GojoSatoruMod.Components
 
         private void Awake() => body = GetComponent<CharacterBody>();
 
-        private void OnEnable() => active++;
+        private void OnEnable() => activeCount++;
         private void OnDisable()
         {
-            active--;
+            activeCount--;
             Set(0);
         }
 
@@ -125,9 +125,9 @@ namespace GojoSatoruMod.Components
             if (!Simulates) return;
             if (!NetworkServer.active) TodoStoneSync.ReportRhythm(body, clapped: false);
             decayStopwatch = 0f;
-            bool restoresHit = stacks >= HealFromStack;
+            bool heals = stacks >= HealFromStack;
             Set(stacks + 1);
-            if (restoresHit && NetworkServer.active && body && body.healthComponent)
+            if (heals && NetworkServer.active && body && body.healthComponent)
                 JujutsuMend.Heal(body.healthComponent, HealPerHit);
         }
 
@@ -183,7 +183,7 @@ namespace GojoSatoruMod.Components
         private static void AddRhythm(On.RoR2.CharacterBody.orig_RecalculateStats original, CharacterBody self)
         {
             original(self);
-            if (active <= 0 || !self) return;
+            if (activeCount <= 0 || !self) return;
             var rhythm = self.GetComponent<TodoRhythm>();
             if (!rhythm || rhythm.stacks <= 0) return;
             self.attackSpeed += rhythm.stacks * AttackSpeedPerStack;

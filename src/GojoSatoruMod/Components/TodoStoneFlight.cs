@@ -331,7 +331,7 @@ namespace GojoSatoruMod.Components
                 at, LandingRadius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
 
             CharacterBody best = null;
-            float bestDistance = float.PositiveInfinity;
+            float bestSqrDistance = float.PositiveInfinity;
 
             for (int index = 0; index < overlaps.Length; index++)
             {
@@ -346,10 +346,10 @@ namespace GojoSatoruMod.Components
                     continue;
                 }
 
-                float sqr = (body.corePosition - at).sqrMagnitude;
-                if (sqr < bestDistance)
+                float sqrDistance = (body.corePosition - at).sqrMagnitude;
+                if (sqrDistance < bestSqrDistance)
                 {
-                    bestDistance = sqr;
+                    bestSqrDistance = sqrDistance;
                     best = body;
                 }
             }
@@ -370,14 +370,14 @@ namespace GojoSatoruMod.Components
         private static float OffStep(Vector3 point, Vector3 from, Vector3 to)
         {
             Vector3 along = to - from;
-            float length = along.sqrMagnitude;
+            float sqrLength = along.sqrMagnitude;
 
-            if (length < 1e-6f)
+            if (sqrLength < 1e-6f)
             {
                 return (point - to).sqrMagnitude;
             }
 
-            float t = Mathf.Clamp01(Vector3.Dot(point - from, along) / length);
+            float t = Mathf.Clamp01(Vector3.Dot(point - from, along) / sqrLength);
             return (point - (from + along * t)).sqrMagnitude;
         }
 

@@ -188,7 +188,7 @@ namespace GojoSatoruMod.Components
         }
 
         /// The cast's outbound speed, handed on the catch, is clamped to this.
-        const float CatchMaxEntry = 42f;
+        const float CatchMaxEntry = TodoBoogieWoogie.MostCarriedSpeed;
 
         /// Everything pinned to the body is told where the body went.
         static void Reanchor(CharacterBody target)
@@ -232,10 +232,10 @@ namespace GojoSatoruMod.Components
         internal static void Announce(CharacterBody target, Vector3 was, Vector3 destination)
         {
             if (!target || (was - destination).sqrMagnitude < 0.04f) return;
-            bool low = TodoFx.IsLocalPlayer(target);
-            float scale = TodoFx.Reach(target, 5.1000004f);
-            TodoFx.Portal(was, destination, false, scale, low);
-            TodoFx.Portal(destination, was, true, scale, low);
+            bool local = TodoFx.IsLocalPlayer(target);
+            float scale = TodoFx.Reach(target, 3f * 1.7f);
+            TodoFx.Portal(was, destination, false, scale, local);
+            TodoFx.Portal(destination, was, true, scale, local);
         }
 
         internal static NetworkInstanceId Identify(CharacterBody body)

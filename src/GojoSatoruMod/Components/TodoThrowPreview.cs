@@ -27,7 +27,7 @@ namespace GojoSatoruMod.Components
             return preview ? preview : body.gameObject.AddComponent<TodoThrowPreview>();
         }
 
-        internal void Aim(RoR2.CharacterBody body, Ray aim, float reach = 70f)
+        internal void Aim(RoR2.CharacterBody body, Ray aim, float reach = TodoBoogieWoogie.ThrowRange)
         {
             if (!body) { Hide(); return; }
             try
@@ -46,7 +46,7 @@ namespace GojoSatoruMod.Components
         {
             Vector3 from  = TodoBoogieWoogie.ThrowOrigin(body);
             Vector3 aimAt = TodoBoogieWoogie.ThrowDestination(aim, reach);
-            Vector3 launch = TodoStoneFlight.Solve(from, aimAt, out float length);
+            Vector3 launch = TodoStoneFlight.Solve(from, aimAt, out float seconds);
 
             path.Clear();
             path.Add(from);
@@ -56,7 +56,7 @@ namespace GojoSatoruMod.Components
             for (int i = 0; i < Points; i++)
             {
                 float u = (i + 1f) / Points;
-                Vector3 to = blocked ? at : TodoStoneFlight.Sample(from, launch, length * u);
+                Vector3 to = blocked ? at : TodoStoneFlight.Sample(from, launch, seconds * u);
                 if (!blocked && Physics.Linecast(at, to, out RaycastHit hit, RoR2.LayerIndex.world.mask,
                         QueryTriggerInteraction.Ignore))
                 {
@@ -77,13 +77,13 @@ namespace GojoSatoruMod.Components
             Camera cam = Camera.main;
             Vector3 toward = cam ? cam.transform.forward : Vector3.up;
             chasePhase = Time.time * ChaseRate;
-            float[] widings = { 2.6f, 1f, 0.34f };
+            float[] widthScales = { 2.6f, 1f, 0.34f };
             for (int r = 0; r < ribbons.Length; r++)
             {
                 TodoFxPart part = ribbons[r];
                 if (part == null || !part.Alive || !part.Mesh) continue;
                 Wake(part);
-                ribbonWidth = BodyWidth * widings[r];
+                ribbonWidth = BodyWidth * widthScales[r];
                 JujutsuFxMesh.Ribbon(part.Mesh, path, toward, WidthOf, EdgeOf, SpineOf);
                 part.Envelope(r == 1 ? 0.95f : 0.8f);
             }
