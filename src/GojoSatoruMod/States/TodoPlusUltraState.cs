@@ -15,7 +15,7 @@ namespace GojoSatoruMod.States
     public sealed class TodoPlusUltraState : BaseSkillState
     {
         internal const float Coefficient = 13f;
-        internal const float FlashMultiplier = 2.5f;
+        internal const float FlashMultiplier = BlackFlash.LandedMultiplier;
 
         /// <summary>Metres of dash per second held: the guide's 7 m and 32 m marks stand at 7/52 s and 32/52 s.</summary>
         internal const float MetresPerSecond = 52f;
@@ -190,8 +190,8 @@ namespace GojoSatoruMod.States
                 JujutsuSfxAssets.PlayMeleeHeavy(centre);
             }
 
-            float maxRadius = TodoFx.Reach(characterBody, radius);
-            JujutsuImpact.Strike(centre, heading, TodoLanguage.Colour, maxRadius, JujutsuFxScale.Weight(Coefficient * FlashMultiplier), black: true);
+            float reach = TodoFx.Reach(characterBody, radius);
+            JujutsuImpact.Strike(centre, heading, TodoLanguage.Colour, reach, JujutsuFxScale.Weight(Coefficient * FlashMultiplier), black: true);
             JujutsuFxHitStop.Hold(characterBody, 0.09f, false);
             GojoModelAnimator.Find(characterBody)?.TriggerPunch(false, Recovery, 3, 0.2f, skill: true);
 

@@ -71,9 +71,9 @@ namespace GojoSatoruMod.States
 
             TeamIndex ownTeam = todo.teamComponent ? todo.teamComponent.teamIndex : TeamIndex.None;
             Vector3 origin = todo.corePosition;
-            float reach = 45f;
+            float reach = TodoSurvivor.Costs.RevisedReach;
             CharacterBody chosen = null;
-            float chosenDistance = float.MaxValue;
+            float chosenSqrDistance = float.MaxValue;
             for (int i = 0; i < bodies.Count; i++)
             {
                 CharacterBody other = bodies[i];
@@ -90,8 +90,8 @@ namespace GojoSatoruMod.States
                 }
 
                 Vector3 target = other.corePosition;
-                float distance = (target - origin).sqrMagnitude;
-                if (distance > reach * reach || distance >= chosenDistance)
+                float sqrDistance = (target - origin).sqrMagnitude;
+                if (sqrDistance > reach * reach || sqrDistance >= chosenSqrDistance)
                 {
                     continue;
                 }
@@ -108,7 +108,7 @@ namespace GojoSatoruMod.States
                 }
 
                 chosen = other;
-                chosenDistance = distance;
+                chosenSqrDistance = sqrDistance;
             }
 
             return chosen;
@@ -140,8 +140,8 @@ namespace GojoSatoruMod.States
             }
 
             flat.Normalize();
-            int angle = Mathf.Clamp(index, 0, StoneAngles.Length - 1);
-            return stompPoint + Quaternion.AngleAxis(StoneAngles[angle], Vector3.up) * flat * StoneRing;
+            int angleIndex = Mathf.Clamp(index, 0, StoneAngles.Length - 1);
+            return stompPoint + Quaternion.AngleAxis(StoneAngles[angleIndex], Vector3.up) * flat * StoneRing;
         }
 
         /// <summary>
@@ -178,14 +178,14 @@ namespace GojoSatoruMod.States
             }
 
             Vector3 castFoot = JujutsuTeleport.FootOf(todo);
-            float castReach = 45f;
+            float castReach = TodoSurvivor.Costs.RevisedReach;
             if ((stompPoint - castFoot).sqrMagnitude > castReach * castReach)
             {
                 stompPoint = castFoot;
             }
 
             Window window = Open(todo, index, aimDirection);
-            if (window.Pulled >= 10)
+            if (window.Pulled >= TodoSurvivor.Costs.RevisedStrikes)
             {
                 return false;
             }
@@ -274,7 +274,7 @@ namespace GojoSatoruMod.States
                 return;
             }
 
-            float damage = todo.damage * 13f;
+            float damage = todo.damage * TodoSurvivor.Costs.RevisedLandingCoefficient;
             bool crit = Util.CheckRoll(todo.crit, todo.master);
             GojoDamageUtility.ApplyDamage(
                 todo.gameObject,
@@ -285,7 +285,7 @@ namespace GojoSatoruMod.States
                 1f,
                 DamageTypeCombo.GenericSpecial,
                 DamageColorIndex.Default,
-                new Color?(TodoFx.Colour),
+                TodoFx.Colour,
                 default(float?),
                 default(float?),
                 false);
@@ -294,7 +294,7 @@ namespace GojoSatoruMod.States
                 landingHitLogged = true;
                 Plugin.Log.LogInfo(
                     "revised: landing hit who=" + target.GetDisplayName() + " "
-                    + $"dmg={damage:F0} ({StatText.Percent(13f)}) crit={crit} proc=1");
+                    + $"dmg={damage:F0} ({StatText.Percent(TodoSurvivor.Costs.RevisedLandingCoefficient)}) crit={crit} proc=1");
             }
         }
 
@@ -345,7 +345,7 @@ namespace GojoSatoruMod.States
 
             settled[todo] = true;
             CursedEnergyController energy = todo.GetComponent<CursedEnergyController>();
-            const float StrikeCost = 30f;
+            const float StrikeCost = TodoSurvivor.Costs.RevisedEnergy;
             if (!energy)
             {
                 return;

@@ -30,7 +30,7 @@ namespace GojoSatoruMod.States
             }
 
             CursedEnergyController energy = Energy(skillSlot);
-            const float StrikeCost = 30f;
+            const float StrikeCost = TodoSurvivor.Costs.RevisedEnergy;
             if (energy && !energy.CanAfford(StrikeCost))
             {
                 energy.MarkRefused(energy.Price(StrikeCost));
@@ -46,7 +46,7 @@ namespace GojoSatoruMod.States
         public override bool IsReady(GenericSkill skillSlot)
         {
             CursedEnergyController energy = Energy(skillSlot);
-            return base.IsReady(skillSlot) && (!energy || energy.CanAfford(30f));
+            return base.IsReady(skillSlot) && (!energy || energy.CanAfford(TodoSurvivor.Costs.RevisedEnergy));
         }
 
         private static CursedEnergyController Energy(GenericSkill skillSlot)
@@ -145,13 +145,13 @@ namespace GojoSatoruMod.States
             }
 
             GojoModelAnimator.Find(characterBody)?.TriggerPunch(leftHand: true, 0.5f, 3, StompContact, true);
-            JujutsuSfxAssets.PlayHeavyWhoosh(characterBody.corePosition, StompContact);
+            JujutsuSfxAssets.PlayHeavyWhoosh(characterBody.corePosition, 0.7f);
         }
 
         private string Excuse()
         {
             CursedEnergyController energy = characterBody.GetComponent<CursedEnergyController>();
-            const float StrikeCost = 30f;
+            const float StrikeCost = TodoSurvivor.Costs.RevisedEnergy;
             if (energy && !energy.CanAfford(StrikeCost))
             {
                 energy.MarkRefused(energy.Price(StrikeCost));
@@ -161,7 +161,7 @@ namespace GojoSatoruMod.States
             Ray ray = GetAimRay();
             return TodoRevised.PickTarget(characterBody, ray.origin, ray.direction, null)
                 ? null
-                : "nobody to pull reach=" + StatText.Number(45f)
+                : "nobody to pull reach=" + StatText.Number(TodoSurvivor.Costs.RevisedReach)
                   + "m filter=non-boss,in-sight,beyond-stones spent=0 cooldown=refunded";
         }
 
@@ -194,7 +194,7 @@ namespace GojoSatoruMod.States
                     characterMotor,
                     isAuthority,
                     0.2f);
-                if (fixedAge >= StompContact - 0.35f)
+                if (fixedAge >= TodoSurvivor.Costs.RevisedStomp)
                 {
                     Stomp();
                     if (isAuthority && !ended)
@@ -206,7 +206,7 @@ namespace GojoSatoruMod.States
                 return;
             }
 
-            const float CastWindow = 4f;
+            const float CastWindow = TodoSurvivor.Costs.RevisedSeconds;
             if (isAuthority && !ended && fixedAge >= stompedAt + CastWindow)
             {
                 End();
@@ -241,7 +241,7 @@ namespace GojoSatoruMod.States
         private void Batch()
         {
             int strike = 0;
-            for (int beat = 0; beat < 10 && !ended; beat++)
+            for (int beat = 0; beat < TodoSurvivor.Costs.RevisedStrikes && !ended; beat++)
             {
                 if (!Strike(strike == 0))
                 {
@@ -286,7 +286,7 @@ namespace GojoSatoruMod.States
         /// </summary>
         private void RaiseStones()
         {
-            const int Count = 10;
+            const int Count = TodoSurvivor.Costs.RevisedStrikes;
             stones = new TodoFxPart[Count];
             rings = new TodoFxPart[Count];
             stoneLevels = new float[Count];
@@ -302,7 +302,7 @@ namespace GojoSatoruMod.States
                     "TodoRevisedStone",
                     foot + Vector3.up * StoneRise,
                     color,
-                    TodoRevisedState.StompContact,
+                    0.7f,
                     stone % 2 == 0 ? 24f : -24f,
                     HoldSeconds);
                 rings[stone] = TodoFx.FloorRing(foot, color, 0.55f, HoldSeconds);
@@ -332,7 +332,7 @@ namespace GojoSatoruMod.States
         /// </summary>
         private bool Strike(bool loud)
         {
-            if (strikes >= 10)
+            if (strikes >= TodoSurvivor.Costs.RevisedStrikes)
             {
                 return false;
             }
@@ -352,7 +352,7 @@ namespace GojoSatoruMod.States
             if (!TodoRevised.OwnerSettled(characterBody))
             {
                 CursedEnergyController energy = characterBody.GetComponent<CursedEnergyController>();
-                const float StrikeCost = 30f;
+                const float StrikeCost = TodoSurvivor.Costs.RevisedEnergy;
                 if (energy && !energy.CanAfford(StrikeCost))
                 {
                     energy.MarkRefused(energy.Price(StrikeCost));
@@ -412,7 +412,7 @@ namespace GojoSatoruMod.States
                 return;
             }
 
-            TodoFx.Ping(stoneFeet[index], TodoLanguage.Colour, 1.6f, StoneRise);
+            TodoFx.Ping(stoneFeet[index], TodoLanguage.Colour, 1.6f, 0.45f);
             Dim(index);
         }
 
@@ -423,11 +423,11 @@ namespace GojoSatoruMod.States
                 return;
             }
 
-            stoneLevels[index] = StoneFade;
+            stoneLevels[index] = SpentStone;
             TodoFxPart stone = stones?[index];
             if (stone != null && stone.Alive)
             {
-                stone.Envelope(StoneFade);
+                stone.Envelope(SpentStone);
             }
         }
 

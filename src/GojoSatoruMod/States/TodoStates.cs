@@ -143,7 +143,7 @@ namespace GojoSatoruMod.States
 
                 if (isAuthority)
                 {
-                    BlackFlash.Prepared noticed = BlackFlash.Roll(1f, characterBody);
+                    BlackFlash.Prepared flash = BlackFlash.Roll(1f, characterBody);
 
                     int hit = GojoMeleeAttackUtility.Fire(
                         gameObject,
@@ -151,15 +151,15 @@ namespace GojoSatoruMod.States
                         GetTeam(),
                         centre,
                         StepRadius[step],
-                        damageStat * StepDamage[step] * noticed.Multiplier,
+                        damageStat * StepDamage[step] * flash.Multiplier,
                         dir * (step == FinisherStep ? 4600f : 900f) + Vector3.up * (step == FinisherStep ? 1100f : 120f),
-                        RollCrit() || noticed.Landed,
+                        RollCrit() || flash.Landed,
                         DamageTypeCombo.GenericPrimary,
-                        noticed.ProcMask);
+                        flash.ProcMask);
 
                     if (hit > 0)
                     {
-                        if (noticed.Landed)
+                        if (flash.Landed)
                         {
                             BlackFlash.Land(centre, "Todo");
                             BlackFlash.Landed(characterBody, centre);
@@ -169,7 +169,7 @@ namespace GojoSatoruMod.States
 
                         JujutsuSfxAssets.PlayMeleeHeavy(centre);
 
-                        characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(step == FinisherStep ? 4f : 2f);
+                        characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(step == FinisherStep ? TodoSurvivor.Costs.HookRestore : TodoSurvivor.Costs.StepRestore);
 
                         if (step == 0)
                         {
@@ -178,14 +178,14 @@ namespace GojoSatoruMod.States
                     }
                 }
 
-                float maxRadius = TodoFx.Reach(characterBody, StepRadius[step]);
+                float reach = TodoFx.Reach(characterBody, StepRadius[step]);
 
-                JujutsuImpact.Strike(centre, dir, TodoLanguage.Colour, maxRadius, JujutsuFxScale.Weight(StepImpact[step]), black:false);
+                JujutsuImpact.Strike(centre, dir, TodoLanguage.Colour, reach, JujutsuFxScale.Weight(StepImpact[step]), black:false);
 
                 if (step == FinisherStep)
                 {
                     JujutsuFxHitStop.Hold(characterBody, 0.06f, false);
-                    JujutsuMotes.Burst(centre, dir, TodoLanguage.Colour, maxRadius * 0.7f, JujutsuMoteKind.Drift, 12);
+                    JujutsuMotes.Burst(centre, dir, TodoLanguage.Colour, reach * 0.7f, JujutsuMoteKind.Drift, 12);
                 }
             }
 
@@ -214,7 +214,7 @@ namespace GojoSatoruMod.States
             float after = Time.time - clapAt;
 
             // Pressed after the clap, and still inside the window that follows it.
-            if (pressedAt < clapAt || after < 0f || after > PerfectUntil)
+            if (pressedAt < clapAt || after < PerfectFrom || after > PerfectUntil)
             {
                 return;
             }
@@ -315,13 +315,13 @@ namespace GojoSatoruMod.States
         private static int followsLogged;
 
         private bool airborne;
-        private float planted;
+        private float plantedDuration;
         private bool smashed;
         private float smashedAt;
         private Vector3 heading;
         private Vector3 dive;
 
-        private float startedFalling;
+        private float fallStartHeight;
         private Vector3 lastPoint;
         private bool gravityHeld;
 
@@ -359,7 +359,7 @@ namespace GojoSatoruMod.States
             }
 
             entered = true;
-            planted = GroundDuration / Mathf.Max(0.1f, attackSpeedStat);
+            plantedDuration = GroundDuration / Mathf.Max(0.1f, attackSpeedStat);
 
             characterBody.SetAimTimer(1.86f);
 
@@ -371,7 +371,7 @@ namespace GojoSatoruMod.States
             JujutsuCloseDash.IgnoreFalls(characterBody, true);
             fallsIgnored = true;
 
-            startedFalling = characterBody.footPosition.y;
+            fallStartHeight = characterBody.footPosition.y;
             lastPoint = characterBody.corePosition;
 
             Announce();
@@ -454,7 +454,7 @@ namespace GojoSatoruMod.States
 
                 if (animator)
                 {
-                    animator.TriggerPunch(true, planted, 3, GroundContact, skill: true);
+                    animator.TriggerPunch(true, plantedDuration, 3, GroundContact, skill: true);
                 }
 
                 JujutsuSfxAssets.PlayHeavyWhoosh(characterBody.corePosition, 0.8f);
@@ -498,14 +498,14 @@ namespace GojoSatoruMod.States
             }
 
             GojoStateUtils.SlowMovementDuringAttack(characterMotor, isAuthority, 0.2f);
-            GojoStateUtils.GlideIntoBlow(characterMotor, isAuthority, heading, GroundTravel, fixedAge, planted, GroundContact);
+            GojoStateUtils.GlideIntoBlow(characterMotor, isAuthority, heading, GroundTravel, fixedAge, plantedDuration, GroundContact);
 
-            if (!smashed && fixedAge >= planted * GroundContact)
+            if (!smashed && fixedAge >= plantedDuration * GroundContact)
             {
                 Smash(characterBody.footPosition, Radius, 1f);
             }
 
-            if (fixedAge >= planted && isAuthority)
+            if (fixedAge >= plantedDuration && isAuthority)
             {
                 outer.SetNextStateToMain();
             }
@@ -558,11 +558,11 @@ namespace GojoSatoruMod.States
                 characterMotor.velocity = dive * DiveSpeed;
             }
 
-            float fallen = (point - lastPoint).magnitude;
+            float moved = (point - lastPoint).magnitude;
 
-            stalled = fallen < DiveSpeed * Time.fixedDeltaTime * StallFraction ? stalled + 1 : 0;
+            stalled = moved < DiveSpeed * Time.fixedDeltaTime * StallFraction ? stalled + 1 : 0;
 
-            float dropped = Mathf.Max(0f, startedFalling - characterBody.footPosition.y);
+            float dropped = Mathf.Max(0f, fallStartHeight - characterBody.footPosition.y);
 
             bool caught = BlackFlash.AnythingToHit(GetTeam(), lastPoint, point, DiveCatch);
 
@@ -575,9 +575,9 @@ namespace GojoSatoruMod.States
             }
 
             Vector3 centre = caught ? point - Vector3.up * 0.4f : characterBody.footPosition;
-            float falling = Mathf.Clamp01(dropped / FullFall);
+            float fallShare = Mathf.Clamp01(dropped / FullFall);
 
-            Smash(centre, DiveRadius * (1f + falling * FallBonus * 0.8f), 1f + falling * FallBonus);
+            Smash(centre, DiveRadius * (1f + fallShare * FallBonus * 0.8f), 1f + fallShare * FallBonus);
 
             if (characterMotor)
             {
@@ -594,7 +594,7 @@ namespace GojoSatoruMod.States
 
             if (isAuthority)
             {
-                BlackFlash.Prepared noticed = BlackFlash.Roll(1f, characterBody);
+                BlackFlash.Prepared flash = BlackFlash.Roll(1f, characterBody);
 
                 if (GojoMeleeAttackUtility.FireRadial(
                         gameObject,
@@ -602,21 +602,21 @@ namespace GojoSatoruMod.States
                         GetTeam(),
                         centre,
                         radius,
-                        damageStat * Coefficient * scale * noticed.Multiplier,
+                        damageStat * Coefficient * scale * flash.Multiplier,
                         2800f,
                         1400f,
-                        RollCrit() || noticed.Landed,
+                        RollCrit() || flash.Landed,
                         DamageTypeCombo.GenericSecondary,
-                        noticed.ProcMask) > 0)
+                        flash.ProcMask) > 0)
                 {
-                    if (noticed.Landed)
+                    if (flash.Landed)
                     {
                         BlackFlash.Land(centre, "Todo");
                         BlackFlash.Landed(characterBody, centre);
                     }
 
                     TodoRhythm.ReportHit(characterBody);
-                    characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(6f);
+                    characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(TodoSurvivor.Costs.HitRefund);
                 }
             }
 
@@ -630,20 +630,19 @@ namespace GojoSatoruMod.States
                 }
             }
 
-            float maxRadius = TodoFx.Reach(characterBody, radius);
-            float scaleForWeight = JujutsuFxScale.Weight(Coefficient);
+            float reach = TodoFx.Reach(characterBody, radius);
 
-            JujutsuImpact.Detonate(centre, TodoLanguage.Colour, maxRadius, scaleForWeight, black:false, visualOnly:true);
-            TodoFx.GroundWave(characterBody.footPosition, TodoLanguage.Colour, maxRadius, 0.6f);
+            JujutsuImpact.Detonate(centre, TodoLanguage.Colour, reach, JujutsuFxScale.Weight(Coefficient), black:false, visualOnly:true);
+            TodoFx.GroundWave(characterBody.footPosition, TodoLanguage.Colour, reach, 0.6f);
             JujutsuFxHitStop.Hold(characterBody, airborne ? 0.09f : 0.08f, false);
             JujutsuSfxAssets.PlayMeleeHeavy(centre);
 
-            JujutsuFxScorch.Mark(characterBody.footPosition, TodoLanguage.Colour, maxRadius * 0.78f, 9f, true);
-            JujutsuMotes.Burst(characterBody.footPosition, Vector3.up, TodoLanguage.Colour, maxRadius * 0.5f, JujutsuMoteKind.Blast, airborne ? 22 : 14);
+            JujutsuFxScorch.Mark(characterBody.footPosition, TodoLanguage.Colour, reach * 0.78f, 9f, true);
+            JujutsuMotes.Burst(characterBody.footPosition, Vector3.up, TodoLanguage.Colour, reach * 0.5f, JujutsuMoteKind.Blast, airborne ? 22 : 14);
 
             if (NetworkServer.active)
             {
-                JujutsuImpact.Surface(characterBody.footPosition, Vector3.up, maxRadius, true);
+                JujutsuImpact.Surface(characterBody.footPosition, Vector3.up, reach, true);
             }
         }
 
