@@ -15,17 +15,17 @@ namespace GojoSatoruMod.Components
         // The point that decides which side of a wall a body is on.
         internal static Vector3 Point(CharacterBody body) => body ? body.corePosition : Vector3.zero;
 
-        internal static DomainRegistry.Room Divides(CharacterBody a, CharacterBody b)
-            => a && b ? Divides(a, Point(b)) : null;
+        internal static DomainRegistry.Room Divides(CharacterBody body, CharacterBody other)
+            => body && other ? Divides(body, Point(other)) : null;
 
-        internal static DomainRegistry.Room Divides(CharacterBody a, Vector3 point)
+        internal static DomainRegistry.Room Divides(CharacterBody body, Vector3 point)
         {
-            if (!a)
+            if (!body)
             {
                 return null;
             }
 
-            Vector3 from = Point(a);
+            Vector3 from = Point(body);
             foreach (DomainRegistry.Room room in DomainRegistry.Rooms)
             {
                 if (room.Holds(from) != room.Holds(point))

@@ -106,8 +106,8 @@ namespace GojoSatoruMod.Components
         public void OnReceived()
         {
             JujutsuDiagnostics.Sent("stance RECEIVED");
-            GameObject host = NetworkServer.active ? Util.FindNetworkObject(owner) : null;
-            JujutsuStance stance = host ? host.GetComponent<JujutsuStance>() : null;
+            GameObject bodyObject = NetworkServer.active ? Util.FindNetworkObject(owner) : null;
+            JujutsuStance stance = bodyObject ? bodyObject.GetComponent<JujutsuStance>() : null;
             if (stance) stance.Follow(engaged);
         }
     }

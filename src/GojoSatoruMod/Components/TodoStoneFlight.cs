@@ -309,7 +309,7 @@ namespace GojoSatoruMod.Components
 
         private void Struck(CharacterBody enemy, Vector3 at)
         {
-            const float MinimumReach = 8f;
+            const float MinimumReach = TodoBoogieWoogie.GutPunchArming;
             if (!owner || (at - thrownFrom).sqrMagnitude < MinimumReach * MinimumReach)
             {
                 return;

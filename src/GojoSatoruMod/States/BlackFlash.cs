@@ -67,7 +67,7 @@ namespace GojoSatoruMod.States
         internal static bool AnythingToHit(TeamIndex team, Vector3 from, Vector3 to, float radius)
         {
             Vector3 along = to - from;
-            float length = along.sqrMagnitude;
+            float sqrLength = along.sqrMagnitude;
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
                 if (!body || !body.teamComponent || body.teamComponent.teamIndex == team
@@ -77,7 +77,7 @@ namespace GojoSatoruMod.States
                 }
 
                 Vector3 point = body.corePosition;
-                float t = length < 1e-6f ? 0f : Mathf.Clamp01(Vector3.Dot(point - from, along) / length);
+                float t = sqrLength < 1e-6f ? 0f : Mathf.Clamp01(Vector3.Dot(point - from, along) / sqrLength);
                 if ((point - (from + along * t)).sqrMagnitude <= radius * radius)
                 {
                     return true;

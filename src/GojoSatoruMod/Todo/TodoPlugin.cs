@@ -21,7 +21,7 @@ namespace GojoSatoruMod.Todo
     public sealed class TodoPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "dev.draralix.aoitodo";
-        public const string PluginVersion = "1.4.4";
+        public const string PluginVersion = GeneratedVersion.Value;
         public const string PluginName = "Aoi Todo";
 
         private void Awake()

@@ -62,9 +62,9 @@ namespace GojoSatoruMod.Visuals
             Fill(mesh, vertices, colours, null, triangles);
         }
 
-        // A cone along local +Z: the core colour at its apex (the origin), the rim colour on a circle of radius a at
-        // z = b, the rim's radius varying by up to jitter/4 with the seed.
-        internal static void Cone(Mesh mesh, float a, float b, Color core, Color rim, int segments, float jitter, int seed)
+        // A cone along local +Z: the core colour at its apex (the origin), the rim colour on a circle of radius rimRadius
+        // at z = length, the rim's radius varying by up to jitter/4 with the seed.
+        internal static void Cone(Mesh mesh, float rimRadius, float length, Color core, Color rim, int segments, float jitter, int seed)
         {
             segments = Mathf.Max(3, segments);
             var vertices = new Vector3[segments + 1];
@@ -74,8 +74,8 @@ namespace GojoSatoruMod.Visuals
             for (var i = 0; i < segments; i++)
             {
                 var angle = i * Mathf.PI * 2f / segments;
-                var reach = a * (1f + jitter * 0.25f * (Wobble(seed, i, segments) - 0.5f));
-                vertices[i + 1] = new Vector3(Mathf.Cos(angle) * reach, Mathf.Sin(angle) * reach, b);
+                var reach = rimRadius * (1f + jitter * 0.25f * (Wobble(seed, i, segments) - 0.5f));
+                vertices[i + 1] = new Vector3(Mathf.Cos(angle) * reach, Mathf.Sin(angle) * reach, length);
                 colours[i + 1] = rim;
                 triangles.Add(0); triangles.Add(i + 1); triangles.Add((i + 1) % segments + 1);
             }

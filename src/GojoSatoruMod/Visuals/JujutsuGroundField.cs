@@ -22,10 +22,10 @@ namespace GojoSatoruMod.Visuals
 
         internal bool HasFloor { get; private set; }
 
-        // A floor counts when at least half of the probes (n1 angles x n2 rings, and the centre) found one.
-        internal static JujutsuGroundField Sample(Vector3 centre, float radius, int n1, int n2)
+        // A floor counts when at least half of the probes (angleCount angles x ringCount rings, and the centre) found one.
+        internal static JujutsuGroundField Sample(Vector3 centre, float radius, int angleCount, int ringCount)
         {
-            var field = new JujutsuGroundField(centre, Mathf.Max(0.05f, radius), Mathf.Max(3, n1), Mathf.Max(1, n2));
+            var field = new JujutsuGroundField(centre, Mathf.Max(0.05f, radius), Mathf.Max(3, angleCount), Mathf.Max(1, ringCount));
             var found = Probe(centre, out var middle) ? 1 : 0;
             for (var a = 0; a < field.angles; a++) field.heights[a] = middle;
             for (var r = 1; r <= field.rings; r++)
