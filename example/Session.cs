@@ -53,25 +53,25 @@ namespace AoiTodo.Example
 
         public CharacterBody Todo { get; }
 
-        private ModelSkinController Skins => Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+        private ModelSkinController SkinController => Todo.modelLocator.modelTransform.GetComponent<ModelSkinController>();
 
         public string Run(string command)
         {
-            string[] word = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            switch (word[0])
+            string[] words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            switch (words[0])
             {
-                case "spawn": Spawn(word[1], word[2], Point(word, 3)); return null;
-                case "place": Place(Point(word, 1)); return null;
-                case "aim": aimAt = Point(word, 1); return null;
-                case "press": Hold(word[1], Time.fixedDeltaTime * 0.5f); Step(); Step(); return null;
-                case "hold": Hold(word[1], Number(word[2])); return null;
-                case "scroll": Input.SetScroll(Number(word[1])); Step(); return null;
-                case "wait": Wait(Number(word[1])); return null;
-                case "loadout": Loadout(word[1], (int)Number(word[2])); return null;
-                case "hurt": Hurt(Number(word[1])); return null;
-                case "skin": Skins.ApplySkin((int)Number(word[1])); return null;
+                case "spawn": Spawn(words[1], words[2], Point(words, 3)); return null;
+                case "place": Place(Point(words, 1)); return null;
+                case "aim": aimAt = Point(words, 1); return null;
+                case "press": Hold(words[1], Time.fixedDeltaTime * 0.5f); Step(); Step(); return null;
+                case "hold": Hold(words[1], Number(words[2])); return null;
+                case "scroll": Input.SetScroll(Number(words[1])); Step(); return null;
+                case "wait": Wait(Number(words[1])); return null;
+                case "loadout": Loadout(words[1], (int)Number(words[2])); return null;
+                case "hurt": Hurt(Number(words[1])); return null;
+                case "skin": SkinController.ApplySkin((int)Number(words[1])); return null;
                 case "status": return Status();
-                default: throw new ArgumentException("unknown command " + word[0]);
+                default: throw new ArgumentException("unknown command " + words[0]);
             }
         }
 
@@ -157,7 +157,7 @@ namespace AoiTodo.Example
 
             GameObject stone = UnityEngine.Object.FindObjectsOfType<GameObject>().FirstOrDefault(go => go.name == "TodoBoogieWoogieStone");
             text.AppendLine($"todo at={Todo.footPosition:F1} health={Health(Todo)} attackSpeed={Todo.attackSpeed:F2} "
-                + $"armour={Todo.armor:F0} (base {Todo.baseArmor:F0}) skin={Language.GetString(Skins.skins[Math.Max(0, Skins.currentSkinIndex)].nameToken)} "
+                + $"armour={Todo.armor:F0} (base {Todo.baseArmor:F0}) skin={Language.GetString(SkinController.skins[Math.Max(0, SkinController.currentSkinIndex)].nameToken)} "
                 + $"beat={beat} buffs={string.Join(",", buffs)} stone={(stone ? stone.transform.position.ToString("F1") : "none")}");
             foreach (GenericSkill skill in Todo.GetComponents<GenericSkill>())
                 text.AppendLine($"todo skill {skill.skillName}: {Language.GetString(skill.skillDef.skillNameToken)} "
@@ -178,8 +178,8 @@ namespace AoiTodo.Example
         private static string Health(CharacterBody body)
             => body.healthComponent ? $"{body.healthComponent.health:F0}/{body.healthComponent.fullHealth:F0}" : "none";
 
-        private static Vector3 Point(string[] word, int first)
-            => new Vector3(Number(word[first]), Number(word[first + 1]), Number(word[first + 2]));
+        private static Vector3 Point(string[] words, int first)
+            => new Vector3(Number(words[first]), Number(words[first + 1]), Number(words[first + 2]));
 
         private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
     }

@@ -19,7 +19,7 @@ namespace RoR2
     {
         private static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instances.AsReadOnly();
-        private static readonly global::On.RoR2.CharacterBody.orig_RecalculateStats core = self => self.RecalculateFromBase();
+        private static readonly global::On.RoR2.CharacterBody.orig_RecalculateStats orig = self => self.RecalculateFromBase();
 
         public string baseNameToken;
         public string subtitleNameToken;
@@ -68,12 +68,12 @@ namespace RoR2
         {
             get
             {
-                Capsule(out float height);
+                CapsuleRadius(out float height);
                 return transform.position - Vector3.up * (height * 0.5f);
             }
         }
 
-        public float radius => Capsule(out _);
+        public float radius => CapsuleRadius(out _);
 
         public HealthComponent healthComponent => health ? health : (health = GetComponent<HealthComponent>());
 
@@ -92,10 +92,10 @@ namespace RoR2
         public NetworkIdentity networkIdentity => GetComponent<NetworkIdentity>();
 
         // The body's capsule scaled to the world: returns the radius, gives the height.
-        private float Capsule(out float height)
+        private float CapsuleRadius(out float height)
         {
-            var m = characterMotor ? characterMotor.Motor : null;
-            CapsuleCollider capsule = m && m.Capsule ? m.Capsule : GetComponent<CapsuleCollider>();
+            var kinematicMotor = characterMotor ? characterMotor.Motor : null;
+            CapsuleCollider capsule = kinematicMotor && kinematicMotor.Capsule ? kinematicMotor.Capsule : GetComponent<CapsuleCollider>();
             height = 0f;
             if (!capsule) return 0f;
             Vector3 scale = transform.lossyScale;
@@ -118,7 +118,7 @@ namespace RoR2
         public void RecalculateStats()
         {
             statsDirty = false;
-            global::On.RoR2.CharacterBody.Invoke_RecalculateStats(this, core);
+            global::On.RoR2.CharacterBody.Invoke_RecalculateStats(this, orig);
             if (healthComponent) healthComponent.FollowFullHealth(maxHealth);
         }
 

@@ -36,8 +36,7 @@ namespace RoR2
         {
             nextState = null;
             newState.outer = this;
-            EntityState old = state;
-            old?.OnExit();
+            state?.OnExit();
             state = newState;
             newState.OnEnter();
         }
@@ -301,8 +300,8 @@ namespace RoR2
 
         bool StillRunning()
         {
-            EntityStateMachine m = stateMachine;
-            if (launched != null && m && (m.state == launched || m.nextState == launched))
+            EntityStateMachine activationMachine = stateMachine;
+            if (launched != null && activationMachine && (activationMachine.state == launched || activationMachine.nextState == launched))
             {
                 return true;
             }

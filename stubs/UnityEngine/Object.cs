@@ -135,9 +135,9 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (activeSelfValue == value) return;
-            bool was = activeInHierarchy;
+            bool wasActive = activeInHierarchy;
             activeSelfValue = value;
-            if (was != activeInHierarchy) HostLoop.Propagate(this, !was);
+            if (wasActive != activeInHierarchy) HostLoop.Propagate(this, !wasActive);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -307,7 +307,7 @@ namespace UnityEngine
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             if (ReferenceEquals(newParent, parentValue)) return;
-            bool was = gameObject.activeInHierarchy;
+            bool wasActive = gameObject.activeInHierarchy;
             Vector3 worldPosition = position;
             Quaternion worldRotation = rotation;
             Vector3 worldScale = lossyScale;
@@ -321,7 +321,7 @@ namespace UnityEngine
                 Vector3 above = newParent is null ? Vector3.one : newParent.lossyScale;
                 localScale = new Vector3(Divide(worldScale.x, above.x), Divide(worldScale.y, above.y), Divide(worldScale.z, above.z));
             }
-            if (was != gameObject.activeInHierarchy) HostLoop.Propagate(gameObject, !was);
+            if (wasActive != gameObject.activeInHierarchy) HostLoop.Propagate(gameObject, !wasActive);
         }
 
         private static float Divide(float a, float b) => Math.Abs(b) < 1e-9f ? a : a / b;

@@ -228,24 +228,24 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -30f, 0f);
 
-        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction qti)
+        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
                 if (c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-                    && !(c.isTrigger && qti == QueryTriggerInteraction.Ignore))
+                    && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore))
                     yield return c;
         }
 
         // Nearest shape met; shapes the ray or sphere starts in are skipped, as in Unity.
         static bool Cast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
-            QueryTriggerInteraction qti, float r = 0f)
+            QueryTriggerInteraction queryTriggerInteraction, float r = 0f)
         {
             hitInfo = default;
             Vector3 d = direction.normalized;
             if (d == Vector3.zero) return false;
             float best = maxDistance;
             Collider found = null;
-            foreach (Collider c in Candidates(layerMask, qti))
+            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
             {
                 float t = c.Enter(origin, d, r, best, out Vector3 n);
                 if (t > 0f)
@@ -260,36 +260,36 @@ namespace UnityEngine
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
-            QueryTriggerInteraction qti) => Cast(origin, direction, out hitInfo, maxDistance, layerMask, qti);
+            QueryTriggerInteraction queryTriggerInteraction) => Cast(origin, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
             Cast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction qti) =>
-            Cast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, qti);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Cast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction qti) =>
-            Linecast(start, end, out _, layerMask, qti);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Linecast(start, end, out _, layerMask, queryTriggerInteraction);
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction qti)
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<Collider>();
-            foreach (Collider c in Candidates(layerMask, qti))
+            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
                 if ((c.Closest(position) - position).sqrMagnitude <= radius * radius) hits.Add(c);
             return hits.ToArray();
         }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultLayers,
-            QueryTriggerInteraction qti = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, qti).Length > 0;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultLayers,
-            QueryTriggerInteraction qti = QueryTriggerInteraction.UseGlobal)
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             Vector3 along = end - start;
             float length = along.magnitude;
-            if (length < 1e-6f) return CheckSphere(start, radius, layerMask, qti);
-            foreach (Collider c in Candidates(layerMask, qti))
+            if (length < 1e-6f) return CheckSphere(start, radius, layerMask, queryTriggerInteraction);
+            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
                 if (c.Enter(start, along / length, radius, length, out _) >= 0f) return true;
             return false;
         }
